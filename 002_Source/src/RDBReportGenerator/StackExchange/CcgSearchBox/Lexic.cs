@@ -1,0 +1,3 @@
+namespace GarreLix.RDB.Data.StackExchange
+{
+}

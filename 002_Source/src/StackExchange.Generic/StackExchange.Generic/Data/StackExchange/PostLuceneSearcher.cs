@@ -1,0 +1,240 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Web;
+using System.Web.Hosting;
+using System.IO;
+using System.Configuration;
+using Lucene.Net.Analysis.Standard;
+using Lucene.Net.Index;
+using Lucene.Net.Search;
+using Lucene.Net.QueryParsers;
+using Lucene.Net.Documents;
+using Lucene.Net.Store;
+using System.Runtime.Caching;
+using LF = System.IO.Path;
+using UR = UniResources.UniResources;
+
+namespace GarreLix.RDB.Data.StackExchange
+{
+    public class PostLuceneSearcher : PostRepoBase.ITextIndexProvider
+    {
+        private PostLuceneQueryParser _parser = new PostLuceneQueryParser();
+        private int? _max_fullindex_items = null;
+        private bool indexerclosed = true;
+        private Dictionary<string, List<int>> cache = new Dictionary<string, List<int>>(); // a transparent memory cache
+
+        // -------- Properties ---------- //
+        public DataParserBase Parser { get { return _parser; } set { _parser = value as PostLuceneQueryParser; } }
+        private string _currdir;
+        // readers and indices
+        private IndexReader IReader;
+        private IndexSearcher searcher;
+        private MultiFieldQueryParser qparser;
+        public string CurrIndexDir
+        {
+            get
+            {
+                if (_currdir == null)
+                    _currdir = LF.Combine(HostingEnvironment.ApplicationPhysicalPath, "App_Data" + LF.DirectorySeparatorChar + "StackExchange" + LF.DirectorySeparatorChar + "Indices");
+                return _currdir;
+            }
+            set
+            {
+                if (value != _currdir)
+                {
+                    _currdir = value;
+                    if (value == null || !System.IO.Directory.Exists(_currdir + @"\" + subdir))
+                    {
+                        if (IReader != null)
+                        {
+                            IReader.Dispose();
+                            IReader = null;
+                            indexerclosed = true;
+                        }
+                    }
+                    indexerclosed = true;
+                    cache.Clear();
+                }
+            }
+        }
+        private string subdir => "Posts";
+        private int max_fullindex_items
+        {
+            get
+            {
+                if (!_max_fullindex_items.HasValue)
+                {
+                    if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings.Get("MaxFullindexItems")))
+                    {
+                        int n;
+                        if (int.TryParse(ConfigurationManager.AppSettings.Get("MaxFullindexItems"), out n))
+                        {
+                            _max_fullindex_items = n;
+                        }
+                        else
+                        {
+                            _max_fullindex_items = 1000;
+                        }
+                    }
+                    else
+                    {
+                        _max_fullindex_items = 1000;
+                    }
+                }
+                return _max_fullindex_items.Value;
+            }
+        }
+
+        // ------------ Methods ------------- //
+        public List<int> SearchAll(CallContext cntx, string query)
+        {
+            List<int> ret;
+            if (!cache.TryGetValue(query, out ret))
+            {
+                ret = new List<int>();
+                if (SetupIndexer(cntx))
+                {
+                    var Q = qparser.Parse(query);
+                    var collector = TopScoreDocCollector.Create(max_fullindex_items, true);
+                    searcher.Search(Q, collector);
+                    var docs = collector.TopDocs().ScoreDocs;
+                    for (int i = 0; i < docs.Length; i++)
+                    {
+                        Document doc = searcher.Doc(docs[i].Doc);
+                        ret.Add(int.Parse(doc.Get("Id")));
+                    }
+                }
+                cache.Add(query, ret);
+            }
+            return ret;
+        }
+
+        /// <summary>
+        /// for each individual query, just fetch the first number of Post Ids from Lucene
+        /// </summary>
+        /// <param name="query"></param>
+        /// <param name="number">the number keeps increasing as requested in scrolling from beginning to the end</param>
+        /// <returns></returns>
+        public List<int> SearchFirst(CallContext cntx, string query, int number)
+        {
+            List<int> ret;
+            var key = "first-" + number + "-" + query;
+            if (!cache.TryGetValue(key, out ret))
+            {
+                ret = new List<int>();
+                if (SetupIndexer(cntx))
+                {
+                    var Q = qparser.Parse(query);
+                    var collector = TopScoreDocCollector.Create(number, true);
+                    searcher.Search(Q, collector);
+                    var docs = collector.TopDocs().ScoreDocs;
+                    for (int i = 0; i < docs.Length; i++)
+                    {
+                        Document doc = searcher.Doc(docs[i].Doc);
+                        ret.Add(int.Parse(doc.Get("Id")));
+                    }
+                }
+                cache.Add(key, ret);
+            }
+            return ret;
+        }
+
+        /// <summary>
+        /// for each individual query, just fetch pagesize: at ipage
+        /// </summary>
+        /// <param name="query"></param>
+        /// <param name="ipage">0-based: 0, 1, 2, ... in total number_of_pages</param>
+        /// <param name="pagesize"></param>
+        /// <returns></returns>
+        public List<int> SearchBlock(CallContext cntx, string query, int ipage, int pagesize)
+        {
+            if (ipage == 0)
+            {
+                return SearchAll(cntx, query).Take(pagesize).ToList();
+            }
+            else
+            {
+                List<int> ret;
+                var key = "block-" + ipage + "-" + pagesize + "-" + query;
+                if (!cache.TryGetValue(key, out ret))
+                {
+                    ret = new List<int>();
+                    if (SetupIndexer(cntx))
+                    {
+                        var Q = qparser.Parse(query);
+                        // Lucene.NET can only support to collect the max of docs specified initially!!!!
+                        var collector = TopScoreDocCollector.Create((ipage + 1) * pagesize, true);
+                        searcher.Search(Q, collector);
+                        var docs = collector.TopDocs().ScoreDocs;
+                        for (int i = 0; i < docs.Length; i++)
+                        {
+                            if (i >= (ipage * pagesize))
+                            {
+                                Document doc = searcher.Doc(docs[i].Doc);
+                                ret.Add(int.Parse(doc.Get("Id")));
+                            }
+                        }
+                    }
+                    cache.Add(key, ret);
+                }
+                return ret;
+            }
+        }
+
+        public void ClearCache()
+        {
+            cache.Clear();
+        }
+
+        public void CloseReader()
+        {
+            cache.Clear();
+            if (IReader != null) { IReader.Dispose(); IReader = null; }
+            indexerclosed = true;
+        }
+
+        private bool SetupIndexer(CallContext cntx)
+        {
+            if (IReader == null || indexerclosed)
+            {
+                if (System.IO.Directory.Exists(CurrIndexDir + @"\" + subdir))
+                {
+                    if (IReader != null) { IReader.Dispose(); }
+                    if (indexerclosed)
+                    {
+                        try
+                        {
+                            var dir = FSDirectory.Open(new DirectoryInfo(CurrIndexDir + @"\" + subdir));
+                            IReader = IndexReader.Open(dir, true);
+                            searcher = new IndexSearcher(IReader);
+                            qparser = new MultiFieldQueryParser(Lucene.Net.Util.Version.LUCENE_30, new string[] { "Title", "Body", "Tags" }, new StandardAnalyzer(Lucene.Net.Util.Version.LUCENE_30));
+                            indexerclosed = false;
+                            return true;
+                        }
+                        catch (Exception e)
+                        {
+                            indexerclosed = false;
+                            throw new Exception("Failed to load indices ...", e);
+                        }
+                    }
+                    else { return false; }
+                }
+                else
+                {
+                    if (indexerclosed)
+                    {
+                        throw new Exception("Search indices have not been built!");
+                    }
+                    else
+                    {
+                        indexerclosed = false;
+                        return false;
+                    }
+                }
+            }
+            return true;
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using System;
+
+namespace GarreLix.RDB.Data.StackExchange
+{
+    [System.ServiceModel.ServiceBehavior(
+        InstanceContextMode = System.ServiceModel.InstanceContextMode.PerCall,
+        ConcurrencyMode = System.ServiceModel.ConcurrencyMode.Multiple,
+        IncludeExceptionDetailInFaults = true
+    )]
+    [System.ServiceModel.Activation.AspNetCompatibilityRequirements(RequirementsMode = System.ServiceModel.Activation.AspNetCompatibilityRequirementsMode.Allowed)]
+    public class UserService2 : UserServiceImpl, IUserService2
+    {
+
+
+        /// <summary>
+        /// エラー処理を行う。
+        /// </summary>
+        /// <param name="e">例外。</param>
+        internal override void HandleException(Exception e)
+        {
+            string exceptionType = "";
+            while (e != null)
+            {
+                exceptionType = exceptionType + e.GetType().Name + "\r\n";
+                exceptionType = exceptionType + e.Message + "\r\n";
+                e = e.InnerException;
+            }
+
+            throw new System.ServiceModel.FaultException(exceptionType);
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace GarreLix.RDB.View.Resources
+{
+  public enum StoreTypes: int
+  {
+    CommonShortResources,
+    CommonBlockResources,
+    ShortResources,
+    BlockResources,
+  }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace GarreLix.Resources.Shared
+{
+		[Serializable]
+		public class MessageLocalInfo
+		{
+				public long MsgID;
+				public long FolderID = -1;
+		}
+}
