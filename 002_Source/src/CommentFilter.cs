@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq; 
 
 using GarreLix.RDB.Data.StackExchange.Resources;
-using UniNLP;
-using UniResources;
 
 using System.Linq.Expressions;
 using System.Reflection;

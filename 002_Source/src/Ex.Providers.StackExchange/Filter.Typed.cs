@@ -357,7 +357,7 @@ namespace GarreLix.RDB.Data.StackExchange
                     }
                     {
                         TextToken nt = LexicContext.SeedToken.CreateNew();
-                        nt.Token_ = candidate.First();
+                        nt.Token_ = ValueOptions.OrderByDescending(s => s.Length).Where(s => LexicContext.StartAt(s, pos, InStr)).First();
                         nt.Pos = pos;
                         nt.TokenType = TextToken.Kind.Value;
                         nt.Attach(t => { Value = default(ValueType); IsValueSet = false; State = TextToken.Kind.Op; Parent_.Entries.Remove(t); RemoveMember(t); 

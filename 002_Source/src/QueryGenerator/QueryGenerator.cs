@@ -196,16 +196,16 @@ namespace GarreLix.RDB.Data.StackExchange {
 
         public IExpressionNode ParseBlock(IExpressionNode parser, string code) {
             var par = parser;
-            var nds = new List<Lexer.TextToken>();
-            List<Lexer.TextToken> ftk;
-            var eof = new Lexer.EOFTextToken();
+            var nds = new List<TextToken>();
+            List<TextToken> ftk;
+            var eof = new EOFTextToken();
             (parser as FilterExpr).EOF = eof;
             var se = 0;
             LexicContext.SkipSpace(0, code, null, ref se);
             var st = se;
             int len;
-            var omde = Lexer.TextToken.EditMode;
-            Lexer.TextToken.EditMode = Lexer.TextToken.EditModeType.BlockParsing;
+            var omde = TextToken.EditMode;
+            TextToken.EditMode = TextToken.EditModeType.BlockParsing;
             try {
                 while(st < code.Length && par != null) {
                     int ot;
@@ -218,7 +218,7 @@ namespace GarreLix.RDB.Data.StackExchange {
                 if(nds.Count > 0) return nds[nds.Count - 1].ExprNode;
                 return parser;
             } finally {
-                Lexer.TextToken.EditMode = omde;
+                TextToken.EditMode = omde;
             }
         }
 

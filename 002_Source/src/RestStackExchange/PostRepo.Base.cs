@@ -1,4 +1,3 @@
-using GarreLix.RDB.Data.StackExchange.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;

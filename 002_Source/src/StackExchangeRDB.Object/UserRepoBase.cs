@@ -79,9 +79,9 @@ namespace GarreLix.RDB.Data.StackExchange
     {
       List<SortToken> ret = new List<SortToken>();
 	  List<SortToken> basetks = new List<SortToken>();
-	  SortToken tk = new SortToken(new QueryFromId(), new IdSort(), 0);
+	  SortToken tk = new SortToken(new QueryFromId(new string[0]), new IdSort(), 0);
 	  basetks.Add(tk);
-	  tk = new SortToken(new QueryFromId(), new IdSort(), 1);
+	  tk = new SortToken(new QueryFromId(new string[0]), new IdSort(), 1);
 	  ret.Add(tk);
 	  basetks.Add(tk);
 	  tk = new SortToken(new QueryFromCreationDate(new string[] { "Id" }), new CreationDateSort(), 2);
@@ -92,17 +92,17 @@ namespace GarreLix.RDB.Data.StackExchange
 	  ret.Add(tk);
 	  tk = new SortToken(new QueryFromUpVotes(new string[] { "Id" }), new UpVotesSort(), 5);
 	  ret.Add(tk);
-	  tk = new SortToken(new QueryFromAge(new string[] { "Id" }), new AgeSort(true, true), 6);
+	  tk = new SortToken(new QueryFromAge(new string[] { "Id" }), new AgeSort(true, true, false), 6);
 	  ret.Add(tk);
-	  tk = new SortToken(new QueryFromLastAccessDate(new string[] { "Id" }), new LastAccessDateSort(true, true), 7);
+	  tk = new SortToken(new QueryFromLastAccessDate(new string[] { "Id" }), new LastAccessDateSort(true, true, false), 7);
 	  ret.Add(tk);
-	  tk = new SortToken(new QueryFromLocation(new string[] { "Id" }), new LocationSort(true), 8);
+	  tk = new SortToken(new QueryFromLocation(new string[] { "Id" }), new LocationSort(true, false, false), 8);
 	  ret.Add(tk);
-	  tk = new SortToken(new QueryFromReputation(new string[] { "Id" }), new ReputationSort(true, true), 9);
+	  tk = new SortToken(new QueryFromReputation(new string[] { "Id" }), new ReputationSort(true, true, false), 9);
 	  ret.Add(tk);
-	  tk = new SortToken(new QueryFromViews(new string[] { "Id" }), new ViewsSort(true, true), 10);
+	  tk = new SortToken(new QueryFromViews(new string[] { "Id" }), new ViewsSort(true, true, false), 10);
 	  ret.Add(tk);
-	  tk = new SortToken(new QueryFromWebsiteUrl(new string[] { "Id" }), new WebsiteUrlSort(true), 11);
+	  tk = new SortToken(new QueryFromWebsiteUrl(new string[] { "Id" }), new WebsiteUrlSort(true, false, false), 11);
 	  ret.Add(tk);
       if (BackTracking)
       {

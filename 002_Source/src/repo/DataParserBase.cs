@@ -1,4 +1,3 @@
-using GarreLix.Data;
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;

@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using StackExchangeRepo.TemplateV6.Memory;
 using GarreLix.RDB.Data.StackExchange.Memory;
-using GarreLix.RDB.Data.Generic.Memory;
 
 namespace GarreLix.RDB.Data.StackExchange.Memory
 {

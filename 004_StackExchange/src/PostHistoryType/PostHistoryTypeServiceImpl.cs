@@ -998,7 +998,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
                 dbTableGateway.RDBContext.OpenRepoConnection(cntx);
 
-                var recs = dbTableGateway.RepoQueryAllLowerPostHistorys(cntx, entity);
+                var recs = dbTableGateway.RepoQueryAllLowerPostHistorys(cntx, entity, null);
                 return recs;
             }
             catch (Exception e)

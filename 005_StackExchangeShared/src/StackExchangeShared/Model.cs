@@ -22,9 +22,7 @@ namespace GarreLix.RDB.Data.StackExchange
     using System.Runtime.Serialization.Json;
     using System.ServiceModel;
     using System.ServiceModel.Web;
-    using Q.Common.Module.Data;
 
-    using GarreLix.Log;
 
 
     /// <summary>
@@ -71,6 +69,14 @@ namespace GarreLix.RDB.Data.StackExchange
         /// </summary>
         /// <value>The entity information.</value>
         public string EntityInfo => UpdatedItem != null ? UpdatedItem.ToString() : "NULL";
+
+        /// <summary>
+        /// The bits of OpStatus.
+        /// </summary>
+        public static class Status
+        {
+            public const int Inserted = 1;
+        }
     }
 
     /// <summary>

@@ -6,7 +6,6 @@ using System.Runtime.Serialization;
 using System.Data.Common;
 using System.ComponentModel.DataAnnotations;
 
-using GarreLix.St.Utils;
 using GarreLix.RDB.Data;
 
 namespace GarreLix.RDB.Data.StackExchange

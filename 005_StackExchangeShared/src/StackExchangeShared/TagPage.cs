@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Data.Common;
 
-using GarreLix.St.Utils;
 
 namespace GarreLix.RDB.Data.StackExchange
 {

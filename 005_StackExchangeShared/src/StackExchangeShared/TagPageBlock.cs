@@ -2,7 +2,6 @@ using System;
 using System.Runtime.Serialization;
 using System.Data.Common;
 
-using GarreLix.St.Utils;
 
 namespace GarreLix.RDB.Data.StackExchange
 {

@@ -4,7 +4,6 @@ using System.Runtime.Serialization;
 
 using GarreLix.RDB.Data;
 using System.Data.SqlClient;
-using GarreLix.St.Utils;
 
 namespace GarreLix.RDB.Data.StackExchange
 {

@@ -105,77 +105,77 @@ namespace GarreLix.RDB.View.App_Start
     {
       switch (setType)
       {
-        case EntitySetType.Badges:
+        case EntitySetType.Badge:
           var ser1 = new DataContractJsonSerializer(typeof(Badge));
           var instance1 = new MemoryStream();
           ser1.WriteObject(instance1, (entity as Badge).ShallowCopy(false, true));
           var js1 = Encoding.UTF8.GetString(instance1.ToArray());
           return js1;
 
-        case EntitySetType.Comments:
+        case EntitySetType.Comment:
           var ser2 = new DataContractJsonSerializer(typeof(Comment));
           var instance2 = new MemoryStream();
           ser2.WriteObject(instance2, (entity as Comment).ShallowCopy(false, true));
           var js2 = Encoding.UTF8.GetString(instance2.ToArray());
           return js2;
 
-        case EntitySetType.PostHistoryItems:
+        case EntitySetType.PostHistory:
           var ser3 = new DataContractJsonSerializer(typeof(PostHistory));
           var instance3 = new MemoryStream();
           ser3.WriteObject(instance3, (entity as PostHistory).ShallowCopy(false, true));
           var js3 = Encoding.UTF8.GetString(instance3.ToArray());
           return js3;
 
-        case EntitySetType.PostHistoryTypes:
+        case EntitySetType.PostHistoryType:
           var ser4 = new DataContractJsonSerializer(typeof(PostHistoryType));
           var instance4 = new MemoryStream();
           ser4.WriteObject(instance4, (entity as PostHistoryType).ShallowCopy(false, true));
           var js4 = Encoding.UTF8.GetString(instance4.ToArray());
           return js4;
 
-        case EntitySetType.Posts:
+        case EntitySetType.Post:
           var ser5 = new DataContractJsonSerializer(typeof(Post));
           var instance5 = new MemoryStream();
           ser5.WriteObject(instance5, (entity as Post).ShallowCopy(false, true));
           var js5 = Encoding.UTF8.GetString(instance5.ToArray());
           return js5;
 
-        case EntitySetType.PostTags:
+        case EntitySetType.PostTag:
           var ser6 = new DataContractJsonSerializer(typeof(PostTag));
           var instance6 = new MemoryStream();
           ser6.WriteObject(instance6, (entity as PostTag).ShallowCopy(false, true));
           var js6 = Encoding.UTF8.GetString(instance6.ToArray());
           return js6;
 
-        case EntitySetType.PostTypes:
+        case EntitySetType.PostType:
           var ser7 = new DataContractJsonSerializer(typeof(PostType));
           var instance7 = new MemoryStream();
           ser7.WriteObject(instance7, (entity as PostType).ShallowCopy(false, true));
           var js7 = Encoding.UTF8.GetString(instance7.ToArray());
           return js7;
 
-        case EntitySetType.Tags:
+        case EntitySetType.Tag:
           var ser8 = new DataContractJsonSerializer(typeof(Tag));
           var instance8 = new MemoryStream();
           ser8.WriteObject(instance8, (entity as Tag).ShallowCopy(false, true));
           var js8 = Encoding.UTF8.GetString(instance8.ToArray());
           return js8;
 
-        case EntitySetType.Users:
+        case EntitySetType.User:
           var ser9 = new DataContractJsonSerializer(typeof(User));
           var instance9 = new MemoryStream();
           ser9.WriteObject(instance9, (entity as User).ShallowCopy(false, true));
           var js9 = Encoding.UTF8.GetString(instance9.ToArray());
           return js9;
 
-        case EntitySetType.Votes:
+        case EntitySetType.Vote:
           var ser10 = new DataContractJsonSerializer(typeof(Vote));
           var instance10 = new MemoryStream();
           ser10.WriteObject(instance10, (entity as Vote).ShallowCopy(false, true));
           var js10 = Encoding.UTF8.GetString(instance10.ToArray());
           return js10;
 
-        case EntitySetType.VotesTypes:
+        case EntitySetType.VoteType:
           var ser11 = new DataContractJsonSerializer(typeof(VoteType));
           var instance11 = new MemoryStream();
           ser11.WriteObject(instance11, (entity as VoteType).ShallowCopy(false, true));

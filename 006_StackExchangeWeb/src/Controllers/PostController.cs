@@ -1,12 +1,8 @@
 using System.Collections.Generic;
 using System.Text;
-using StackExchangeShared;
-using StackExchangeService;
 using GarreLix.RDB.Data.StackExchange;
-using GarreLix.RDB.View.Common;
 using System.Web.Mvc;
 using System.Web.UI;
-using GarreLix.RDB.View.Models;
 using GarreLix.RDB.View.Resources;
 using System.Web.Compilation;
 

@@ -4,8 +4,6 @@ using System.Web.Security;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using GarreLix.RDB.Data.StackExchange;
-using GarreLix.RDB.Data.StackExchange.Filters;
-using GarreLix.RDB.Data.StackExchange.Entities;
 using GarreLix.RDB.View;
 using GarreLix.RDB.View.Resources;
 

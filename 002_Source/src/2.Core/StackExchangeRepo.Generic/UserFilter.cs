@@ -2,7 +2,6 @@ using GarreLix.RDB.Data.StackExchange.Resources;
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
-using UniResources;
 using System.ServiceModel;
 using System.Linq;
 using System.Reflection;

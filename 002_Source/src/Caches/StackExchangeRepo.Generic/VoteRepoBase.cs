@@ -9,13 +9,10 @@ using System.Runtime.Caching;
 using System.Runtime.CompilerServices;
 using System.Globalization;
 
-using uniLang;
 
 
 using GarreLix.RDB.Data.StackExchange;
 using GarreLix.RDB.Data.StackExchange.Resources;
-using GarreLix.RDB.BaseEx;
-using GarreLix.XRDB.Models.StackExchange;
 
 
 namespace GarreLix.RDB.Data.StackExchange
@@ -128,7 +125,7 @@ public abstract IEnumerable<Vote> GenQuery(CallContext cntx, Vote lastItem, out 
 
 public override IExpressionNode CreateParser()
 {
-return new VoteRepoBase.VoteFilter();
+return new VoteFilter();
 }
 
 protected virtual IExpressionNode GenSeqPredicates(CallContext cntx, Vote lastItem, string[] Keys,

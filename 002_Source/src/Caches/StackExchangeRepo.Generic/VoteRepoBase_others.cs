@@ -7,13 +7,10 @@ using System.Data;
 using System.Runtime.Caching;
 using System.Runtime.CompilerServices;
 
-using uniLang;
 
 
 using GarreLix.RDB.Data.StackExchange;
 using GarreLix.RDB.Data.StackExchange.Resources;
-using GarreLix.RDB.BaseEx;
-using GarreLix.XRDB.Models.StackExchange;
 
 namespace GarreLix.RDB.Data.StackExchange
 {

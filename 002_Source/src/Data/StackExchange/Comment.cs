@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using GarreLix.RDB.Data;
-using GarreLix.RDB.Data.XTypes;
 using GarreLix.RDB.Data.StackExchange.Resources;
-using ExpressionParser;
-using SXTypes;
 
 namespace GarreLix.RDB.Data.StackExchange
 {

@@ -2,9 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using StackExchange.Common;
 
-using StackExchange.Common.Services;
 using GarreLix.RDB.Data.StackExchange.Resources;
 
 namespace  GarreLix.RDB.Data.StackExchange

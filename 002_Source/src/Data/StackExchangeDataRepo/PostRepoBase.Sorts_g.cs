@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using StackExchangeShared.Data.Entities;
-using StackExchange_DevDataV2.Types;
 
 namespace GarreLix.RDB.Data.StackExchange
 {

@@ -1,5 +1,4 @@
 #region ##### USINGS #####
-using GarreLix.RDB.Data.StackExchange.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;

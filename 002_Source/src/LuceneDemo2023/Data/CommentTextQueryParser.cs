@@ -9,7 +9,7 @@ using Lucene.Net.Analysis;
 using Lucene.Net.Analysis.Standard;
 using Lucene.Net.Documents;
 using Lucene.Net.Index;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Search;
 using Lucene.Net.Store;
 using Lucene.Net.Util;
@@ -120,7 +120,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 if (value != _currdir)
                 {
                     _currdir = value;
-                    if (value == null || !System.IO.Directory.Exists(_currdir + "\\" + subdir))
+                    if (value == null || !System.IO.Directory.Exists(Path.Combine(_currdir, subdir)))
                     {
                         if (IReader != null)
                         {
@@ -174,7 +174,7 @@ namespace GarreLix.RDB.Data.StackExchange
                     Query mq = qparser.Parse(query);
                     var collector = TopScoreDocCollector.Create(max_fullindex_items, true);
                     searcher.Search(mq, collector);
-                    var hits = collector.TopDocs().ScoreDocs;
+                    var hits = collector.GetTopDocs().ScoreDocs;
 
                     for (int i = 0; i < hits.Length; ++i)
                     {
@@ -204,7 +204,7 @@ namespace GarreLix.RDB.Data.StackExchange
                     Query mq = qparser.Parse(query);
                     var collector = TopScoreDocCollector.Create(number, true);
                     searcher.Search(mq, collector);
-                    var hits = collector.TopDocs().ScoreDocs;
+                    var hits = collector.GetTopDocs().ScoreDocs;
 
                     for (int i = 0; i < hits.Length; ++i)
                     {
@@ -234,7 +234,7 @@ namespace GarreLix.RDB.Data.StackExchange
                     Query mq = qparser.Parse(query);
                     var collector = TopScoreDocCollector.Create((ipage + 1) * pagesize, true);
                     searcher.Search(mq, collector);
-                    var hits = collector.TopDocs().ScoreDocs;
+                    var hits = collector.GetTopDocs().ScoreDocs;
 
                     for (int i = 0; i < hits.Length; ++i)
                     {
@@ -275,7 +275,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             if (IReader == null || indexerclosed)
             {
-                if (System.IO.Directory.Exists(CurrIndexDir + "\\" + subdir))
+                if (System.IO.Directory.Exists(Path.Combine(CurrIndexDir, subdir)))
                 {
                     if (IReader != null) IReader.Dispose();
 
@@ -284,10 +284,10 @@ namespace GarreLix.RDB.Data.StackExchange
                         try
                         {
                           
-                            var dir = FSDirectory.Open(new DirectoryInfo(CurrIndexDir+ "\\" + subdir));
-                            IReader = IndexReader.Open(dir, true);
+                            var dir = FSDirectory.Open(new DirectoryInfo(Path.Combine(CurrIndexDir, subdir)));
+                            IReader = DirectoryReader.Open(dir);
                             searcher = new IndexSearcher(IReader);
-                            qparser = new QueryParser(Lucene.Net.Util.Version.LUCENE_30, "Text", new StandardAnalyzer(Lucene.Net.Util.Version.LUCENE_30));
+                            qparser = new QueryParser(LuceneVersion.LUCENE_48, "Text", new StandardAnalyzer(LuceneVersion.LUCENE_48));
                             indexerclosed = false;
                             ret = true;
                         }

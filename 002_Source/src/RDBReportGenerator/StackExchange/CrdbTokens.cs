@@ -276,7 +276,7 @@ namespace GarreLix.RDB.Data.StackExchange
         /// <param name="property">域所在的属性</param>
         /// <param name="name">显示的名称</param>
         /// <param name="pred">谓语</param>
-        public PredicateMap(string setpath, string setname, string property, string name, UnitPredicateBase pred)
+        public PredicateMap(string setpath, string setname, string property, string name, UnitPredicateBase pred = null)
         {
             SetPath_ = setpath;
             SetName_ = setname;

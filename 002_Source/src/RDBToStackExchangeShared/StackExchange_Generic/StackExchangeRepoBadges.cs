@@ -1,6 +1,4 @@
-using GarreLix.RDB.Data.UserProfiles;
 using GarreLix.RDB.Data.StackExchange;
-using GarreLix.RDB.Service;
 using GarreLix.RDB.Data.StackExchange.Resources;
 using System;
 using System.Linq.Expressions;

@@ -137,7 +137,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 case TextToken.Kind.Op:
                     {
                         string tkpre;
-                        var inputended = this.LexicContext.IsInputEnded(TokenStr, out tkpre);
+                        var inputended = LexicContext.IsInputEnded(TokenStr, out tkpre);
                         if (inputended)
                         {
                             if (tkpre == "")
@@ -163,7 +163,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
                         foreach (var t in op)
                         {
-                            var tk = (TextToken)this.LexicContext.SeedToken.CreateNew();
+                            var tk = (TextToken)LexicContext.SeedToken.CreateNew();
                             tk.Token_ = t.OP;
                             tk.Alias = t.Alias;
                             tk.Pos = pos;
@@ -217,7 +217,7 @@ namespace GarreLix.RDB.Data.StackExchange
                         SortedDictionary<int, OperatorBase> opredicates = new SortedDictionary<int, OperatorBase>();
                         foreach (var op in this._ops)
                         {
-                            if (this.LexicContext.StartAt(op.OP, pos, InStr))
+                            if (LexicContext.StartAt(op.OP, pos, InStr))
                             {
                                 opredicates.Add(op.OP.Length, op);
                             }
@@ -227,7 +227,7 @@ namespace GarreLix.RDB.Data.StackExchange
                             var last = opredicates.Last();
                             offset = offset + last.Key;
                             Tokens = new List<TextToken>();
-                            var optk = (TextToken)this.LexicContext.SeedToken.CreateNew();
+                            var optk = (TextToken)LexicContext.SeedToken.CreateNew();
                             optk.Pos = pos;
                             optk.Token_ = last.Value.OP;
                             optk.TokenType = TextToken.Kind.Op;
@@ -245,7 +245,7 @@ namespace GarreLix.RDB.Data.StackExchange
                             this.CompareOp = last.Value;
                             
 
-                            this.LexicContext.SkipSpace(pos, InStr, Tokens, ref offset);
+                            LexicContext.SkipSpace(pos, InStr, Tokens, ref offset);
 
                             if (!this.CompareOp.OP.EndsWith("null"))
                             {
@@ -267,7 +267,7 @@ namespace GarreLix.RDB.Data.StackExchange
                         }
                         else
                         {
-                            string nexttk = this.LexicContext.GetNextToken(pos, InStr, ref offset);
+                            string nexttk = LexicContext.GetNextToken(pos, InStr, ref offset);
                             var match = from s in this._ops where s.OP.StartsWith(nexttk) select s;
                             if (match.Count() == 0)
                             {
@@ -406,12 +406,12 @@ namespace GarreLix.RDB.Data.StackExchange
             if (!CompareOp.OP.EndsWith("null"))
             {
                 strexpr = translatestr ? (string.Format(CompareOp.Format,
-                    this.LexicContext.TranslateResource(this.PropertyName_, null), rt2)) : "";
+                    LexicContext.TranslateResource(this.PropertyName_, null), rt2)) : "";
             }
             else
             {
                 strexpr = translatestr ? (string.Format(CompareOp.Format,
-                    this.LexicContext.TranslateResource(this.PropertyName_, null))) : "";
+                    LexicContext.TranslateResource(this.PropertyName_, null))) : "";
             }
             return exrt1;
         }
@@ -445,7 +445,7 @@ namespace GarreLix.RDB.Data.StackExchange
                             sqlexpr.FilterExpr.Append(path + " Is Null") ;
 
                         expr = translatestr ? (string.Format(CompareOp.Format,
-                            this.LexicContext.TranslateResource(this.PropertyName_, null), rt2)) : "";
+                            LexicContext.TranslateResource(this.PropertyName_, null), rt2)) : "";
                         break;
                     }
                 case "is null":
@@ -453,7 +453,7 @@ namespace GarreLix.RDB.Data.StackExchange
                         sqlexpr.FilterExpr.Append(path + " Is Null");
 
                         expr = translatestr ? (string.Format(CompareOp.Format,
-                            this.LexicContext.TranslateResource(this.PropertyName_, null))) : "";
+                            LexicContext.TranslateResource(this.PropertyName_, null))) : "";
                         break;
                     }
                 case "!=": 
@@ -464,7 +464,7 @@ namespace GarreLix.RDB.Data.StackExchange
                             sqlexpr.FilterExpr.Append(path + " Is Not Null");
 
                         expr = translatestr ? (string.Format(CompareOp.Format,
-                            this.LexicContext.TranslateResource(this.PropertyName_, null), rt2)) : "";
+                            LexicContext.TranslateResource(this.PropertyName_, null), rt2)) : "";
                         break;
                     }
                 case "is not null":
@@ -472,7 +472,7 @@ namespace GarreLix.RDB.Data.StackExchange
                         sqlexpr.FilterExpr.Append(path + " Is Not Null");
 
                         expr = translatestr ? (string.Format(CompareOp.Format,
-                            this.LexicContext.TranslateResource(this.PropertyName_, null))) : "";
+                            LexicContext.TranslateResource(this.PropertyName_, null))) : "";
                         break;
                     }
                 case ">":
@@ -483,7 +483,7 @@ namespace GarreLix.RDB.Data.StackExchange
                             sqlexpr.FilterExpr.Append(path + " IS Not Null");
 
                         expr = translatestr ? (string.Format(CompareOp.Format,
-                                this.LexicContext.TranslateResource(this.PropertyName_, null), rt2)) : "";
+                                LexicContext.TranslateResource(this.PropertyName_, null), rt2)) : "";
                         break;
                     }
                 case ">=":
@@ -494,7 +494,7 @@ namespace GarreLix.RDB.Data.StackExchange
                             sqlexpr.FilterExpr.Append("1=1");
 
                         expr = translatestr ? (string.Format(CompareOp.Format,
-                                this.LexicContext.TranslateResource(this.PropertyName_, null), rt2)) : "";
+                                LexicContext.TranslateResource(this.PropertyName_, null), rt2)) : "";
                         break;
                     }
                 case "<":
@@ -505,7 +505,7 @@ namespace GarreLix.RDB.Data.StackExchange
                             sqlexpr.FilterExpr.Append("1<>1");
 
                         expr = translatestr ? (string.Format(CompareOp.Format,
-                                this.LexicContext.TranslateResource(this.PropertyName_, null), rt2)) : "";
+                                LexicContext.TranslateResource(this.PropertyName_, null), rt2)) : "";
                         break;
                     }
                 case "<=":
@@ -516,7 +516,7 @@ namespace GarreLix.RDB.Data.StackExchange
                             sqlexpr.FilterExpr.Append(path + "Is Null");
 
                         expr = translatestr ? (string.Format(CompareOp.Format,
-                                this.LexicContext.TranslateResource(this.PropertyName_, null), rt2)) : "";
+                                LexicContext.TranslateResource(this.PropertyName_, null), rt2)) : "";
                         break;
                     }
                 default :

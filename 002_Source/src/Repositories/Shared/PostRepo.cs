@@ -4,7 +4,6 @@ namespace GarreLix.RDB.Data.StackExchange
     using System.Collections.Generic;
     using System.Linq;
     using System.Linq.Expressions;
-    using GarreLix.RDB.Model;
 
     public abstract partial class PostRepoBase : IJointSet
     {

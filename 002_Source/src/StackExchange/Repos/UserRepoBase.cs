@@ -1,4 +1,3 @@
-using StackExchangeShared.Find;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -113,7 +112,7 @@ namespace GarreLix.RDB.Data.StackExchange
                     else if (Enum is IOrderedEnumerable<T>) Enum = IsA ? (Enum as IOrderedEnumerable<T>).ThenBy(f) : (Enum as IOrderedEnumerable<T>).ThenByDescending(f);
                     else Enum = IsA ? Enum.OrderBy(f) : Enum.OrderByDescending(f);
                 }
-                public override void ToSql(CallContext cntx, IRepoSpecs rspecs, SqlQueryExpr sqlexpr, StackExchangeShared.Computation.SetRefTree joins)
+                public override void ToSql(CallContext cntx, IRepoSpecs rspecs, SqlQueryExpr sqlexpr, SetRefTree joins)
                 {
                     var _comma_ = (sqlexpr.OrderExpr.Length > 0) ? ", " : "";
                     if (!sqlexpr.PathAppended)
@@ -222,7 +221,7 @@ namespace GarreLix.RDB.Data.StackExchange
                     else if (Enum is IOrderedEnumerable<T>) Enum = IsA ? (Enum as IOrderedEnumerable<T>).ThenBy(f) : (Enum as IOrderedEnumerable<T>).ThenByDescending(f);
                     else Enum = IsA ? Enum.OrderBy(f) : Enum.OrderByDescending(f);
                 }
-                public override void ToSql(CallContext cntx, IRepoSpecs rspecs, SqlQueryExpr sqlexpr, StackExchangeShared.Computation.SetRefTree joins)
+                public override void ToSql(CallContext cntx, IRepoSpecs rspecs, SqlQueryExpr sqlexpr, SetRefTree joins)
                 {
                     var _comma_ = (sqlexpr.OrderExpr.Length > 0) ? ", " : "";
                     if (!sqlexpr.PathAppended)
@@ -331,7 +330,7 @@ namespace GarreLix.RDB.Data.StackExchange
                     else if (Enum is IOrderedEnumerable<T>) Enum = IsA ? (Enum as IOrderedEnumerable<T>).ThenBy(f) : (Enum as IOrderedEnumerable<T>).ThenByDescending(f);
                     else Enum = IsA ? Enum.OrderBy(f) : Enum.OrderByDescending(f);
                 }
-                public override void ToSql(CallContext cntx, IRepoSpecs rspecs, SqlQueryExpr sqlexpr, StackExchangeShared.Computation.SetRefTree joins)
+                public override void ToSql(CallContext cntx, IRepoSpecs rspecs, SqlQueryExpr sqlexpr, SetRefTree joins)
                 {
                     var _comma_ = (sqlexpr.OrderExpr.Length > 0) ? ", " : "";
                     if (!sqlexpr.PathAppended)

@@ -3,12 +3,7 @@ namespace GarreLix.RDB.Data.StackExchange { using System;
     using System.Linq;
     using System.Linq.Expressions;
 
-    using GarreLix.General;
     using GarreLix;
-    using GarreLix.GarreLix;
-    using GarreLix.GenDAL;
-    using UniResourceExtMech.Linq;
-    using ES.ResourceShared.Linq;
 
     public abstract partial class UserRepoBase : IJointSet {
 

@@ -1209,7 +1209,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                     var qretp = new List<UserPage>();
                     for (i = 0; i < pages.Count; i+=2)
                     {
-                        var item = new UserPage();
+                        var item = new UserPage(0);
                         item.Index_ = i/2;
                         item.FirstItem =  pages[i];
                         item.LastItem =  pages[i+1];
@@ -1238,7 +1238,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                 {
                     ret.BlockCount = 0;
                     ret.IsLastBlock = true;
-                    ret.Pages = new UserPage[] {new UserPage() };
+                    ret.Pages = new UserPage[] {new UserPage(0) };
                 }
 
                 return ret;

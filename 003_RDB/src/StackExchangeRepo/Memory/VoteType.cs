@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GarreLix.RDB.Data.StackExchange.Generic;
-using StackExchange.Linq;
 
 namespace GarreLix.RDB.Data.StackExchange.Memory
 {

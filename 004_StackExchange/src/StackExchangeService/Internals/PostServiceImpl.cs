@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using GarreLix.XLang.DynSql;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
@@ -2220,7 +2219,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 repo.RDBContext.OpenRepoConnection(cntx);
                 
                 // This operation is not limited
-                var lowers = repo.RepoQueryAllLowerComments(cntx, entity);
+                var lowers = repo.RepoQueryAllLowerComments(cntx, entity, null);
                 return lowers;
             }
             catch(Exception e)
@@ -2358,7 +2357,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 repo.RDBContext.OpenRepoConnection(cntx);
                 
                 // This operation is not limited
-                var lowers = repo.RepoQueryAllLowerPostHistorys(cntx, entity);
+                var lowers = repo.RepoQueryAllLowerPostHistorys(cntx, entity, null);
                 return lowers;
             }
             catch(Exception e)
@@ -2496,7 +2495,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 repo.RDBContext.OpenRepoConnection(cntx);
                 
                 // This operation is not limited
-                var lowers = repo.RepoQueryAllLowerPosts(cntx, entity);
+                var lowers = repo.RepoQueryAllLowerPosts(cntx, entity, null);
                 return lowers;
             }
             catch(Exception e)
@@ -2634,7 +2633,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 repo.RDBContext.OpenRepoConnection(cntx);
                 
                 // This operation is not limited
-                var lowers = repo.RepoQueryAllLowerPostTags(cntx, entity);
+                var lowers = repo.RepoQueryAllLowerPostTags(cntx, entity, null);
                 return lowers;
             }
             catch(Exception e)
@@ -2772,7 +2771,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 repo.RDBContext.OpenRepoConnection(cntx);
                 
                 // This operation is not limited
-                var lowers = repo.RepoQueryAllLowerVotes(cntx, entity);
+                var lowers = repo.RepoQueryAllLowerVotes(cntx, entity, null);
                 return lowers;
             }
             catch(Exception e)

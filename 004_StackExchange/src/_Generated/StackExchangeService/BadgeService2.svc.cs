@@ -1,7 +1,5 @@
-using GarreLix.RDB.Data.StackExchange.Service;
 using System;
 using System.Web;
-using GarreLix.RDB.Data.StackExchange.Service.Interface;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.ServiceModel.Activation;

@@ -4,7 +4,6 @@ namespace GarreLix.RDB.Data.StackExchange
 
 	using System.ServiceModel;
 
-	using GarreLix.RDB.Lib;
 
 public interface IServiceNotificationCallback
 {

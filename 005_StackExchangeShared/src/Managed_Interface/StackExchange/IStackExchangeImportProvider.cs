@@ -3,7 +3,6 @@ namespace GarreLix.RDB.Data.StackExchange
 using System;
 using System.Collections.Generic;
 
-using GarreLix.RDB.Lib;
 
 	public interface IStackExchangeImportProvider
 	{

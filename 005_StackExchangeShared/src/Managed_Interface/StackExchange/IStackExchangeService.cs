@@ -4,7 +4,6 @@ namespace GarreLix.RDB.Data.StackExchange
 
 	using System.ServiceModel;
 
-	using GarreLix.RDB.Lib;
 
 [ServiceContract(Namespace = "http://relationaldb.example/StackExchange/", 
                  SessionMode = SessionMode.Allowed, CallbackContract=typeof(IServiceNotificationCallback))]

@@ -1,21 +1,9 @@
 using System.Web;
 using Microsoft.AspNet.SignalR;
 using System.Web.Mvc;
-using StackExchange.Web.Ext.LQGenerator;
-using StackExchange.Web.Ext.DataSource;
 using GarreLix.RDB.Data.StackExchange;
-using GarreLix.RDB.Service;
-using GarreLix.RDB.Valid.ModelExt.StackExchange;
-using GarreLix.RDB.Valid.Model;
 using GarreLix.RDB.View.Resources;
-using PagedList;
-using StackExchange.Web.Ext.LQ;
-using StackExchange.Web.Ext.Pagination;
-using StackExchange.Web.Ext.Hypermedia;
 /* User Namespaces */
-using StackExchange.Shared;
-using StackExchange.Shared.Extensions; 
-using StackExchange.Shared.Context.StackExchange;
 namespace GarreLix.RDB.View.Controllers
 {
     public class PostTypeController : StackExchangeBaseController

@@ -2,10 +2,6 @@ using System.Web;
 using System.Web.Mvc;
 using GarreLix.RDB.Data;
 using GarreLix.RDB.Data.StackExchange;
-using GarreLix.RDB.Resources;
-using GarreLix.RDB.Shared;
-using GarreLix.RDB.Service.StackExchange;
-using GarreLix.RDB.Service.StackExchange.Query;
 using GarreLix.RDB.View.Resources;
 
 namespace GarreLix.RDB.View.Controllers {

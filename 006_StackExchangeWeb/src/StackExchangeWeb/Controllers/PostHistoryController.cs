@@ -1,9 +1,6 @@
 using GarreLix.RDB.Data.StackExchange;
-using GarreLix.RDB.Library;
 using System.Web;
 using System.Web.Mvc;
-using StackExchangeLib.DataClasses;
-using StackExchangeRepo.Generic;
 namespace GarreLix.RDB.View.Controllers
 {
     public class PostHistoryController : StackExchangeBaseController

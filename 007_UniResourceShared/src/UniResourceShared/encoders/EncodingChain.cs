@@ -184,6 +184,8 @@ namespace GarreLix.Resources.Encoders
             }
         }
 
+        public override IForwardChain ChangeType() { throw new NotSupportedException(); }
+
         protected override C  next
         {
             get { return _next; }

@@ -2,7 +2,6 @@ using System;
 using System.Linq.Expressions;
 using System.Collections.Generic;
 using System.Linq;
-using UniResources;
 
 namespace GarreLix.RDB.Data.StackExchange
 {

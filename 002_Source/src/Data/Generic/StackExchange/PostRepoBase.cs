@@ -1,14 +1,9 @@
-using GarreLix.RDB.Data.StackExchange.Schema;
-using StackExchange.Structs;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Linq.Expressions;
-using E1 = UniResources.Enu;
-using P1 = UniResources.Lang;
-using R1 = StackExchange.Texts;
 
 
 namespace GarreLix.RDB.Data.StackExchange

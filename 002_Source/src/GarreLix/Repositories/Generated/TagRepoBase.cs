@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using GarreLix.RDB.Data.StackExchange;
-using UniResources;
 
 namespace GarreLix.RDB.Data.StackExchange {
     public abstract class TagRepoBase : IJointSet {

@@ -9,12 +9,8 @@ namespace GarreLix.RDB.Data.StackExchange
 	using System.Web.Configuration;
 	using System.Collections.Generic;
 	using System.Linq.Expressions;
-	using Drg.Extensions;
-	using Drg.LambdaSpecs;
 	using GarreLix;
-	using GarreLix.RDB.Generic;
 	using GarreLix.RDB.Data.StackExchange;
-	using Drg.LambdaSpecs.Settings;
 
 
 public class TagFilter : FilterExpr

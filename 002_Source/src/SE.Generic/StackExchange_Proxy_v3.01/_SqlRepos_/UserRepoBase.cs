@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using GarreLix.RDB.Specification.StackExchange;
-using GarreLix.REDA.Interfaces.Base.Data;
-using UniResources;
-using UniResourceShared;
 
 namespace GarreLix.RDB.Data.StackExchange {
 public abstract partial class UserRepoBase : IJointSet

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Data;
-using UniResources;
-using StackExchange.V1;
 
 namespace GarreLix.RDB.Data.StackExchange
 {

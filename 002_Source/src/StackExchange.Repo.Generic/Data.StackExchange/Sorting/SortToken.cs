@@ -1,4 +1,3 @@
-using GarreLix.RDB.Data.StackExchange.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;

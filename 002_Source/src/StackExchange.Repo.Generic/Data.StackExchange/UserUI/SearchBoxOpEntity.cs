@@ -9,7 +9,7 @@ namespace GarreLix.RDB.Data.StackExchange
             
         }
 
-        public SearchBoxOpEntity(string code, string title, string tooltip, bool defaultop = false)
+        public SearchBoxOpEntity(string code, string title, string tooltip = null, bool defaultop = false)
         {
             OpName_ = title;
             OpCode_ = code;

@@ -4,9 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using GarreLix.Repository.SharedModels.StackExchange;
-using GarreLix.RemoteDB;
-using UniResources;
 
 namespace GarreLix.RDB.Data.StackExchange
 {

@@ -4,11 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using GarreLix.RDB.Data.Interfaces;
-using GarreLix.RDB.RDBGeneric;
-using GarreLix.RDB.StackExchange.Generic;
 
-using GarreLix.RDB.Data.StackExchange.Repositories;
 using System.Collections;
 
 

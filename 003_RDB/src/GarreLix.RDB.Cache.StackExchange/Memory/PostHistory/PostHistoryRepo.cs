@@ -6,9 +6,6 @@ using System.Globalization;
 using System.Threading;
 using GarreLix.RDB.Data.StackExchange;
 
-using GarreLix.RDB.Data.StackExchange.Linq;
-using GarreLix.RDB.Data.StackExchange.Generic;
-using GarreLix.RDB.Memory;
 
 namespace GarreLix.RDB.Data.StackExchange.Memory
 {
@@ -131,7 +128,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 
                     if (updResult1.ConflictItem != null || updResult1.UpdatedItem == null)
                     {
-                        updResult.OpStatus |= (uint)EntityUpdateStatus.UpdateExRelatedEntityFailed;
+                        updResult.OpStatus |= EntityUpdateStatus.UpdateExRelatedEntityFailed;
                         updResult.ConflictItem = entity;
                         return updResult;
                     }
@@ -140,7 +137,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                         || (updResult1.OpStatus & (uint)EntityUpdateStatus.UpdateExRelatedEntityFailed) != 0
                         || (updResult1.OpStatus & (uint)EntityUpdateStatus.RelatedEntityUpdated) != 0)
                     {
-                        updResult.OpStatus |= (uint)EntityUpdateStatus.UpdateExRelatedEntityFailed;
+                        updResult.OpStatus |= EntityUpdateStatus.UpdateExRelatedEntityFailed;
                         updResult.RelatedOpStatus = updResult1.OpStatus;
                         return updResult;
                     }
@@ -149,7 +146,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                         if (entity.PostHistoryTypeId != updResult1.UpdatedItem.Id)
                         {
                             entity.PostHistoryTypeId = updResult1.UpdatedItem.Id;
-                            if ((updResult1.OpStatus & (uint)EntityUpdateStatus.AutoIdChanged) != 0) updResult.OpStatus |= (uint)EntityUpdateStatus.RelatedAutoIdChanged;
+                            if ((updResult1.OpStatus & (uint)EntityUpdateStatus.AutoIdChanged) != 0) updResult.OpStatus |= EntityUpdateStatus.RelatedAutoIdChanged;
                         }
                     }
                 }
@@ -165,7 +162,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 
                     if (updResult1.ConflictItem != null || updResult1.UpdatedItem == null)
                     {
-                        updResult.OpStatus |= (uint)EntityUpdateStatus.UpdateExRelatedEntityFailed;
+                        updResult.OpStatus |= EntityUpdateStatus.UpdateExRelatedEntityFailed;
                         updResult.ConflictItem = entity;
                         return updResult;
                     }
@@ -174,7 +171,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                         || (updResult1.OpStatus & (uint)EntityUpdateStatus.UpdateExRelatedEntityFailed) != 0
                         || (updResult1.OpStatus & (uint)EntityUpdateStatus.RelatedEntityUpdated) != 0)
                     {
-                        updResult.OpStatus |= (uint)EntityUpdateStatus.UpdateExRelatedEntityFailed;
+                        updResult.OpStatus |= EntityUpdateStatus.UpdateExRelatedEntityFailed;
                         updResult.RelatedOpStatus = updResult1.OpStatus;
                         return updResult;
                     }
@@ -183,7 +180,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                         if (entity.PostId != updResult1.UpdatedItem.Id)
                         {
                             entity.PostId = updResult1.UpdatedItem.Id;
-                            if ((updResult1.OpStatus & (uint)EntityUpdateStatus.AutoIdChanged) != 0) updResult.OpStatus |= (uint)EntityUpdateStatus.RelatedAutoIdChanged;
+                            if ((updResult1.OpStatus & (uint)EntityUpdateStatus.AutoIdChanged) != 0) updResult.OpStatus |= EntityUpdateStatus.RelatedAutoIdChanged;
                         }
                     }
                 }
@@ -198,7 +195,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 
                     if (updResult1.ConflictItem != null || updResult1.UpdatedItem == null)
                     {
-                        updResult.OpStatus |= (uint)EntityUpdateStatus.UpdateExRelatedEntityFailed;
+                        updResult.OpStatus |= EntityUpdateStatus.UpdateExRelatedEntityFailed;
                         updResult.ConflictItem = entity;
                         return updResult;
                     }
@@ -207,7 +204,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                         || (updResult1.OpStatus & (uint)EntityUpdateStatus.UpdateExRelatedEntityFailed) != 0
                         || (updResult1.OpStatus & (uint)EntityUpdateStatus.RelatedEntityUpdated) != 0)
                     {
-                        updResult.OpStatus |= (uint)EntityUpdateStatus.UpdateExRelatedEntityFailed;
+                        updResult.OpStatus |= EntityUpdateStatus.UpdateExRelatedEntityFailed;
                         updResult.RelatedOpStatus = updResult1.OpStatus;
                         return updResult;
                     }
@@ -216,7 +213,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                         if (entity.UserId != updResult1.UpdatedItem.Id)
                         {
                             entity.UserId = updResult1.UpdatedItem.Id;
-                            if ((updResult1.OpStatus & (uint)EntityUpdateStatus.AutoIdChanged) != 0) updResult.OpStatus |= (uint)EntityUpdateStatus.RelatedAutoIdChanged;
+                            if ((updResult1.OpStatus & (uint)EntityUpdateStatus.AutoIdChanged) != 0) updResult.OpStatus |= EntityUpdateStatus.RelatedAutoIdChanged;
                         }
                     }
                 }
@@ -228,7 +225,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
             {
                 if (cntx.IgnoreInvalideItems)
                 {
-                    updResult.OpStatus |= (uint)EntityUpdateStatus.ViolateConstraint;
+                    updResult.OpStatus |= EntityUpdateStatus.ViolateConstraint;
                     return updResult;
                 }
                 else
@@ -241,7 +238,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
             {
                 if (cntx.IgnoreInvalideItems)
                 {
-                    updResult.OpStatus |= (uint)EntityUpdateStatus.ViolateConstraint;
+                    updResult.OpStatus |= EntityUpdateStatus.ViolateConstraint;
                     return updResult;
                 }
                 else
@@ -254,7 +251,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
             {
                 if (cntx.IgnoreInvalideItems)
                 {
-                    updResult.OpStatus |= (uint)EntityUpdateStatus.ViolateConstraint;
+                    updResult.OpStatus |= EntityUpdateStatus.ViolateConstraint;
                     return updResult;
                 }
                 else
@@ -280,11 +277,11 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                 entity.Id = __maxIdId++;
                 if (entity.IsPersisted && savId != entity.Id)
                 {
-                    updResult.OpStatus |= (uint)EntityUpdateStatus.AutoIdChanged;
+                    updResult.OpStatus |= EntityUpdateStatus.AutoIdChanged;
                 }
                 DataList.Add(entity);
 
-                updResult.OpStatus |= (uint)EntityUpdateStatus.Inserted;
+                updResult.OpStatus |= EntityUpdateStatus.Inserted;
 
                 RDBContext.OnEntityUpdated(EntitySetType.PostHistory, updResult.OpStatus, entity);
             }
@@ -306,7 +303,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                             if (entity.Id != oldValue.Id)
                             {
                                 entity.Id = oldValue.Id;
-                                updResult.OpStatus |= (uint)EntityUpdateStatus.KeyChanged;
+                                updResult.OpStatus |= EntityUpdateStatus.KeyChanged;
                             }
 
                             if (updateEntity)
@@ -326,7 +323,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                                 oldValue.AutoLoadPostRef = null;
                                 oldValue.AutoLoadUserRef = null;
 
-                                updResult.OpStatus |= (uint)EntityUpdateStatus.AttributesUpdated;
+                                updResult.OpStatus |= EntityUpdateStatus.AttributesUpdated;
 
                                 RDBContext.OnEntityUpdated(EntitySetType.PostHistory, updResult.OpStatus, entity);
                             }
@@ -338,7 +335,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                                 }
                                 else
                                 {
-                                    updResult.OpStatus |= (uint)EntityUpdateStatus.Skipped;
+                                    updResult.OpStatus |= EntityUpdateStatus.Skipped;
                                 }
                             }
 
@@ -348,7 +345,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                 }
                 else if (cntx.IgnoreInvalideItems)
                 {
-                    updResult.OpStatus |= (uint)EntityUpdateStatus.OpImpossible;
+                    updResult.OpStatus |= EntityUpdateStatus.OpImpossible;
                 }
                 else
                 {

@@ -3,8 +3,6 @@ using System.Linq;
 using System.Web.SessionState;
 using System.Collections.Generic;
 using GarreLix.RDB.Data.StackExchange;
-using TOAST.Data.DataCompiler;
-using SM = TOAST.Data.DataCompiler.SqlGenerator;
 
 namespace GarreLix.RDB.Data.StackExchange.Memory
 {

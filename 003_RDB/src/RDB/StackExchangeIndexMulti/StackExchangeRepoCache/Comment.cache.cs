@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GarreLix.RDB.Data.Entities.StackExchange;
 using GarreLix.RDB.Data.StackExchange;
-using GarreLix.RDB.ServiceDef;
-using GarreLix.RDB.ServiceProviders.StackExchange.Memory;
 
 namespace GarreLix.RDB.Data.StackExchange.Memory
 {

@@ -4,7 +4,6 @@ using System.Xml.Serialization;
 using System.Collections.Generic;
 using System.Web;
 
-using GarreLix.RDB.Data.StackExchange.Repositories;
 
 namespace GarreLix.RDB.Data.StackExchange.Memory { 
     public class PostTypeRepo : PostTypeRepoBase
@@ -552,7 +551,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory {
                     var pages = new List<PostTypePage>();
                     for (int i = 0; i < firstlasts.Count; i += 2)
                     {
-                        var pg = new PostTypePage();
+                        var pg = new PostTypePage(0);
                         pg.Index_ = i / 2;
                         pg.FirstItem = firstlasts[i];
                         pg.LastItem = firstlasts[i + 1];
@@ -580,7 +579,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory {
                 {
                     result.BlockCount = 0;
                     result.IsLastBlock = true;
-                    result.Pages = new PostTypePage[] { new PostTypePage() };
+                    result.Pages = new PostTypePage[] { new PostTypePage(0) };
                 }
 
                 return result;

@@ -8,9 +8,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Data.Common;
 
-using vvv.DB.Shared;
-using vvv.DB.Data;
-using vvv.DB.Data.Generic;
 
 #endregion
 

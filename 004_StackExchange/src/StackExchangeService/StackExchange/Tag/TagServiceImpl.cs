@@ -8,7 +8,6 @@ namespace GarreLix.RDB.Data.StackExchange
   using System.Threading;
   using System.Threading.Tasks;
 
-  using StackExchangeShared;
 
   using System.Configuration;
   using System.Security.Cryptography;

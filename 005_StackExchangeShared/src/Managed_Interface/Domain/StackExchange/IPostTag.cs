@@ -6,7 +6,6 @@ namespace GarreLix.RDB.Data.StackExchange
 	using System.ComponentModel.DataAnnotations;
 	using System.Runtime.Serialization.Json;
 
-	using GarreLix.RDB.Lib;
 
 [ServiceContract(Namespace = "http://relationaldb.example/StackExchange/", SessionMode = SessionMode.Allowed)]
 public partial interface IPostTagService2

@@ -1,10 +1,6 @@
-using GarreLix.RDB.Business.StackExchange;
 using GarreLix.RDB.Data.StackExchange;
-using log4net;
 using System.Web;
 using System.Web.Mvc;
-using UniResources;
-using UniResourceShared;
 
 namespace GarreLix.RDB.View.Controllers
 {

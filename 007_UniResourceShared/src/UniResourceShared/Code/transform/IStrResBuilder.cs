@@ -7,12 +7,10 @@ using System.Xml.Serialization;
 using System.Windows.Forms;
 using System.Security.Cryptography;
 using System.Security.Policy;
-using GarreLix.Resources.Windows;
 using System.Web;
 using System.Web.Services.Protocols;
 using GarreLix.Resources.Shared;
 using GarreLix.Resources.Encoders;
-using GarreLix.Code.Data;
 
 
 namespace GarreLix.Code.Globalization

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Linq.Expressions;
-using UniResources;
-using Oqla;
 
 namespace GarreLix.RDB.Data.StackExchange
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using System.Linq;
 using System.Globalization;
-using StackExchange.Linq;
 using System.Collections;
 using System.Reflection;
 using System.Linq.Expressions;

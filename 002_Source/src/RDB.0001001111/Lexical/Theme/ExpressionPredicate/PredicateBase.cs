@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using GarreLix.RDB.Data.StackExchange.Utility;
 using GarreLix.RDB.Data.StackExchange.Resources;
 
 namespace GarreLix.RDB.Data.StackExchange {

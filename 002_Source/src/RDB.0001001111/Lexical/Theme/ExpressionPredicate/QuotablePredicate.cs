@@ -1,6 +1,5 @@
 using System;
 using GarreLix.RDB.Data.StackExchange.Resources;
-using GarreLix.RDB.Data.StackExchange.Utility;
 
 namespace GarreLix.RDB.Data.StackExchange {
     public abstract class QuotablePredicate : UnitPredicateBase {

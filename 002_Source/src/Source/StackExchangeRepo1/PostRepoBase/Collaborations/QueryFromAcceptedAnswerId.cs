@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using UniResources;
 using System.Linq.Expressions;
-using CacheLib;
 
 namespace GarreLix.RDB.Data.StackExchange
 {

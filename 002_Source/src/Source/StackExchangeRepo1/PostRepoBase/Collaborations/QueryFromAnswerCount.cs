@@ -1,6 +1,4 @@
-using UniResources;
 using System.Linq.Expressions;
-using CacheLib;
 
 namespace GarreLix.RDB.Data.StackExchange
 {

@@ -1,5 +1,4 @@
 using System.Data.Common;
-using StackExchange.Data;
 
 namespace GarreLix.RDB.Data.StackExchange
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Web;
-using UR = UniResources.UniResources;
 
 namespace GarreLix.RDB.Data.StackExchange
 {

@@ -9,12 +9,11 @@ using System.Configuration;
 using Lucene.Net.Analysis.Standard;
 using Lucene.Net.Index;
 using Lucene.Net.Search;
-using Lucene.Net.QueryParsers;
+using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Documents;
 using Lucene.Net.Store;
 using System.Runtime.Caching;
 using LF = System.IO.Path;
-using UR = UniResources.UniResources;
 
 namespace GarreLix.RDB.Data.StackExchange
 {
@@ -45,7 +44,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 if (value != _currdir)
                 {
                     _currdir = value;
-                    if (value == null || !System.IO.Directory.Exists(_currdir + @"\" + subdir))
+                    if (value == null || !System.IO.Directory.Exists(LF.Combine(_currdir, subdir)))
                     {
                         if (IReader != null)
                         {
@@ -99,7 +98,7 @@ namespace GarreLix.RDB.Data.StackExchange
                     var Q = qparser.Parse(query);
                     var collector = TopScoreDocCollector.Create(max_fullindex_items, true);
                     searcher.Search(Q, collector);
-                    var docs = collector.TopDocs().ScoreDocs;
+                    var docs = collector.GetTopDocs().ScoreDocs;
                     for (int i = 0; i < docs.Length; i++)
                     {
                         Document doc = searcher.Doc(docs[i].Doc);
@@ -129,7 +128,7 @@ namespace GarreLix.RDB.Data.StackExchange
                     var Q = qparser.Parse(query);
                     var collector = TopScoreDocCollector.Create(number, true);
                     searcher.Search(Q, collector);
-                    var docs = collector.TopDocs().ScoreDocs;
+                    var docs = collector.GetTopDocs().ScoreDocs;
                     for (int i = 0; i < docs.Length; i++)
                     {
                         Document doc = searcher.Doc(docs[i].Doc);
@@ -167,7 +166,7 @@ namespace GarreLix.RDB.Data.StackExchange
                         // Lucene.NET can only support to collect the max of docs specified initially!!!!
                         var collector = TopScoreDocCollector.Create((ipage + 1) * pagesize, true);
                         searcher.Search(Q, collector);
-                        var docs = collector.TopDocs().ScoreDocs;
+                        var docs = collector.GetTopDocs().ScoreDocs;
                         for (int i = 0; i < docs.Length; i++)
                         {
                             if (i >= (ipage * pagesize))
@@ -199,17 +198,17 @@ namespace GarreLix.RDB.Data.StackExchange
         {
             if (IReader == null || indexerclosed)
             {
-                if (System.IO.Directory.Exists(CurrIndexDir + @"\" + subdir))
+                if (System.IO.Directory.Exists(LF.Combine(CurrIndexDir, subdir)))
                 {
                     if (IReader != null) { IReader.Dispose(); }
                     if (indexerclosed)
                     {
                         try
                         {
-                            var dir = FSDirectory.Open(new DirectoryInfo(CurrIndexDir + @"\" + subdir));
-                            IReader = IndexReader.Open(dir, true);
+                            var dir = FSDirectory.Open(new DirectoryInfo(LF.Combine(CurrIndexDir, subdir)));
+                            IReader = DirectoryReader.Open(dir);
                             searcher = new IndexSearcher(IReader);
-                            qparser = new MultiFieldQueryParser(Lucene.Net.Util.Version.LUCENE_30, new string[] { "Title", "Body", "Tags" }, new StandardAnalyzer(Lucene.Net.Util.Version.LUCENE_30));
+                            qparser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new string[] { "Title", "Body", "Tags" }, new StandardAnalyzer(Lucene.Net.Util.LuceneVersion.LUCENE_48));
                             indexerclosed = false;
                             return true;
                         }

@@ -21,6 +21,7 @@ namespace GarreLix.RDB.Data.StackExchange {
         NotMatchContinue,
         NotMatchStop,
         Delegated,
-        NullOption
+        NullOption,
+        NotMatch
     }
 }

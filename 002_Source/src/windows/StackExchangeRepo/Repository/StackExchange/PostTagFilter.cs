@@ -14,10 +14,6 @@ using System.Linq.Expressions;
 using System.Collections.Generic;
 using System.Runtime.Caching;
 
-using dnl.utils;
-using Newtonsoft.Json;
-using UniversalData;
-using UniversalRepo;
 using GarreLix.RDB.Data.StackExchange.Resources;
 
 using GarreLix.RDB.Data.StackExchange;
@@ -43,11 +39,11 @@ namespace GarreLix.RDB.Data.StackExchange
 	        // Static data members - PropType.Terminal 
 
       PredicateMap _PostId_ = new PredicateMap("dbo","PostTags", "PostId", "PostId",new NumericPredicate("dbo","PostTags", typeof(PostTag), typeof(Int32), "PostId", "PostId", false, false, (string v) => Int32.Parse(v)));
-      (_PostId_.Pred as NumericPredicate).Parent_ = this;
+      (_PostId_.Predicate as NumericPredicate).Parent_ = this;
       _options.Add(_PostId_);
 
       PredicateMap _TagId_ = new PredicateMap("dbo","PostTags", "TagId", "TagId",new NumericPredicate("dbo","PostTags", typeof(PostTag), typeof(Int32), "TagId", "TagId", false, false, (string v) => Int32.Parse(v)));
-      (_TagId_.Pred as NumericPredicate).Parent_ = this;
+      (_TagId_.Predicate as NumericPredicate).Parent_ = this;
       _options.Add(_TagId_);
 
 	        //

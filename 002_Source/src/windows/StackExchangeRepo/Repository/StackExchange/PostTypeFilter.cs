@@ -16,10 +16,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.Caching;
 
-using dnl.utils;
-using Newtonsoft.Json;
-using UniversalData;
-using UniversalRepo;
 using GarreLix.RDB.Data.StackExchange.Resources;
 
 using GarreLix.RDB.Data.StackExchange;
@@ -45,14 +41,14 @@ namespace GarreLix.RDB.Data.StackExchange
 	        // Static data members - PropType.Terminal 
 
       PredicateMap _Id_ = new PredicateMap("dbo","PostTypes", "Id", "Id",new NumericPredicate("dbo","PostTypes", typeof(PostType), typeof(System.Byte), "Id", "Id", false, false, (string v) => System.Byte.Parse(v)));
-      (_Id_.Pred as NumericPredicate).Parent_ = this;
+      (_Id_.Predicate as NumericPredicate).Parent_ = this;
       _options.Add(_Id_);
 
       DiscreteValuePredicate<String> discpred_0 = new DiscreteValuePredicate<String>("dbo","PostTypes", typeof(PostType), typeof(String), "Name", "Name", false, false, new String[] { "Question", "Answer", "Wik", "TagWikiExcerpt", "TagWiki", "ModeratorNomination", "WikiPlaceholder", "PrivilegeWiki" }, true);
       discpred_0.ValueFilter = new StringPredicate("dbo","PostTypes", typeof(PostType), typeof(String), "Name", "Name", false, false);
       (discpred_0.ValueFilter as StringPredicate).xType_ = "String";
       (discpred_0.ValueFilter as StringPredicate).dbType_ = "NVarChar";
-      (discpred_0 as PredicateBase).Parent_ = this;
+      (discpred_0 as UnitPredicateBase).Parent_ = this;
       _options.Add(new PredicateMap("dbo","PostTypes", "Name", "Name", discpred_0));
 	        //
             // Request PropType.ReferenceNavigation objects if the host type db table

@@ -1,19 +1,10 @@
 namespace GarreLix.RDB.View.Controllers
 {
-    using log4net;
     using GarreLix.RDB.Data.StackExchange;
-    using GarreLix.RDB.Data.StackExchangeDTO;
-    using StackExchangeWeb.Models;
     using System;
     using System.Linq.Expressions;
     using System.Web.Mvc;
     using GarreLix.RDB.View.Resources;
-	using GarreLix.RDB.View.Mappers;
-	using GarreLix.RDB.View.Models.entity;
-	using GarreLix.RDB.View.Models.entity.StackExchange;
-	using GarreLix.RDB.View.Models.viewmodel;
-	using GarreLix.RDB.View.Models.viewmodel.StackExchange;
-	using GarreLix.RDB.Data.StackExchange.Filters;
 	
     public class CommentController : StackExchangeBaseController
     {

@@ -162,74 +162,74 @@ namespace GarreLix.RDB.Data.StackExchange
             #region root sorters
             List<SortToken> ordbases = new List<SortToken>();
 
-            SortToken tk_ = new SortToken(new QueryFromId(), new IdSort(false, false), 0);
+            SortToken tk_ = new SortToken(new QueryFromId(new string[0]), new IdSort(false, false, false), 0);
             ordbases.Add(tk_);
 
-            tk_ = new SortToken(new QueryFromId(), new IdSort(false, false), 1);
+            tk_ = new SortToken(new QueryFromId(new string[0]), new IdSort(false, false, false), 1);
             current.Add(tk_);
             ordbases.Add(tk_);
 
-            tk_ = new SortToken(new QueryFromPostTypeId("Id"), new PostTypeIdSort(false, false), 2);
+            tk_ = new SortToken(new QueryFromPostTypeId(new string[] {"Id"}), new PostTypeIdSort(false, false, false), 2);
             current.Add(tk_);
 
-            tk_ = new SortToken(new QueryFromLastEditorUserId("Id"), new LastEditorUserIdSort(true, true), 3);
+            tk_ = new SortToken(new QueryFromLastEditorUserId(new string[] {"Id"}), new LastEditorUserIdSort(true, true, false), 3);
             current.Add(tk_);
 
-            tk_ = new SortToken(new QueryFromOwnerUserId("Id"), new OwnerUserIdSort(true, true), 4);
+            tk_ = new SortToken(new QueryFromOwnerUserId(new string[] {"Id"}), new OwnerUserIdSort(true, true, false), 4);
             current.Add(tk_);
 
-            tk_ = new SortToken(new QueryFromParentId("Id"), new ParentIdSort(true, true), 5);
+            tk_ = new SortToken(new QueryFromParentId(new string[] {"Id"}), new ParentIdSort(true, true, false), 5);
             current.Add(tk_);
 
-            tk_ = new SortToken(new QueryFromLastEditorDisplayName("Id"), new LastEditorDisplayNameSort(true, false), 6);
+            tk_ = new SortToken(new QueryFromLastEditorDisplayName(new string[] {"Id"}), new LastEditorDisplayNameSort(true, false, false), 6);
             current.Add(tk_);
 
-            tk_ = new SortToken(new QueryFromOwnerDisplayName("Id"), new OwnerDisplayNameSort(true, false), 7);
+            tk_ = new SortToken(new QueryFromOwnerDisplayName(new string[] {"Id"}), new OwnerDisplayNameSort(true, false, false), 7);
             current.Add(tk_);
 
-            tk_ = new SortToken(new QueryFromTags("Id"), new TagsSort(true, false), 8);
+            tk_ = new SortToken(new QueryFromTags(new string[] {"Id"}), new TagsSort(true, false, false), 8);
             current.Add(tk_);
 
-            tk_ = new SortToken(new QueryFromTitle("Id"), new TitleSort(true, false), 9);
+            tk_ = new SortToken(new QueryFromTitle(new string[] {"Id"}), new TitleSort(true, false, false), 9);
             current.Add(tk_);
 
-            tk_ = new SortToken(new QueryFromAcceptedAnswerId("Id"), new AcceptedAnswerIdSort(true, true), 10);
+            tk_ = new SortToken(new QueryFromAcceptedAnswerId(new string[] {"Id"}), new AcceptedAnswerIdSort(true, true, false), 10);
             current.Add(tk_);
 
-            tk_ = new SortToken(new QueryFromCreationDate("Id"), new CreationDateSort(false, false), 11);
+            tk_ = new SortToken(new QueryFromCreationDate(new string[] {"Id"}), new CreationDateSort(false, false, false), 11);
             current.Add(tk_);
 
-            tk_ = new SortToken(new QueryFromAnswerCount("Id"), new AnswerCountSort(true, true), 12);
+            tk_ = new SortToken(new QueryFromAnswerCount(new string[] {"Id"}), new AnswerCountSort(true, true, false), 12);
             current.Add(tk_);
 
-            tk_ = new SortToken(new QueryFromClosedDate("Id"), new ClosedDateSort(true, true), 13);
+            tk_ = new SortToken(new QueryFromClosedDate(new string[] {"Id"}), new ClosedDateSort(true, true, false), 13);
             current.Add(tk_);
 
-            tk_ = new SortToken(new QueryFromCommentCount("Id"), new CommentCountSort(true, true), 14);
+            tk_ = new SortToken(new QueryFromCommentCount(new string[] {"Id"}), new CommentCountSort(true, true, false), 14);
             current.Add(tk_);
 
-            tk_ = new SortToken(new QueryFromCommunityOwnedDate("Id"), new CommunityOwnedDateSort(true, true), 15);
+            tk_ = new SortToken(new QueryFromCommunityOwnedDate(new string[] {"Id"}), new CommunityOwnedDateSort(true, true, false), 15);
             current.Add(tk_);
 
-            tk_ = new SortToken(new QueryFromFavoriteCount("Id"), new FavoriteCountSort(true, true), 16);
+            tk_ = new SortToken(new QueryFromFavoriteCount(new string[] {"Id"}), new FavoriteCountSort(true, true, false), 16);
             current.Add(tk_);
 
-            tk_ = new SortToken(new QueryFromLastActivityDate("Id"), new LastActivityDateSort(true, true), 17);
+            tk_ = new SortToken(new QueryFromLastActivityDate(new string[] {"Id"}), new LastActivityDateSort(true, true, false), 17);
             current.Add(tk_);
 
-            tk_ = new SortToken(new QueryFromLastEditDate("Id"), new LastEditDateSort(true, true), 18);
+            tk_ = new SortToken(new QueryFromLastEditDate(new string[] {"Id"}), new LastEditDateSort(true, true, false), 18);
             current.Add(tk_);
 
-            tk_ = new SortToken(new QueryFromScore("Id"), new ScoreSort(true, true), 19);
+            tk_ = new SortToken(new QueryFromScore(new string[] {"Id"}), new ScoreSort(true, true, false), 19);
             current.Add(tk_);
 
-            tk_ = new SortToken(new QueryFromViewCount("Id"), new ViewCountSort(true, true), 20);
+            tk_ = new SortToken(new QueryFromViewCount(new string[] {"Id"}), new ViewCountSort(true, true, false), 20);
             current.Add(tk_);
 
-            current.Add(new SortToken(new QueryFromUpperRef(ordbases.ToArray()), new UpperRefSort(true, false), 21));
-            current.Add(new SortToken(new QueryFromPostTypeRef(ordbases.ToArray()), new PostTypeRefSort(false, false), 22));
-            current.Add(new SortToken(new QueryFromUser_LastEditorUserId(ordbases.ToArray()), new User_LastEditorUserIdSort(true, false), 23));
-            current.Add(new SortToken(new QueryFromUser_OwnerUserId(ordbases.ToArray()), new User_OwnerUserIdSort(true, false), 24));
+            current.Add(new SortToken(new QueryFromUpperRef(ordbases.ToArray()), new UpperRefSort(true, false, false), 21));
+            current.Add(new SortToken(new QueryFromPostTypeRef(ordbases.ToArray()), new PostTypeRefSort(false, false, false), 22));
+            current.Add(new SortToken(new QueryFromUser_LastEditorUserId(ordbases.ToArray()), new User_LastEditorUserIdSort(true, false, false), 23));
+            current.Add(new SortToken(new QueryFromUser_OwnerUserId(ordbases.ToArray()), new User_OwnerUserIdSort(true, false, false), 24));
 
             if (BackTracking) current.Add(new SortToken(new CurrentTableQueryProvider(ordbases.ToArray()), new CurrTableSort(), 25));
 

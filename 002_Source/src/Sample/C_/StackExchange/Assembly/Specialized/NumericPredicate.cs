@@ -213,7 +213,7 @@ namespace GarreLix.RDB.Data.StackExchange
                         tk.Pos = pos;
                         tk.Token_ = kvp.Value.OP;
                         tk.TokenType = TextToken.Kind.Op;
-                        EventsWrapper.ExpressionResetHandler rhdl = (t) =>
+                        ExpressionResetHandler rhdl = (t) =>
                         {
                             CompareOp = null;
                             Entries.Remove(t);
@@ -265,7 +265,7 @@ namespace GarreLix.RDB.Data.StackExchange
                         if (deli != null && deli == "]") tk.Token_ += deli;
                         tk.Pos = pos;
                         tk.TokenType = TextToken.Kind.Value;
-                        EventsWrapper.ExpressionResetHandler rhdl = (t) =>
+                        ExpressionResetHandler rhdl = (t) =>
                         {
                             Value = "";
                             State = TextToken.Kind.Op;
@@ -300,7 +300,7 @@ namespace GarreLix.RDB.Data.StackExchange
                         tk.Token_ = pos > 0 ? InStr.Substring(pos).TrimEnd() : InStr.TrimEnd();
                         tk.Pos = pos;
                         tk.TokenType = TextToken.Kind.Value;
-                        EventsWrapper.ExpressionResetHandler rhdl = (t) =>
+                        ExpressionResetHandler rhdl = (t) =>
                         {
                             Value = "";
                             State = TextToken.Kind.Op;

@@ -8,9 +8,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Linq.Expressions;
-using UniClasses;
-using UniEntities;
-using Utility45;
 
 namespace GarreLix.RDB.Data.StackExchange
 {

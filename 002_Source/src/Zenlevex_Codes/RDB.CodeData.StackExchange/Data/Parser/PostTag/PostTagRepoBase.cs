@@ -7,7 +7,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.Caching;
 
-using GarreLix.RDB.Extra;
 using GarreLix.RDB.Data.StackExchange.Resources;
 
 

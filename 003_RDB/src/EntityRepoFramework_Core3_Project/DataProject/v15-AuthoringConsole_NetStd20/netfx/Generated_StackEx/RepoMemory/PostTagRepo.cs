@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 
-using GarreLix.RDB.Utils;
-using GarreLix.RDB.Data.StackExchange.Generic;
-using GarreLix.RDB.Data.StackExchange.Entities;
 
 namespace GarreLix.RDB.Data.StackExchange.Memory
 {

@@ -6,13 +6,7 @@ using System.ServiceModel;
 using System.Data;
 using System.Security.Cryptography;
 
-using GarreLix.RDB.Base.Types;
-using GarreLix.RDB.Base;
-using GarreLix.RDB.Entity.StackExchange;
-using GarreLix.RDB.Repo.StackExchange;
-using CBase=GarreLix.RDB.Base;
-using Repo=GarreLix.RDB.Repo.StackExchange;
-using Entity=GarreLix.RDB.Entity.StackExchange;
+using Repo=GarreLix.RDB.Data.StackExchange;
 using GarreLix.RDB.Data.StackExchange.Resources;
 
 

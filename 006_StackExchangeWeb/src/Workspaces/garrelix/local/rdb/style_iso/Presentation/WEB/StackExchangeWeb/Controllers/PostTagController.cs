@@ -2,7 +2,6 @@ using System;
 using System.Linq.Expressions;
 using System.Web.Mvc;
 using GarreLix.RDB.Data.StackExchange;
-using GarreLix.RDB.Service.StackExchange;
 using GarreLix.RDB.View.Resources;
 
 namespace GarreLix.RDB.View.Controllers

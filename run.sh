@@ -1,0 +1,56 @@
+#!/bin/bash
+# Starts / stops the web application (006_StackExchangeWeb): nginx on 127.0.0.1:8080 in front of Debian's
+# fastcgi-mono-server4 (xsp4 crashes on Mono 6.8). Configuration, logs and pids go to $RUN_DIR (default /tmp/backend-run).
+# usage: run.sh start|stop
+cd "$(dirname "$(readlink -f "$0")")"
+WEB=$PWD/006_StackExchangeWeb
+RUN=${RUN_DIR:-/tmp/backend-run}
+FCGI=127.0.0.1:9000
+
+stop() {
+  [ -f "$RUN/nginx.pid" ] && kill "$(cat "$RUN/nginx.pid")" 2>/dev/null
+  [ -f "$RUN/fastcgi.pid" ] && kill "$(cat "$RUN/fastcgi.pid")" 2>/dev/null
+  rm -f "$RUN/nginx.pid" "$RUN/fastcgi.pid"
+}
+
+start() {
+  stop
+  dotnet build BackEnd.csproj || exit 1
+  mkdir -p "$WEB/bin" "$RUN/tmp"
+  cp bin/Debug/net48/*.dll bin/Debug/net48/*.pdb "$WEB/bin/" 2>/dev/null
+  nohup fastcgi-mono-server4 /applications=/:"$WEB" /socket=tcp:${FCGI/:/:} /logfile="$RUN/fastcgi.log" /loglevels=Standard \
+    > "$RUN/fastcgi.out" 2>&1 &
+  echo $! > "$RUN/fastcgi.pid"
+  cat > "$RUN/nginx.conf" <<CONF
+worker_processes 1;
+pid $RUN/nginx.pid;
+error_log $RUN/nginx-error.log;
+events { worker_connections 256; }
+http {
+  access_log $RUN/nginx-access.log;
+  client_body_temp_path $RUN/tmp/body;
+  fastcgi_temp_path $RUN/tmp/fastcgi;
+  proxy_temp_path $RUN/tmp/proxy;
+  uwsgi_temp_path $RUN/tmp/uwsgi;
+  scgi_temp_path $RUN/tmp/scgi;
+  server {
+    listen 127.0.0.1:8080;
+    root $WEB;
+    location / {
+      include /etc/nginx/fastcgi_params;
+      fastcgi_param PATH_INFO "";
+      fastcgi_param SCRIPT_FILENAME \$document_root\$fastcgi_script_name;
+      fastcgi_pass $FCGI;
+    }
+  }
+}
+CONF
+  nginx -c "$RUN/nginx.conf" -g "user $(id -un);" || exit 1
+  echo "started: http://127.0.0.1:8080/ (logs in $RUN)"
+}
+
+case "$1" in
+  start) start ;;
+  stop) stop ;;
+  *) echo "usage: $0 start|stop"; exit 2 ;;
+esac
