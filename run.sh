@@ -8,9 +8,13 @@ RUN=${RUN_DIR:-/tmp/backend-run}
 FCGI=127.0.0.1:9000
 
 stop() {
-  [ -f "$RUN/nginx.pid" ] && kill "$(cat "$RUN/nginx.pid")" 2>/dev/null
-  [ -f "$RUN/fastcgi.pid" ] && kill "$(cat "$RUN/fastcgi.pid")" 2>/dev/null
-  rm -f "$RUN/nginx.pid" "$RUN/fastcgi.pid"
+  for name in nginx fastcgi; do
+    [ -f "$RUN/$name.pid" ] || continue
+    pid=$(cat "$RUN/$name.pid")
+    kill "$pid" 2>/dev/null
+    while kill -0 "$pid" 2>/dev/null; do sleep 0.2; done
+    rm -f "$RUN/$name.pid"
+  done
 }
 
 start() {
@@ -18,7 +22,7 @@ start() {
   dotnet build BackEnd.csproj || exit 1
   mkdir -p "$WEB/bin" "$RUN/tmp"
   cp bin/Debug/net48/*.dll bin/Debug/net48/*.pdb "$WEB/bin/" 2>/dev/null
-  nohup fastcgi-mono-server4 /applications=/:"$WEB" /socket=tcp:${FCGI/:/:} /logfile="$RUN/fastcgi.log" /loglevels=Standard \
+  nohup fastcgi-mono-server4 /applications=/:"$WEB" /socket=tcp:$FCGI /logfile="$RUN/fastcgi.log" /loglevels=Standard \
     > "$RUN/fastcgi.out" 2>&1 &
   echo $! > "$RUN/fastcgi.pid"
   cat > "$RUN/nginx.conf" <<CONF

@@ -1,5 +1,5 @@
 // Stands in for System.ServiceModel.Web.WebFaultException<T> (.NET 4), which Mono's System.ServiceModel.Web lacks: a fault
-// carrying the HTTP status the REST endpoint answers with (GarreLix.RDB.View.App_Start.RestServiceHostFactory turns it into that
+// carrying the HTTP status the REST endpoint answers with (GarreLix.RDB.View.App_Start.MonoServiceHostFactory turns it into that
 // status with the detail as the body).
 using System.Net;
 

@@ -43,7 +43,7 @@ namespace GarreLix.WebPages
       string fileName = Path.GetFileName(path);
       if (langCode != null && (langCode.ToLower() == "zh-cn" || langCode.ToLower() == "zh-hans" || langCode.ToLower() == "zh-chs"))
       {
-        string dir = path.Substring(0, path.LastIndexOf('\\'));
+        string dir = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar));
         if (File.Exists(dir + "\\zh-cn\\" + fileName))
         {
           path = dir + "\\zh-cn\\" + fileName;
