@@ -18,10 +18,11 @@ namespace GarreLix.RDB.Data.StackExchange
         public static UniResStoreLiteReader Get_URL_Reader()
         {
             string path = Path.Combine(
-                HostingEnvironment.ApplicationPhysicalPath,
+                HostingEnvironment.ApplicationPhysicalPath ?? AppDomain.CurrentDomain.BaseDirectory,
                 "Services" + Path.DirectorySeparatorChar + "DataService");
 
             path = Path.Combine(path, "StringResources.didxl");
+            if (!File.Exists(path)) return null; // no store: GetString answers the default texts
 
             UniResStoreLiteReader root = cache[path] as UniResStoreLiteReader;
 

@@ -67,7 +67,7 @@ namespace GarreLix.RDB.Data.StackExchange
                         if (Opts.Count() == 0)
                         {
                             Hits = null;
-                            MatchState = DataParserBase.ExprMatchState.NotMatchStop;
+                            MatchState = ExprMatchState.NotMatchStop;
                             return false;
                         }
                         Hits = new List<TextToken>();
@@ -81,9 +81,9 @@ namespace GarreLix.RDB.Data.StackExchange
                         }
                         if (Hits.Count > 1 || (Hits.Count == 1 && TextToken.EditMode == TextToken.EditModeType.Deleting))
                         {
-                            MatchState = DataParserBase.ExprMatchState.Incomplete;
+                            MatchState = ExprMatchState.Incomplete;
                         }
-                        else MatchState = DataParserBase.ExprMatchState.Matched;
+                        else MatchState = ExprMatchState.Matched;
                         return true;
                     }
 
@@ -105,7 +105,7 @@ namespace GarreLix.RDB.Data.StackExchange
                         if (temp2.Count() == 0)
                         {
                             Hits = null;
-                            MatchState = DataParserBase.ExprMatchState.NotMatchStop;
+                            MatchState = ExprMatchState.NotMatchStop;
                             return false;
                         }
                         Hits = new List<TextToken>();
@@ -129,17 +129,17 @@ namespace GarreLix.RDB.Data.StackExchange
                         tk.TokenType = TextToken.Kind.Op;
                         tk.ExprNode = ExitNode;
                         Hits.Add(tk);
-                        MatchState = DataParserBase.ExprMatchState.Matched;
+                        MatchState = ExprMatchState.Matched;
                         return true;
                     }
                     else
                     {
                         Hits = null;
-                        MatchState = DataParserBase.ExprMatchState.NotMatchStop;
+                        MatchState = ExprMatchState.NotMatchStop;
                         return false;
                     }
                 default:
-                    MatchState = DataParserBase.ExprMatchState.NotMatchStop;
+                    MatchState = ExprMatchState.NotMatchStop;
                     return false;
 
             }

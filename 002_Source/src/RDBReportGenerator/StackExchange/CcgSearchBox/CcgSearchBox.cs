@@ -10,6 +10,7 @@ namespace GarreLix.RDB.Data.StackExchange
 {
     public static class LexicContext
     {
+        private static Dictionary<int, string> _currentAcceptLangs = new Dictionary<int, string>();
         internal static SearchBoxOpEntity[] NamedBoolOps = new SearchBoxOpEntity[] {
             new SearchBoxOpEntity("==", OperatorBase.GetInstance("==").DisplayLabel),
             new SearchBoxOpEntity("!=", OperatorBase.GetInstance("!=").DisplayLabel),
@@ -53,7 +54,6 @@ namespace GarreLix.RDB.Data.StackExchange
             new SearchBoxOpEntity("!range()", StringResources.OpOutRangeEEWord, StringResources.OpOutRangeEETip)
         };
 
-        private static Dictionary<int, string> _currentAcceptLangs = new Dictionary<int, string>();
         public static CultureInfo GetEffective()
         {
             CultureInfo[] langs = GetAcceptLanguages();
