@@ -1086,7 +1086,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 						if(maxcount != null)
 							_entities = _entities.Take(maxcount.Value);
 						return _entities.
-							Select(d => shallowCopy ? d.ShallowCopy(false, false) : d);
+							Select(d => shallowCopy ? d.ShallowCopy(false, false) : d).ToList();
 					}
 					throw new Exception("syntax error");
 				}

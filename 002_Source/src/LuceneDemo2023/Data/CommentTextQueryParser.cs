@@ -109,7 +109,7 @@ namespace GarreLix.RDB.Data.StackExchange
                   
                     char c = Path.DirectorySeparatorChar;
                     _currdir = Path.Combine(
-                          HostingEnvironment.ApplicationPhysicalPath,
+                          HostingEnvironment.ApplicationPhysicalPath ?? AppDomain.CurrentDomain.BaseDirectory,
                           "App_Data" + c + "StackExchange" + c + "Indices");                                     
               
                 }
@@ -255,6 +255,33 @@ namespace GarreLix.RDB.Data.StackExchange
   
 
       
+        /// <summary>
+        /// writes the comments into the index this searcher reads (anew when recreate), with the analyzer it parses with
+        /// </summary>
+        public void WriteIndex(IEnumerable<Comment> comments, bool recreate)
+        {
+            var config = new IndexWriterConfig(LuceneVersion.LUCENE_48, new StandardAnalyzer(LuceneVersion.LUCENE_48));
+            config.OpenMode = recreate ? OpenMode.CREATE : OpenMode.CREATE_OR_APPEND;
+            using (var dir = FSDirectory.Open(new DirectoryInfo(Path.Combine(CurrIndexDir, subdir))))
+            using (var writer = new IndexWriter(dir, config))
+            {
+                foreach (var e in comments)
+                {
+                    var doc = new Document();
+                    doc.Add(new StringField("Id", e.Id.ToString(), Field.Store.YES));
+                    doc.Add(new TextField("Text", e.Text ?? "", Field.Store.NO));
+                    writer.UpdateDocument(new Term("Id", e.Id.ToString()), doc);
+                }
+            }
+            CloseReader();
+        }
+
+        // the repository family's EntityUpdated handler: an added or updated comment goes into the index
+        public static void OnEntityUpdated(EntitySetType set, int status, IDbEntity entity)
+        {
+            if (entity is Comment) new CommentLuceneSearcher().WriteIndex(new Comment[] { entity as Comment }, false);
+        }
+
         public void ClearCache()
         {
             cache.Clear();

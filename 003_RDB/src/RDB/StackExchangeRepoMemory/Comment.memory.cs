@@ -388,7 +388,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                     {
                         if (maxcount != null)
                             query = query.Take(maxcount.Value);
-                        return query.Select(d=>shallowCopy?d.ShallowCopy(false, false):d).AsEnumerable();
+                        return query.Select(d=>shallowCopy?d.ShallowCopy(false, false):d).ToList();
                     }
                     else throw new Exception("syntax error");
                 }

@@ -13,6 +13,8 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
     {
         public StackExchangeRepo()
         {
+            EntityUpdated += PostLuceneSearcher.OnEntityUpdated;
+            EntityUpdated += CommentLuceneSearcher.OnEntityUpdated;
         }
 
         #region Properties
@@ -177,6 +179,8 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
             replaceSet(VoteTypeRepo.DataList, voteTypes);
 
             initRelationships();
+            new PostLuceneSearcher().WriteIndex(PostRepo.DataList, true);
+            new CommentLuceneSearcher().WriteIndex(CommentRepo.DataList, true);
         }
 
         public override void SaveDatabase(string dataPath)

@@ -36,7 +36,7 @@ namespace GarreLix.RDB.Data.StackExchange
             get
             {
                 if (_currdir == null)
-                    _currdir = LF.Combine(HostingEnvironment.ApplicationPhysicalPath, "App_Data" + LF.DirectorySeparatorChar + "StackExchange" + LF.DirectorySeparatorChar + "Indices");
+                    _currdir = LF.Combine(HostingEnvironment.ApplicationPhysicalPath ?? AppDomain.CurrentDomain.BaseDirectory, "App_Data" + LF.DirectorySeparatorChar + "StackExchange" + LF.DirectorySeparatorChar + "Indices");
                 return _currdir;
             }
             set
@@ -180,6 +180,35 @@ namespace GarreLix.RDB.Data.StackExchange
                 }
                 return ret;
             }
+        }
+
+        /// <summary>
+        /// writes the posts into the index this searcher reads (anew when recreate), with the analyzer it parses with
+        /// </summary>
+        public void WriteIndex(IEnumerable<Post> posts, bool recreate)
+        {
+            var config = new IndexWriterConfig(Lucene.Net.Util.LuceneVersion.LUCENE_48, new StandardAnalyzer(Lucene.Net.Util.LuceneVersion.LUCENE_48));
+            config.OpenMode = recreate ? OpenMode.CREATE : OpenMode.CREATE_OR_APPEND;
+            using (var dir = FSDirectory.Open(new DirectoryInfo(LF.Combine(CurrIndexDir, subdir))))
+            using (var writer = new IndexWriter(dir, config))
+            {
+                foreach (var e in posts)
+                {
+                    var doc = new Document();
+                    doc.Add(new StringField("Id", e.Id.ToString(), Field.Store.YES));
+                    doc.Add(new TextField("Title", e.Title ?? "", Field.Store.NO));
+                    doc.Add(new TextField("Body", e.Body ?? "", Field.Store.NO));
+                    doc.Add(new TextField("Tags", e.Tags ?? "", Field.Store.NO));
+                    writer.UpdateDocument(new Term("Id", e.Id.ToString()), doc);
+                }
+            }
+            CloseReader();
+        }
+
+        // the repository family's EntityUpdated handler: an added or updated post goes into the index
+        public static void OnEntityUpdated(EntitySetType set, int status, IDbEntity entity)
+        {
+            if (entity is Post) new PostLuceneSearcher().WriteIndex(new Post[] { entity as Post }, false);
         }
 
         public void ClearCache()
