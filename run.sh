@@ -1,10 +1,12 @@
 #!/bin/bash
-# Starts / stops the web application (006_StackExchangeWeb): nginx on 127.0.0.1:8080 in front of Debian's
+# Starts / stops the web application (006_StackExchangeWeb): nginx on 127.0.0.1:$PORT in front of Debian's
 # fastcgi-mono-server4 (xsp4 crashes on Mono 6.8). Configuration, logs and pids go to $RUN_DIR (default /tmp/backend-run).
-# usage: run.sh start|stop
+# usage: run.sh start|stop   env: PORT (default 8080); NO_BUILD=1 skips the build; WEB_COPY=DIR serves a copy of the web root
+# made in DIR (so that SaveDatabase and the search indices do not write into the shipped App_Data)
 cd "$(dirname "$(readlink -f "$0")")"
-WEB=$PWD/006_StackExchangeWeb
+WEB=${WEB_COPY:-$PWD/006_StackExchangeWeb}
 RUN=${RUN_DIR:-/tmp/backend-run}
+PORT=${PORT:-8080}
 FCGI=127.0.0.1:9000
 
 stop() {
@@ -19,7 +21,8 @@ stop() {
 
 start() {
   stop
-  dotnet build BackEnd.csproj || exit 1
+  [ -n "$NO_BUILD" ] || dotnet build BackEnd.csproj || exit 1
+  [ -z "$WEB_COPY" ] || { mkdir -p "$WEB" && cp -r 006_StackExchangeWeb/. "$WEB/"; } || exit 1
   mkdir -p "$WEB/bin" "$RUN/tmp"
   cp bin/Debug/net48/*.dll bin/Debug/net48/*.pdb "$WEB/bin/" 2>/dev/null
   nohup fastcgi-mono-server4 /applications=/:"$WEB" /socket=tcp:$FCGI /logfile="$RUN/fastcgi.log" /loglevels=Standard \
@@ -38,7 +41,7 @@ http {
   uwsgi_temp_path $RUN/tmp/uwsgi;
   scgi_temp_path $RUN/tmp/scgi;
   server {
-    listen 127.0.0.1:8080;
+    listen 127.0.0.1:$PORT;
     root $WEB;
     location / {
       include /etc/nginx/fastcgi_params;
@@ -50,7 +53,7 @@ http {
 }
 CONF
   nginx -c "$RUN/nginx.conf" -g "user $(id -un);" || exit 1
-  echo "started: http://127.0.0.1:8080/ (logs in $RUN)"
+  echo "started: http://127.0.0.1:$PORT/ (logs in $RUN)"
 }
 
 case "$1" in

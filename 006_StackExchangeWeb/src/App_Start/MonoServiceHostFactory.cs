@@ -54,7 +54,9 @@ namespace GarreLix.RDB.View.App_Start
       var webFault = error as WebFaultException<string>;
       fault = Message.CreateMessage(version, null, webFault != null ? webFault.Detail : error.Message, new DataContractJsonSerializer(typeof(string)));
       fault.Properties.Add(WebBodyFormatMessageProperty.Name, new WebBodyFormatMessageProperty(WebContentFormat.Json));
-      fault.Properties.Add(HttpResponseMessageProperty.Name, new HttpResponseMessageProperty { StatusCode = webFault != null ? webFault.StatusCode : HttpStatusCode.InternalServerError });
+      var response = new HttpResponseMessageProperty { StatusCode = webFault != null ? webFault.StatusCode : HttpStatusCode.InternalServerError };
+      response.Headers[HttpResponseHeader.ContentType] = "application/json; charset=utf-8";
+      fault.Properties.Add(HttpResponseMessageProperty.Name, response);
     }
   }
 
