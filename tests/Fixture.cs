@@ -22,6 +22,8 @@ namespace BackEnd.Tests
         {
             if (!started)
             {
+                // Read the config first: once System.Web is loaded (by the first load), Mono no longer reads App.config.
+                var config = new object[] { DepInjectBootstrap.ClientsSubConfig, DepInjectBootstrap.PeersSubConfig, DepInjectBootstrap.DataSourceMonitoring };
                 DepInjectBootstrap.RegisterServices();
                 started = true;
             }

@@ -23,10 +23,16 @@ namespace GarreLix.RDB.View
       RouteTable.Routes.IgnoreRoute("{resource}.ashx/{*pathInfo}");
       RouteTable.Routes.MapRoute("Default", "{controller}/{action}/{id}", new { id = UrlParameter.Optional });
 
-      _duplexHost = new ServiceHost(typeof(StackExchangeService2));
-      _duplexHost.AddServiceEndpoint(typeof(IStackExchangeService2), new NetTcpBinding(SecurityMode.None),
-        "net.tcp://127.0.0.1:" + ConfigurationManager.AppSettings["StackExchangeService2TcpPort"] + "/StackExchangeService2");
-      _duplexHost.Open();
+      _duplexHost = OpenDuplexHost(ConfigurationManager.AppSettings["StackExchangeService2TcpPort"]);
+    }
+
+    public static ServiceHost OpenDuplexHost(string port)
+    {
+      var host = new ServiceHost(typeof(StackExchangeService2));
+      host.AddServiceEndpoint(typeof(IStackExchangeService2), new NetTcpBinding(SecurityMode.None),
+        "net.tcp://127.0.0.1:" + port + "/StackExchangeService2");
+      host.Open();
+      return host;
     }
   }
 }
