@@ -44,9 +44,9 @@ namespace GarreLix.WebPages
       if (langCode != null && (langCode.ToLower() == "zh-cn" || langCode.ToLower() == "zh-hans" || langCode.ToLower() == "zh-chs"))
       {
         string dir = path.Substring(0, path.LastIndexOf(Path.DirectorySeparatorChar));
-        if (File.Exists(dir + "\\zh-cn\\" + fileName))
+        if (File.Exists(Path.Combine(dir, "zh-cn", fileName)))
         {
-          path = dir + "\\zh-cn\\" + fileName;
+          path = Path.Combine(dir, "zh-cn", fileName);
         }
       }
 
