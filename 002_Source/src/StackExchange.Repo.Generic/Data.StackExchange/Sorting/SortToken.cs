@@ -137,7 +137,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
         public bool Ascending
         {
-            get { return _node == null ? true : _node.Ascending; }
+            get { return _node == null ? true : IsEntityAccess && CurrThenBy != null ? CurrThenBy.Ascending : _node.Ascending; }
         }
 
         public bool IsNullable

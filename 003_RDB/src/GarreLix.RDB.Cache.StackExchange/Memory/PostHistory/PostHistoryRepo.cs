@@ -644,7 +644,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                     return queryable.Count();
                 }
 
-                var provider = queryptr.Provider as IQueryProvider;
+                var provider = queryptr.Provider as QueryProvider;
                 ((QueryProvider)provider).Source = queryable;
 
                 bool gened;
@@ -690,7 +690,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                     select d;
 
 
-                var provider = queryptr.Provider as IQueryProvider;
+                var provider = queryptr.Provider as QueryProvider;
                 ((QueryProvider)provider).Source = queryable;
 
                 bool gened;
@@ -738,7 +738,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                     return queryable.Count();
                 }
 
-                var provider = queryptr.Provider as IQueryProvider;
+                var provider = queryptr.Provider as QueryProvider;
                 ((QueryProvider)provider).Source = queryable;
 
                 bool gened;
@@ -783,7 +783,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                     }
                     else
                     {
-                        var provider = queryptr.Provider as IQueryProvider;
+                        var provider = queryptr.Provider as QueryProvider;
                         ((QueryProvider)provider).Source = queryable;
 
                         bool gened;
@@ -842,7 +842,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                     select d;
 
 
-                var provider = queryptr.Provider as IQueryProvider;
+                var provider = queryptr.Provider as QueryProvider;
                 ((QueryProvider)provider).Source = queryable;
 
                 bool gened;
@@ -887,7 +887,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                     from d in DataList
                     select d;
 
-                var provider = queryptr.Provider as IQueryProvider;
+                var provider = queryptr.Provider as QueryProvider;
                 ((QueryProvider)provider).Source = src;
 
                 bool gened;
@@ -996,7 +996,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                     from d in DataList
                     select d;
 
-                var provider = queryptr.Provider as IQueryProvider;
+                var provider = queryptr.Provider as QueryProvider;
                 ((QueryProvider)provider).Source = src;
 
                 bool gened;
