@@ -3,8 +3,11 @@ using System.IO;
 using GarreLix.RDB.Data.StackExchange;
 using GarreLix.RDB.View.App_Start;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestFramework("BackEnd.Tests.ConfigFirst", "BackEnd.Tests")]
 
 namespace BackEnd.Tests
 {
@@ -22,8 +25,6 @@ namespace BackEnd.Tests
         {
             if (!started)
             {
-                // Read the config first: once System.Web is loaded (by the first load), Mono no longer reads App.config.
-                var config = new object[] { DepInjectBootstrap.ClientsSubConfig, DepInjectBootstrap.PeersSubConfig, DepInjectBootstrap.DataSourceMonitoring };
                 DepInjectBootstrap.RegisterServices();
                 started = true;
             }
@@ -33,6 +34,17 @@ namespace BackEnd.Tests
         public static CallContext Cntx()
         {
             return new CallContext();
+        }
+    }
+
+    /// <summary>
+    /// Reads the web config sections before any test: once System.Web is loaded, Mono no longer reads App.config.
+    /// </summary>
+    public class ConfigFirst : XunitTestFramework
+    {
+        public ConfigFirst(IMessageSink messageSink) : base(messageSink)
+        {
+            var config = new object[] { DepInjectBootstrap.ClientsSubConfig, DepInjectBootstrap.PeersSubConfig, DepInjectBootstrap.DataSourceMonitoring };
         }
     }
 }

@@ -825,7 +825,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 		public void RepoLoadDependentsRecurs(CallContext cntx, Post entity, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets)
 		{
 			if(excludedSets==null || !excludedSets.Contains(EntitySetType.Comment)){
-				var _entChangedCommentss = RepoQueryLowerComments(cntx, entity, null).ToArray();
+				var _entChangedCommentss = RepoQueryAllLowerComments(cntx, entity, null).ToArray();
 				var repo1 = new CommentRepo();
 				foreach(var _entCommentss in _entChangedCommentss) {
 					_entCommentss.Text = repo1.RepoLoadEntityText(cntx, _entCommentss.Id).Item1;
@@ -838,7 +838,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 				entity.ChangedComments = _entChangedCommentss;
 			}
 			if(excludedSets==null || !excludedSets.Contains(EntitySetType.PostHistory)){
-				var _entChangedPostHistorys = RepoQueryLowerPostHistorys(cntx, entity, null).ToArray();
+				var _entChangedPostHistorys = RepoQueryAllLowerPostHistorys(cntx, entity, null).ToArray();
 				var repo1 = new PostHistoryRepo();
 				foreach(var _entPostHistorys in _entChangedPostHistorys) {
 					_entPostHistorys.Comment = repo1.RepoLoadEntityComment(cntx, _entPostHistorys.Id).Item1;
@@ -853,7 +853,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 				entity.ChangedPostHistorys = _entChangedPostHistorys;
 			}
 			if(excludedSets==null || !excludedSets.Contains(EntitySetType.Post)){
-				var _entChangedPostss = RepoQueryLowerPosts(cntx, entity, null).ToArray();
+				var _entChangedPostss = RepoQueryAllLowerPosts(cntx, entity, null).ToArray();
 				var repo1 = new PostRepo();
 				foreach(var _entPostss in _entChangedPostss) {
 					_entPostss.Body = repo1.RepoLoadEntityBody(cntx, _entPostss.Id).Item1;
@@ -866,7 +866,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 				entity.ChangedPosts = _entChangedPostss;
 			}
 			if(excludedSets==null || !excludedSets.Contains(EntitySetType.PostTag)){
-				var _entChangedPostTagss = RepoQueryLowerPostTags(cntx, entity, null).ToArray();
+				var _entChangedPostTagss = RepoQueryAllLowerPostTags(cntx, entity, null).ToArray();
 				var repo1 = new PostTagRepo();
 				foreach(var _entPostTagss in _entChangedPostTagss) {
 					var _excludedSets = new List<EntitySetType>(excludedSets??new EntitySetType[]{});
@@ -877,7 +877,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 				entity.ChangedPostTags = _entChangedPostTagss;
 			}
 			if(excludedSets==null || !excludedSets.Contains(EntitySetType.Vote)){
-				var _entChangedVotess = RepoQueryLowerVotes(cntx, entity, null).ToArray();
+				var _entChangedVotess = RepoQueryAllLowerVotes(cntx, entity, null).ToArray();
 				var repo1 = new VoteRepo();
 				foreach(var _entVotess in _entChangedVotess) {
 					var _excludedSets = new List<EntitySetType>(excludedSets??new EntitySetType[]{});
@@ -1252,7 +1252,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 						var first = i == 0 ? _entities.Take(1).Single() : _entities.Skip(i * pagesize).Take(1).Single();
 						_l_entities.Add(first.ShallowCopy(false, false));
 						// Take the last item in the interval
-						var last = _entities.Skip(((i + 1) * take) - 1).Take(1).Single();
+						var last = _entities.Skip(i * pagesize + take - 1).Take(1).Single();
 						_l_entities.Add(last.ShallowCopy(false, false));
 					}
 					// Transform the result into PostPage instances

@@ -3315,6 +3315,7 @@ namespace GarreLix.RDB.Data.StackExchange
                         {
                             tout = int.Parse(ConfigurationManager.AppSettings["PostCacheTime"]);
                         }
+                        if (found != null)
                         {
                             var citem = new System.Runtime.Caching.CacheItem(ckey);
                             citem.Value = found;

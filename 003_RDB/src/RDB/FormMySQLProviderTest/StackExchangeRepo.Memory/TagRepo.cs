@@ -190,7 +190,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 
         public void RepoLoadDependentsRecurs(CallContext cntx, Tag entity, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets) {
             if (excludedSets == null || !(excludedSets.Contains(EntitySetType.PostTag))) {
-                var postTag_List = RepoQueryLowerPostTags(cntx, entity, null).ToArray();
+                var postTag_List = RepoQueryAllLowerPostTags(cntx, entity, null).ToArray();
                 PostTagRepo postTag_Repo = new PostTagRepo();
                 foreach(var postTag_Item in postTag_List) {
                     var newMask = (excludedSets == null ? new List<EntitySetType>() : new List<EntitySetType>(excludedSets));

@@ -348,7 +348,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory {
                 return;
             }
 
-            var pchld = this.RepoQueryLowerPosts(cntx, entity, null).ToArray();
+            var pchld = this.RepoQueryAllLowerPosts(cntx, entity, null).ToArray();
             var pchldRepo = new PostRepo();
             foreach (var ch in pchld)
             {
