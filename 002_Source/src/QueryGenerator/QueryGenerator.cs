@@ -30,7 +30,7 @@ namespace GarreLix.RDB.Data.StackExchange {
             string fltr = "";
             var t = Sorter.ForwardPath;
             var excl =
-                t.Where(d => Keys.Contains(d.Name))
+                t.Where(d => d.Provider == this && Keys.Contains(d.Name))
                     .Select(d => d.Name)
                     .ToArray();
             for(var v = 0; v < t.Length; v++) {

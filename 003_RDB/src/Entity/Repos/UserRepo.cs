@@ -847,7 +847,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
             if (excludedSets == null || !excludedSets.Contains(EntitySetType.Badge))
             {
                 Badge[] lowerItemEnum;
-                lowerItemEnum = RepoQueryLowerBadges(cntx, entity, queryptr: null).ToArray();
+                lowerItemEnum = RepoQueryAllLowerBadges(cntx, entity, queryptr: null).ToArray();
 
                 Badge lowerItemEnumItem;
                 var lowerItemEnumItemRepo = new Memory.BadgeRepo();
@@ -875,7 +875,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
             if (excludedSets == null || !excludedSets.Contains(EntitySetType.Comment))
             {
                 Comment[] lowerItemEnum;
-                lowerItemEnum = RepoQueryLowerComments(cntx, entity, queryptr: null).ToArray();
+                lowerItemEnum = RepoQueryAllLowerComments(cntx, entity, queryptr: null).ToArray();
             
                 Comment lowerItemEnumItem;
                 var lowerItemEnumItemRepo = new Memory.CommentRepo();
@@ -904,7 +904,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
             if (excludedSets == null || !excludedSets.Contains(EntitySetType.PostHistory))
             {
                 PostHistory[] lowerItemEnum;
-                lowerItemEnum = RepoQueryLowerPostHistorys(cntx, entity, queryptr: null).ToArray();
+                lowerItemEnum = RepoQueryAllLowerPostHistorys(cntx, entity, queryptr: null).ToArray();
 
                 PostHistory lowerItemEnumItem;
                 var lowerItemEnumItemRepo = new Memory.PostHistoryRepo();
@@ -936,7 +936,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
             if (excludedSets == null || !excludedSets.Contains(EntitySetType.Post))
             {
                 Post[] lowerItemEnum;
-                lowerItemEnum = RepoQueryLowerPost_OwnerUserIds(cntx, entity, queryptr: null).ToArray();
+                lowerItemEnum = RepoQueryAllLowerPost_OwnerUserIds(cntx, entity, queryptr: null).ToArray();
 
                 Post lowerItemEnumItem;
                 var lowerItemEnumItemRepo = new Memory.PostRepo();
@@ -966,7 +966,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
             if (excludedSets == null || !excludedSets.Contains(EntitySetType.Post))
             {
                 Post[] lowerItemEnum;
-                lowerItemEnum = RepoQueryLowerPost_LastEditorUserIds(cntx, entity, queryptr: null).ToArray();
+                lowerItemEnum = RepoQueryAllLowerPost_LastEditorUserIds(cntx, entity, queryptr: null).ToArray();
 
                 Post lowerItemEnumItem;
                 var lowerItemEnumItemRepo = new Memory.PostRepo();
@@ -996,7 +996,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
             if (excludedSets == null || !excludedSets.Contains(EntitySetType.Vote))
             {
                 Vote[] lowerItemEnum;
-                lowerItemEnum = RepoQueryLowerVotes(cntx, entity, queryptr: null).ToArray();
+                lowerItemEnum = RepoQueryAllLowerVotes(cntx, entity, queryptr: null).ToArray();
 
                 Vote lowerItemEnumItem;
                 var lowerItemEnumItemRepo = new Memory.VoteRepo();

@@ -204,7 +204,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 		{
 			if (excludedSets == null || !excludedSets.Contains(EntitySetType.Vote))
 			{
-				Vote[] @subset = this.RepoQueryLowerVotes(cntx, entity, null).ToArray();
+				Vote[] @subset = this.RepoQueryAllLowerVotes(cntx, entity, null).ToArray();
 				VoteRepo subRepo = new VoteRepo();
 				foreach (Vote each in @subset)
 				{
