@@ -118,6 +118,10 @@ namespace BackEnd.Tests
             Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
             string message = (string)Json.DeserializeObject(bad.Content.ReadAsStringAsync().Result);
             Assert.True(message.Contains("filter expression error"), message);
+
+            var unreadable = Post("TagService", "AddOrUpdateEntities", "{\"cntx\":{},\"set\":{},\"entities\":[{\"Id\":0}]}");
+            Assert.Equal(HttpStatusCode.BadRequest, unreadable.StatusCode);
+            Assert.True(unreadable.Content.ReadAsStringAsync().Result.Contains("TagName"));
         }
 
         [Fact]

@@ -44,6 +44,14 @@ namespace GarreLix.RDB.View.App_Start
       endpointDispatcher.ChannelDispatcher.ErrorHandlers.Add(this);
     }
 
+    // Mono passes no error of reading the request to the error handlers: the invoker raises it as the operation's 400.
+    public override void ApplyDispatchBehavior(ServiceEndpoint endpoint, EndpointDispatcher endpointDispatcher)
+    {
+      base.ApplyDispatchBehavior(endpoint, endpointDispatcher);
+      foreach (var operation in endpointDispatcher.DispatchRuntime.Operations)
+        operation.Invoker = new ReadErrorInvoker(operation.Invoker);
+    }
+
     public bool HandleError(Exception error)
     {
       return true;
@@ -80,13 +88,20 @@ namespace GarreLix.RDB.View.App_Start
         return;
       }
       var parts = operation.Messages.First(m => m.Direction == MessageDirection.Input).Body.Parts;
-      var reader = message.GetReaderAtBodyContents();
-      reader.ReadStartElement("root");
-      while (reader.IsStartElement())
+      try
       {
-        int i = parts.TakeWhile(p => p.Name != reader.LocalName).Count();
-        if (i < parts.Count) parameters[i] = new DataContractJsonSerializer(parts[i].Type, parts[i].Name).ReadObject(reader);
-        else reader.Skip();
+        var reader = message.GetReaderAtBodyContents();
+        reader.ReadStartElement("root");
+        while (reader.IsStartElement())
+        {
+          int i = parts.TakeWhile(p => p.Name != reader.LocalName).Count();
+          if (i < parts.Count) parameters[i] = new DataContractJsonSerializer(parts[i].Type, parts[i].Name).ReadObject(reader);
+          else reader.Skip();
+        }
+      }
+      catch (Exception e)
+      {
+        ReadErrorInvoker.ReadError = e;
       }
     }
 
@@ -94,5 +109,29 @@ namespace GarreLix.RDB.View.App_Start
     {
       return monoFormatter.SerializeReply(messageVersion, parameters, result);
     }
+  }
+
+  class ReadErrorInvoker : IOperationInvoker
+  {
+    [ThreadStatic] internal static Exception ReadError;
+    private readonly IOperationInvoker invoker;
+
+    public ReadErrorInvoker(IOperationInvoker invoker)
+    {
+      this.invoker = invoker;
+    }
+
+    public object Invoke(object instance, object[] inputs, out object[] outputs)
+    {
+      var error = ReadError;
+      ReadError = null;
+      if (error != null) throw new System.Reflection.TargetInvocationException(new WebFaultException<string>(error.Message, HttpStatusCode.BadRequest));
+      return invoker.Invoke(instance, inputs, out outputs);
+    }
+
+    public object[] AllocateInputs() { return invoker.AllocateInputs(); }
+    public IAsyncResult InvokeBegin(object instance, object[] inputs, AsyncCallback callback, object state) { return invoker.InvokeBegin(instance, inputs, callback, state); }
+    public object InvokeEnd(object instance, out object[] outputs, IAsyncResult result) { return invoker.InvokeEnd(instance, out outputs, result); }
+    public bool IsSynchronous { get { return invoker.IsSynchronous; } }
   }
 }
