@@ -7,7 +7,7 @@ cd "$(dirname "$(readlink -f "$0")")"
 WEB=${WEB_COPY:-$PWD/006_StackExchangeWeb}
 RUN=${RUN_DIR:-/tmp/backend-run}
 PORT=${PORT:-8080}
-FCGI=127.0.0.1:9000
+FCGI=127.0.0.1:$((PORT+1000))
 
 stop() {
   for name in nginx fastcgi; do

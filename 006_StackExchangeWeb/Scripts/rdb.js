@@ -65,9 +65,7 @@ var rdb = (function () {
         xhr.onreadystatechange = function () {
             var r;
             if (xhr.readyState !== 4) { return; }
-            if (xhr.status >= 200 && xhr.status < 300 && !xhr.responseText) {
-                error(op + " failed: the service answered nothing (a request it could not read?)");
-            } else if (xhr.status >= 200 && xhr.status < 300) {
+            if (xhr.status >= 200 && xhr.status < 300) {
                 error("");
                 r = xhr.responseText ? JSON.parse(xhr.responseText) : null;
                 done(r !== null && typeof r === "object" && (op + "Result") in r ? r[op + "Result"] : r);

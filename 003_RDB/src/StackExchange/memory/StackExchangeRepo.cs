@@ -65,8 +65,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 
         public override void RepoCreateDatabase(CallContext cntx)
         {
-            // the tables of the memory store are the DataLists: reading them creates the missing ones.
-            GetRepoInformation(cntx);
+            // the tables of the memory store are the DataLists, created on first use.
         }
 
         public override void BeginRepoTransaction(CallContext cntx)
