@@ -193,15 +193,19 @@ var rdb = (function () {
         };
     }
 
-    // AddOrUpdateEntities of one item; shows what the service did
+    // AddOrUpdateEntities of one item; shows what the service did, from the update-status bits (2: updated, 1: added)
     function save(item, done) {
         call("AddOrUpdateEntities", { set: set, entities: [item] }, function (r) {
             var res = r && ((r.ChangedEntities && r.ChangedEntities[0]) || (r.ConflictEntities && r.ConflictEntities[0]));
             var msgs = r && r.OpMsgs ? r.OpMsgs.join("; ") : "";
             if (r && r.ConflictEntities && r.ConflictEntities.length) {
                 error("Not saved, conflicting item: " + keyText(res.ConflictItem || res.UpdatedItem) + (msgs ? " (" + msgs + ")" : ""));
+            } else if (res && (res.OpStatus & 2)) {
+                message("Updated " + keyText(res.UpdatedItem || item) + (msgs ? ": " + msgs : ""));
+            } else if (res && (res.OpStatus & 1)) {
+                message("Added " + keyText(res.UpdatedItem || item) + (msgs ? ": " + msgs : ""));
             } else {
-                message("Saved (status " + (res ? res.OpStatus : "?") + ")" + (msgs ? ": " + msgs : ""));
+                message("Not changed (status " + (res ? res.OpStatus : "?") + ")" + (msgs ? ": " + msgs : ""));
             }
             if (done) { done(res); }
         });
@@ -304,12 +308,25 @@ var rdb = (function () {
         var args = {};
         page.keys.forEach(function (k, i) { args[k.arg] = values[i]; });
         call("LoadEntityByKey", args, function (item) {
-            var e = clear($("entity"));
-            if (item) {
-                e.appendChild(details(item));
-            } else {
+            var e = clear($("entity")), texts;
+            if (!item) {
                 e.appendChild(el("p", "No " + page.set + " with " + page.keys.map(function (k, i) { return k.name + "=" + values[i]; }).join(", ") + "."));
+                return;
             }
+            // the texts the service leaves out of the item (Is{Field}Loaded false) come from LoadEntity{Field}, one by one
+            texts = page.fields.filter(function (f) { return item["Is" + f.name + "Loaded"] === false; });
+            (function next() {
+                var f = texts.shift();
+                if (!f) {
+                    e.appendChild(details(item));
+                    return;
+                }
+                call("LoadEntity" + f.name, args, function (text) {
+                    item[f.name] = text;
+                    item["Is" + f.name + "Loaded"] = true;
+                    next();
+                });
+            }());
         });
     }
 
