@@ -200,12 +200,10 @@ var rdb = (function () {
             var msgs = r && r.OpMsgs ? r.OpMsgs.join("; ") : "";
             if (r && r.ConflictEntities && r.ConflictEntities.length) {
                 error("Not saved, conflicting item: " + keyText(res.ConflictItem || res.UpdatedItem) + (msgs ? " (" + msgs + ")" : ""));
-            } else if (res && (res.OpStatus & 2)) {
-                message("Updated " + keyText(res.UpdatedItem || item) + (msgs ? ": " + msgs : ""));
-            } else if (res && (res.OpStatus & 1)) {
-                message("Added " + keyText(res.UpdatedItem || item) + (msgs ? ": " + msgs : ""));
             } else {
-                message("Not changed (status " + (res ? res.OpStatus : "?") + ")" + (msgs ? ": " + msgs : ""));
+                message((res && (res.OpStatus & 2) ? "Updated " + keyText(res.UpdatedItem || item)
+                    : res && (res.OpStatus & 1) ? "Added " + keyText(res.UpdatedItem || item)
+                    : "Not changed (status " + (res ? res.OpStatus : "?") + ")") + (msgs ? ": " + msgs : ""));
             }
             if (done) { done(res); }
         });
