@@ -179,6 +179,7 @@ namespace BackEnd.Tests
         {
             Fixture.LoadSample();
             var svc = new PostTypeService();
+            Assert.Equal(new[] { "Question", "Answer", "Wiki" }, svc.GetSetInfo(Direct(), null).NameValues.Take(3));
             var sorter = svc.GetNextSorterOps(Direct(), T("Name"));
             Assert.False(sorter.CanBeClosed);
             Assert.Equal(new[] { "asc", "desc" }, sorter.Options.Select(o => o.TkName));

@@ -810,7 +810,7 @@ namespace GarreLix.RDB.Data.StackExchange
                     {
                     "Question",
                     "Answer",
-                    "Wik",
+                    "Wiki",
                     "TagWikiExcerpt",
                     "TagWiki",
                     "ModeratorNomination",
