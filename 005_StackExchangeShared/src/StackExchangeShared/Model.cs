@@ -550,7 +550,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             this.IsPersisted = false;
             this.StartAutoUpdating = false;
-            MergeChanges(_tmpEntity, (PostTag)this);
+            MergeChanges(_tmpEntity, this);
             this.StartAutoUpdating = true;
         }
 
@@ -1207,7 +1207,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             this.IsPersisted = false;
             this.StartAutoUpdating = false;
-            MergeChanges(_tmpEntity, (PostType)this);
+            MergeChanges(_tmpEntity, this);
             this.StartAutoUpdating = true;
         }
 
