@@ -189,6 +189,7 @@ namespace BackEnd.Tests
             var value = svc.GetNextFilterOps(Direct(), Q("Name ==", "Id"), "");
             Assert.False(value.CanBeClosed);
             Assert.Equal(new[] { "Question", "Answer" }, value.Options.Take(2).Select(o => o.TkName));
+            Assert.Equal(new[] { "Wiki", "WikiPlaceholder" }, svc.GetNextFilterOps(Direct(), Q("Name ==", "Id"), "Wi").Options.Select(o => o.TkName));
             var closed = svc.GetNextFilterOps(Direct(), Q("Name == \"Answer\"", "Id"), "");
             Assert.True(closed.CanBeClosed);
             Assert.Equal(new[] { "&&", "||" }, closed.Options.Select(o => o.TkName));

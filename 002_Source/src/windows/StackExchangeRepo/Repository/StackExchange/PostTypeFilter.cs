@@ -44,7 +44,7 @@ namespace GarreLix.RDB.Data.StackExchange
       (_Id_.Predicate as NumericPredicate).Parent_ = this;
       _options.Add(_Id_);
 
-      DiscreteValuePredicate<String> discpred_0 = new DiscreteValuePredicate<String>("dbo","PostTypes", typeof(PostType), typeof(String), "Name", "Name", false, false, new String[] { "Question", "Answer", "Wik", "TagWikiExcerpt", "TagWiki", "ModeratorNomination", "WikiPlaceholder", "PrivilegeWiki" }, true);
+      DiscreteValuePredicate<String> discpred_0 = new DiscreteValuePredicate<String>("dbo","PostTypes", typeof(PostType), typeof(String), "Name", "Name", false, false, new String[] { "Question", "Answer", "Wiki", "TagWikiExcerpt", "TagWiki", "ModeratorNomination", "WikiPlaceholder", "PrivilegeWiki" }, true);
       discpred_0.ValueFilter = new StringPredicate("dbo","PostTypes", typeof(PostType), typeof(String), "Name", "Name", false, false);
       (discpred_0.ValueFilter as StringPredicate).xType_ = "String";
       (discpred_0.ValueFilter as StringPredicate).dbType_ = "NVarChar";
