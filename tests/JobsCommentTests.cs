@@ -83,6 +83,7 @@ namespace BackEnd.Tests
             Assert.Equal(new[] { 5, 4, 2 }, Ids(ph.QueryDatabase(Fixture.Cntx(), set, Q("PostHistoryTypeRef. Name contains \"Body\"", "Id", "desc")), d => d.Id));
             Assert.Equal(new[] { 5, 3 }, Ids(ph.QueryDatabaseLimited(Fixture.Cntx(), set, Q("PostId == 1 || Comment is not null", "CreationDate", "desc"), 2), d => d.Id));
             Assert.Equal(2, ph.QueryEntityCount(Fixture.Cntx(), set, Q("CreationDate > 2019 - 03 - 10 11 : 00 : 00 Utc && PostRef. Score >= 2", "Id")));
+            Assert.Equal(0, ph.QueryEntityCount(Fixture.Cntx(), set, Q("Text contains \"textBox1.Text\"", "Id")));
 
             Assert.Equal("Exception\r\nfilter expression error\r\n", Error(() => ph.QueryDatabase(Fixture.Cntx(), set, Q("PostId ==", "Id"))));
         }

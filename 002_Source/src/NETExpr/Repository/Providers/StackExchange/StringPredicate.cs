@@ -407,7 +407,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             if (!CompareOp.OP.EndsWith("null"))
             {
-                Match m = Value == null ? null : Regex.Match(Value, "(?<n>\\w+(?:\\.\\w+)*)\\." + PropertyName_ + "(?<v>\\.Value)?");
+                Match m = Value == null || quoted ? null : Regex.Match(Value, "(?<n>\\w+(?:\\.\\w+)*)\\." + PropertyName_ + "(?<v>\\.Value)?");
                 if (m == null || !m.Success)
                 {
                     leftquote = "\"";
@@ -512,7 +512,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             if (!CompareOp.OP.EndsWith("null"))
             {
-                Match m = Value == null ? null : Regex.Match(Value, "(?<n>\\w+(?:\\.\\w+)*)\\." + PropertyName_ + "(?<v>\\.Value)?");
+                Match m = Value == null || quoted ? null : Regex.Match(Value, "(?<n>\\w+(?:\\.\\w+)*)\\." + PropertyName_ + "(?<v>\\.Value)?");
                 if(m == null || !m.Success || entity == null)
                 {
                     leftquote = "\"";
