@@ -43,6 +43,7 @@ namespace BackEnd.Tests
             Assert.Equal(new[] { 4, 5 }, Posts("* \"SingleOrDefault\" } take max"));
             Assert.Equal(new[] { 4 }, Posts("Title \"SingleOrDefault\" } take max"));
             Assert.Equal(new[] { 1, 3 }, Posts("Title \"json\" OR Body \"file\" } take max"));
+            Assert.Equal(new[] { 1 }, Posts("Title \"JSON \\\"file\\\"\" } take max"));
             var first = Posts("* \"SingleOrDefault\" } first 1");
             var page2 = Posts("* \"SingleOrDefault\" } at page 2 where size of pages is 1");
             Assert.Single(first);

@@ -64,7 +64,7 @@ namespace GarreLix.RDB.Data.StackExchange
         public override Expression Output(Expression d, Expression p, bool translatestr, out string expr)
         {
             expr = "";
-            var key_star = TermExprList.Where(x => x.Key == "*").Select(x => x.Value).SingleOrDefault();
+            var key_star = TermExprList.Where(x => x.Key == "*").Select(x => x.Value.Replace("\"", "\\\"")).SingleOrDefault();
             var key_dollar = TermExprList.Where(x => x.Key == "$").Select(x => x.Value).SingleOrDefault();
             if (key_star != null)
             {
@@ -81,7 +81,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 for (int i = 0; i < TermExprList.Count; i++)
                 {
                     var T = TermExprList[i];
-                    expr += (expr == "" ? "" : " ") + T.Key + ":\"" + T.Value + "\"";
+                    expr += (expr == "" ? "" : " ") + T.Key + ":\"" + T.Value.Replace("\"", "\\\"") + "\"";
                     if (i < TermExprList.Count - 1) { expr += " " + this.SelectedOps[i]; }
                 }
             }
@@ -91,7 +91,7 @@ namespace GarreLix.RDB.Data.StackExchange
         public override void ToSql(CallContext cntx, IRepoSpecs rspecs, SqlQueryExpr sqlexpr, SetRefTree joins, object entity, bool translatestr, out string expr)
         {
             expr = "";
-            var key_star = TermExprList.Where(d => d.Key == "*").Select(d => d.Value).SingleOrDefault();
+            var key_star = TermExprList.Where(d => d.Key == "*").Select(d => d.Value.Replace("\"", "\\\"")).SingleOrDefault();
             var key_dollar = TermExprList.Where(x => x.Key == "$").Select(x => x.Value).SingleOrDefault();
             if (key_star != null)
             {
@@ -108,7 +108,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 for (int i = 0; i < TermExprList.Count; i++)
                 {
                     var T = TermExprList[i];
-                    expr += (expr == "" ? "" : " ") + T.Key + ":\"" + T.Value + "\"";
+                    expr += (expr == "" ? "" : " ") + T.Key + ":\"" + T.Value.Replace("\"", "\\\"") + "\"";
                     if (i < TermExprList.Count - 1) { expr += " " + this.SelectedOps[i]; }
                 }
             }
