@@ -20,7 +20,8 @@ namespace GarreLix.RDB.Data.StackExchange
         /// 当前的输入模式
         /// </summary>
         public static EditModeType EditMode { get { return _editMode; } set { _editMode = value; } }
-        private static EditModeType _editMode = EditModeType.Appending;
+        [ThreadStatic]
+        private static EditModeType _editMode;
         /// <summary>
         /// 最后一个TOKEN要不要同步到SEED
         /// </summary>
