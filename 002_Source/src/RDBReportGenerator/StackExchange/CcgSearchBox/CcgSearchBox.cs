@@ -412,6 +412,8 @@ namespace GarreLix.RDB.Data.StackExchange
         public static string TranslateResource(string resid, string defstr = null)
         {
             string retval;
+            lock (__tcache)
+            {
             if (__tcache.TryGetValue(resid, out retval))
                 return retval;
 
@@ -426,6 +428,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
             __tcache.Add(resid, retval);
             return retval;
+            }
         }
     }
 }
