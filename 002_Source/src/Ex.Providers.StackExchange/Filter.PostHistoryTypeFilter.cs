@@ -195,11 +195,11 @@ namespace GarreLix.RDB.Data.StackExchange
 			if(_PostHistory != null)
 			{
 				joins.UniqueRequired = true;
-				var postHistoryRepo = (cntx.CurrentDBContext as StackExchangeRepoBase).CreatePostHistoryTypeRepo();
+				var postHistoryTypeRepo = (cntx.CurrentDBContext as StackExchangeRepoBase).CreatePostHistoryTypeRepo();
 				
-				var Pptm = entity as PostHistoryType;
-				if(Pptm != null)
-				{ Pptm.PostHistorys = null; }
+				var postHistoryType = entity as PostHistoryType;
+				if(postHistoryType != null)
+				{ postHistoryType.PostHistorys = null; }
 				SetRefInfo refInfo;
 				if(joins.CurrentRef == null)
 				{
@@ -236,7 +236,7 @@ namespace GarreLix.RDB.Data.StackExchange
 				}
 				var rootRef = joins.CurrentRef;
 				joins.CurrentRef = refInfo;
-				refInfo.SetRef = postHistoryRepo;
+				refInfo.SetRef = postHistoryTypeRepo;
 
 				sqlexpr.CurrentPath = refInfo.GetRefPath("_") + ".";
 				sqlexpr.PathAppended = true;

@@ -7,11 +7,11 @@ using GarreLix.RDB.Data.StackExchange.Resources;
 
 namespace GarreLix.RDB.Data.StackExchange
 {
-    public class DiscreteValuePredicate<ValueType> : UnitPredicateBase
+    public class DiscreteValuePredicate<TValue> : UnitPredicateBase
     {
         private bool _isFixed = false;
 
-        private ValueType _value;
+        private TValue _value;
         private bool IsValueSet = false;
 
         private UnitPredicateBase _valueFilter = null;
@@ -67,11 +67,11 @@ namespace GarreLix.RDB.Data.StackExchange
 
         public override UnitPredicateBase Clone()
         {
-            return new DiscreteValuePredicate<ValueType>(SetPath_, SetName_, EntityType, MemberType, PropertyName_, DisplayLabel, NullableVal, Wrapped, ValParser, ValueOptions, !IsFixed) { ValueFilter = ValueFilter.Clone() };
+            return new DiscreteValuePredicate<TValue>(SetPath_, SetName_, EntityType, MemberType, PropertyName_, DisplayLabel, NullableVal, Wrapped, ValParser, ValueOptions, !IsFixed) { ValueFilter = ValueFilter.Clone() };
         }
         public override IExpressionNode CreateNew()
         {
-            return new DiscreteValuePredicate<ValueType>() { EOF = this.EOF };
+            return new DiscreteValuePredicate<TValue>() { EOF = this.EOF };
         }
         public override List<OperatorBase> Operators { get { return ValueFilter.Operators; } set { /* no need */ } }
 
@@ -80,7 +80,7 @@ namespace GarreLix.RDB.Data.StackExchange
         public override string PropertyName_ { get; set; }
         public string DisplayLabel { get; set; }
         public override bool NullableVal { get; set; }
-        public ValueType Value { get { return _value; } set { IsValueSet = true; _value = value; } }
+        public TValue Value { get { return _value; } set { IsValueSet = true; _value = value; } }
 
         public override IExpressionNode Parent_
         {
@@ -107,7 +107,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
         public override void SetValue(object val)
         {
-            Value = (ValueType)val;
+            Value = (TValue)val;
         }
 
         public override void ResetState()
@@ -197,7 +197,7 @@ namespace GarreLix.RDB.Data.StackExchange
                         else {
                             if (!IsFixed && TokenStr.Trim() == "")
                             {
-                                if(typeof(ValueType) != typeof(string))
+                                if(typeof(TValue) != typeof(string))
                                 {
                                     Hints = StringResources.NumValNumExtHint;
                                 } else
@@ -360,7 +360,7 @@ namespace GarreLix.RDB.Data.StackExchange
                         nt.Token_ = ValueOptions.OrderByDescending(s => s.Length).Where(s => LexicContext.StartAt(s, pos, InStr)).First();
                         nt.Pos = pos;
                         nt.TokenType = TextToken.Kind.Value;
-                        nt.Attach(t => { Value = default(ValueType); IsValueSet = false; State = TextToken.Kind.Op; Parent_.Entries.Remove(t); RemoveMember(t); 
+                        nt.Attach(t => { Value = default(TValue); IsValueSet = false; State = TextToken.Kind.Op; Parent_.Entries.Remove(t); RemoveMember(t); 
                                             if (Resetter != null && InitState == TextToken.Kind.Value)
                                             {
                                                 Resetter(t);
@@ -369,15 +369,15 @@ namespace GarreLix.RDB.Data.StackExchange
                         Tokens.Add(nt);
                         if (ValParser != null)
                         {
-                            Value = (ValueType)ValParser(nt.Token_);
+                            Value = (TValue)ValParser(nt.Token_);
                         }
-                        else if (typeof(ValueType) == typeof(DateTime))
+                        else if (typeof(TValue) == typeof(DateTime))
                         {
-                            Value = (ValueType)(object)DateTime.Parse(nt.Token_);
+                            Value = (TValue)(object)DateTime.Parse(nt.Token_);
                         }
                         else
                         {
-                            Value = (ValueType)(object)nt.Token_;
+                            Value = (TValue)(object)nt.Token_;
                         }
                         offset += nt.Token_.Length;
                         LexicContext.SkipSpace(pos, InStr, Tokens, BlockMode, ref offset);

@@ -204,7 +204,7 @@ namespace GarreLix.RDB.Data.StackExchange {
             LexicContext.SkipSpace(0, code, null, ref se);
             var st = se;
             int len;
-            var omde = TextToken.EditMode;
+            var oldMode = TextToken.EditMode;
             TextToken.EditMode = TextToken.EditModeType.BlockParsing;
             try {
                 while(st < code.Length && par != null) {
@@ -218,7 +218,7 @@ namespace GarreLix.RDB.Data.StackExchange {
                 if(nds.Count > 0) return nds[nds.Count - 1].ExprNode;
                 return parser;
             } finally {
-                TextToken.EditMode = omde;
+                TextToken.EditMode = oldMode;
             }
         }
 

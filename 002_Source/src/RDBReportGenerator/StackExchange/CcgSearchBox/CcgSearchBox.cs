@@ -340,7 +340,7 @@ namespace GarreLix.RDB.Data.StackExchange
         public static string GetNextToken(int pos, string InStr, int count, ref int offset)
         {
             var cidxs = breakers.OrderBy(s => InStr.IndexOf(s, pos, count)).Where(s => InStr.IndexOf(s, pos, count) != -1).Select(s => InStr.IndexOf(s, pos, count));
-            var sidxs = separators.OrderBy(s => InStr.IndexOf(s, pos, count)).Where(s=> InStr.IndexOf(s, pos, count) != -1).Select(s=> new dg<int, string>(InStr.IndexOf(s, pos, count), s));
+            var sidxs = separators.OrderBy(s => InStr.IndexOf(s, pos, count)).Where(s=> InStr.IndexOf(s, pos, count) != -1).Select(s=> new SeparatorPos<int, string>(InStr.IndexOf(s, pos, count), s));
 
             if (cidxs.Count() == 0 && sidxs.Count() == 0)
             {
@@ -398,7 +398,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 return true;
             }
 
-            var idx = separators.OrderBy(s => value.IndexOf(s, pos)).Where(s => value.IndexOf(s, pos) > pos).Select(s => new di<string, int>(s, value.IndexOf(s, pos)));
+            var idx = separators.OrderBy(s => value.IndexOf(s, pos)).Where(s => value.IndexOf(s, pos) > pos).Select(s => new SeparatorPos<int, string>(value.IndexOf(s, pos), s));
             if (idx.Count() > 0)
             {
                 ibreak = idx.First().idx;

@@ -7,7 +7,7 @@ namespace GarreLix.RDB.Data.StackExchange {
         protected string LeftQuote = "\"";
         protected string RightQuote = "\"";
 
-        private bool IsQutoationMark(char c, bool blend) {
+        private bool IsQuotationMark(char c, bool blend) {
             bool ret;
             if (blend) {
                 ret = c == '"' || c == StringResources.LeftQuoteA[0] || c == StringResources.LeftQuoteB[0];
@@ -27,7 +27,7 @@ namespace GarreLix.RDB.Data.StackExchange {
         }
         protected virtual bool IsQuoteValueEnded(int pos, string str, out int ibreak, out string separator) {
             ibreak = -1;
-            quoted = str != null && str.Length > pos && IsQutoationMark(str[pos], true);
+            quoted = str != null && str.Length > pos && IsQuotationMark(str[pos], true);
             if (!quoted) {
                 quoted = str != null && pos < str.Length - 1 && str[pos] == '@' && str[pos + 1] == '"';
                 if (quoted) { litteral = true; }
@@ -38,7 +38,7 @@ namespace GarreLix.RDB.Data.StackExchange {
             char Escaper = (litteral ? '"' : '\\');
             int offset = (litteral ? 2 : 1);
             for (int i = pos + offset; i < str.Length; i++) {
-                if (IsQutoationMark(str[i], false)) {
+                if (IsQuotationMark(str[i], false)) {
                     int slashtimes = 0;
                     for (int j = 1; j <= i - offset - pos; j++) {
                         if (str[i - j] != Escaper) { break; }
@@ -56,12 +56,12 @@ namespace GarreLix.RDB.Data.StackExchange {
             if (str.Length < 3) { return str; }
             litteral = (str[0] == '@');
             if (litteral) {
-                if (!IsQutoationMark(str[1], true) || !IsQutoationMark(str[str.Length - 1], false)) { return str; }
+                if (!IsQuotationMark(str[1], true) || !IsQuotationMark(str[str.Length - 1], false)) { return str; }
                 str = str.Substring(2, str.Length - 3);
                 return str.Replace("\"\"", "\"");
             }
             else {
-                if (!IsQutoationMark(str[0], true) || !IsQutoationMark(str[str.Length - 1], false)) { return str; }
+                if (!IsQuotationMark(str[0], true) || !IsQuotationMark(str[str.Length - 1], false)) { return str; }
                 str = str.Substring(1, str.Length - 2);
                 return str.Replace("\\\"", "\"").Replace("\\t", "\t").Replace("\\r", "\r").Replace("\\n", "\n");
             }
