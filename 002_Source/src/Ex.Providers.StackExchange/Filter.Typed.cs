@@ -261,7 +261,7 @@ namespace GarreLix.RDB.Data.StackExchange
                             ValueFilter.CompareOp = CompareOp;
                             if(!CompareOp.OP.EndsWith("null"))
                             {
-                                SetToken(opt, this, 6, NextToken);    
+                                SetToken(opt, this, (int)TextToken.Kind.Value, NextToken);    
                             } else
                             {
                                 // Self closing

@@ -270,7 +270,7 @@
                     sqlexpr.CurrentPath = SetRefSrc.GetRefPath("_") + ".";
                     sqlexpr.PathAppended = true;
                     string PostHistoryTypeRefExpr;
-                    _PostHistoryTypeRef.ToSql(cntx, rspecs, sqlexpr, joins, (FilteredEntity as PostHistory) == null ? (PostHistoryType)null : (FilteredEntity as PostHistory).PostHistoryTypeRef, translatestr, out PostHistoryTypeRefExpr);
+                    _PostHistoryTypeRef.ToSql(cntx, rspecs, sqlexpr, joins, FilteredEntity == null ? null : FilteredEntity.PostHistoryTypeRef, translatestr, out PostHistoryTypeRefExpr);
                     expr = translatestr ? String.Format(StringResources.MemberAccessFmt, LexicContext.TranslateResource("PostHistoryTypeRef"), PostHistoryTypeRefExpr) : "";
                     joins.CurrentRef = oldjoin;
                     return;
@@ -324,7 +324,7 @@
                     sqlexpr.CurrentPath = SetRefSrc.GetRefPath("_") + ".";
                     sqlexpr.PathAppended = true;
                     string PostRefExpr;
-                    _PostRef.ToSql(cntx, rspecs, sqlexpr, joins, (FilteredEntity as PostHistory) == null ? (Post)null : (FilteredEntity as PostHistory).PostRef, translatestr, out PostRefExpr);
+                    _PostRef.ToSql(cntx, rspecs, sqlexpr, joins, FilteredEntity == null ? null : FilteredEntity.PostRef, translatestr, out PostRefExpr);
                     expr = translatestr ? String.Format(StringResources.MemberAccessFmt, LexicContext.TranslateResource("PostRef"), PostRefExpr) : "";
                     joins.CurrentRef = oldjoin;
                     return;
@@ -381,7 +381,7 @@
                     sqlexpr.CurrentPath = SetRefSrc.GetRefPath("_") + ".";
                     sqlexpr.PathAppended = true;
                     string UserRefExpr;
-                    _UserRef.ToSql(cntx, rspecs, sqlexpr, joins, (FilteredEntity as PostHistory) == null ? (User)null : (FilteredEntity as PostHistory).UserRef, translatestr, out UserRefExpr);
+                    _UserRef.ToSql(cntx, rspecs, sqlexpr, joins, FilteredEntity == null ? null : FilteredEntity.UserRef, translatestr, out UserRefExpr);
                     expr = translatestr ? String.Format(StringResources.MemberAccessFmt, LexicContext.TranslateResource("UserRef"), UserRefExpr) : "";
                     joins.CurrentRef = oldjoin;
                     return;

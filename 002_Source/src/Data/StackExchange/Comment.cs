@@ -1946,20 +1946,10 @@ namespace GarreLix.RDB.Data.StackExchange
 
         IEnumerable<Comment> prov;
 
-        if (Sorter.Ascending)
-        {
-          if (Source is IQueryable<Comment>)
-            prov = (Source as IQueryable<Comment>).Select(d => d);
-          else
-            prov = Source.Select(d => d);
-        }
+        if (Source is IQueryable<Comment>)
+          prov = (Source as IQueryable<Comment>).Select(d => d);
         else
-        {
-          if (Source is IQueryable<Comment>)
-            prov = (Source as IQueryable<Comment>).Select(d => d);
-          else
-            prov = Source.Select(d => d);
-        }
+          prov = Source.Select(d => d);
 
         SortNode cntxSorter;
         Sorter.Node.Append<Comment>(ref prov, Sorter.Ascending, out cntxSorter, out suc);
@@ -2076,20 +2066,10 @@ namespace GarreLix.RDB.Data.StackExchange
 
         IEnumerable<Comment> prov;
 
-        if (Sorter.Ascending)
-        {
-          if (Source is IQueryable<Comment>)
-            prov = (Source as IQueryable<Comment>).Select(d => d);
-          else
-            prov = Source.Select(d => d);
-        }
+        if (Source is IQueryable<Comment>)
+          prov = (Source as IQueryable<Comment>).Select(d => d);
         else
-        {
-          if (Source is IQueryable<Comment>)
-            prov = (Source as IQueryable<Comment>).Select(d => d);
-          else
-            prov = Source.Select(d => d);
-        }
+          prov = Source.Select(d => d);
 
         SortNode cntxSorter;
         Sorter.Node.Append<Comment>(ref prov, Sorter.Ascending, out cntxSorter, out suc);

@@ -54,14 +54,14 @@ namespace GarreLix.RDB.Data.StackExchange
         {
             StringPredicate pred = new StringPredicate();
             pred.State = TextToken.Kind.Value;
-            pred.ExitState = 100; ;             
+            pred.ExitState = (int)Stage.End;
             pred.Parent_ = this;
 
             if (pred.ParseExpr(pos, InStr, NextToken, out  offset, out Tokens, out failPos))
             {
                 MatchState = pred.MatchState;
                 TermExpr = pred.Value;
-                base.SetToken(Tokens[Tokens.Count - 1], this, 100, NextToken); //done
+                base.SetToken(Tokens[Tokens.Count - 1], this, (int)Stage.End, NextToken); //done
                 return true;
             }
             else 

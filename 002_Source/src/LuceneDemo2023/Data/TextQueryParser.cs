@@ -158,7 +158,7 @@ namespace GarreLix.RDB.Data.StackExchange
                     {
                         string[] temp =SelectedProperties.Contains("*")||SelectedProperties.Contains("$")? new string[0] : PropertyOpts.Where(d => SelectedProperties.Count==0|| !(d == "*" || d == "$")).ToArray();
                         var Opts = temp;
-                        if (Opts.Length <= 0) goto case Stage.End; ;
+                        if (Opts.Length <= 0) goto case Stage.End;
 
                         SortedDictionary<int, string> finds = new SortedDictionary<int, string>();
                         foreach (var item in Opts)
@@ -196,13 +196,13 @@ namespace GarreLix.RDB.Data.StackExchange
 
                             SelectedProperties.Add(last.Value);
 
-                            SetToken(tk, this, 1, NextToken);
+                            SetToken(tk, this, (int)Stage.Term, NextToken);
 
                             return true;
                         }
 
 
-                        MatchState = MatchState = ExprMatchState.NotMatchStop;
+                        MatchState = ExprMatchState.NotMatchStop;
                         failPos = pos;
                         return false;
                     }
@@ -250,13 +250,13 @@ namespace GarreLix.RDB.Data.StackExchange
 
                             LexicContext.SkipSpace(pos, InStr, Tokens, ref offset);
 
-                            SetToken(tk, this, 0, NextToken);
+                            SetToken(tk, this, (int)Stage.Param, NextToken);
 
                             return true;
                         }
 
 
-                        MatchState = MatchState = ExprMatchState.NotMatchStop;
+                        MatchState = ExprMatchState.NotMatchStop;
                         failPos = pos;
                         return false;
                     }

@@ -163,7 +163,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
                         foreach (var t in op)
                         {
-                            var tk = (TextToken)LexicContext.SeedToken.CreateNew();
+                            var tk = LexicContext.SeedToken.CreateNew();
                             tk.Token_ = t.OP;
                             tk.Alias = t.Alias;
                             tk.Pos = pos;
@@ -227,7 +227,7 @@ namespace GarreLix.RDB.Data.StackExchange
                             var last = opredicates.Last();
                             offset = offset + last.Key;
                             Tokens = new List<TextToken>();
-                            var optk = (TextToken)LexicContext.SeedToken.CreateNew();
+                            var optk = LexicContext.SeedToken.CreateNew();
                             optk.Pos = pos;
                             optk.Token_ = last.Value.OP;
                             optk.TokenType = TextToken.Kind.Op;
@@ -249,7 +249,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
                             if (!this.CompareOp.OP.EndsWith("null"))
                             {
-                                this.SetToken(Tokens[0], this, 6, NextToken);
+                                this.SetToken(Tokens[0], this, (int)TextToken.Kind.Value, NextToken);
                             }
                             else
                             {
@@ -259,7 +259,7 @@ namespace GarreLix.RDB.Data.StackExchange
                                 }
                                 else
                                 {
-                                    ((IExpressionNode)Parent_).SetToken(Tokens[0], this, ExitState == -1 ? 1 : ExitState, NextToken);
+                                    Parent_.SetToken(Tokens[0], this, ExitState == -1 ? 1 : ExitState, NextToken);
                                 }
                             }
                             this.MatchState = ExprMatchState.SuccessMatch;
@@ -294,14 +294,14 @@ namespace GarreLix.RDB.Data.StackExchange
                         }
                         else
                         {
-                            this.dtParser.ExitNode = (IExpressionNode)Parent_;
+                            this.dtParser.ExitNode = Parent_;
                         }
                         this.dtParser.ExitState = ExitState == -1 ? 1 : ExitState;
                         this.dtParser.Resetter = this.Resetter;
 
                         this.dtParser.ExprEnterCallback = delegate(object v, bool init, List<TextToken> tks)
                             {
-                                tks[0].ParserState = 6;
+                                tks[0].ParserState = (int)TextToken.Kind.Value;
                                 if (this.InitState == TextToken.Kind.Value && ExprEnterCallback != null)  ExprEnterCallback(v, init, tks);
                             };
                         this.dtParser.ExprSetCallback = delegate(object v, bool init, List<TextToken> tks)

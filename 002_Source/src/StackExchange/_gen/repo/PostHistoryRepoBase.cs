@@ -900,8 +900,7 @@ namespace GarreLix.RDB.Data.StackExchange
                             return null;
                         }
                         steps++;
-                        { var t = Node.CurrThenBy.Provider.Path;
-                          Node.CurrThenBy.Provider.Path = Path + "PostHistoryTypeRef" + "."; }
+                        Node.CurrThenBy.Provider.Path = Path + "PostHistoryTypeRef" + ".";
                         PostHistory item0 = entity;
                         if(cntx != null && item0.PostHistoryTypeRef == null)
                         {
@@ -937,8 +936,7 @@ namespace GarreLix.RDB.Data.StackExchange
                             return null;
                         }
                         steps++;
-                        { var t = Node.CurrThenBy.Provider.Path;
-                          Node.CurrThenBy.Provider.Path = Path + "PostRef" + "."; }
+                        Node.CurrThenBy.Provider.Path = Path + "PostRef" + ".";
                         PostHistory item1 = entity;
                         if(cntx != null && item1.PostRef == null)
                         {
@@ -974,8 +972,7 @@ namespace GarreLix.RDB.Data.StackExchange
                             return null;
                         }
                         steps++;
-                        { var t = Node.CurrThenBy.Provider.Path;
-                          Node.CurrThenBy.Provider.Path = Path + "UserRef" + "."; }
+                        Node.CurrThenBy.Provider.Path = Path + "UserRef" + ".";
                         PostHistory item2 = entity;
                         if(cntx != null)
                         {

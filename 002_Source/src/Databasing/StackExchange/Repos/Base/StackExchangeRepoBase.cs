@@ -77,9 +77,7 @@ namespace GarreLix.RDB.Data.StackExchange
             List<KeyValuePair<string, ClientCallback>> callbacks;
             lock (syncRoot)
             {
-                callbacks = null;
-
-                callbacks = _clientNotifiers.Select((d) => d).ToList();
+                callbacks = _clientNotifiers.ToList();
                 if (callbacks.Count > 0)
                 {
                     NotificationCallbacks notification = new NotificationCallbacks
@@ -123,15 +121,7 @@ namespace GarreLix.RDB.Data.StackExchange
                     if ((callbackInfo.callbacks[i].Value.types == null) || callbackInfo.callbacks[i].Value.types.Contains(callbackInfo.SetType))
                     {
                         string data = null;
-                        if ((callbackInfo.Status & 1) != 0)
-                        {
-                            data = GetEntityData(callbackInfo.SetType, callbackInfo.Entity);
-                        }
-                        else if ((callbackInfo.Status & 2) != 0)
-                        {
-                            data = GetEntityData(callbackInfo.SetType, callbackInfo.Entity);
-                        }
-                        else if ((callbackInfo.Status & 256) != 0)
+                        if ((callbackInfo.Status & ((int)EntityOpStatus.Added | (int)EntityOpStatus.Updated | (int)EntityOpStatus.Deleted)) != 0)
                         {
                             data = GetEntityData(callbackInfo.SetType, callbackInfo.Entity);
                         }

@@ -265,7 +265,7 @@ namespace GarreLix.RDB.Data.StackExchange
                                 LexicContext.SkipSpace(pos, InStr, Tokens, ref offset);
                                 CompareOp = last.Value;
                                 if (!CompareOp.OP.EndsWith("null"))
-                                    SetToken(hittoken, this, 6, NextToken);
+                                    SetToken(hittoken, this, (int)TextToken.Kind.Value, NextToken);
                                 else if (Parent_ is FilterExpr && (Parent_ as FilterExpr).MemberAccess)
                                     (Parent_ as FilterExpr).OutterExpr.SetToken(hittoken, this, ExitState == -1 ? 1 : ExitState, NextToken);
                                 else

@@ -119,7 +119,7 @@ namespace GarreLix.RDB.Data.StackExchange {
             }
         }
         public virtual void ResetState() {
-            StateID = 4;
+            State = TextToken.Kind.Op;
             _contextId = -1;
             _matchState = ExprMatchState.Undefined;
             CurrToken = null;

@@ -38,7 +38,7 @@ namespace GarreLix.RDB.Data.StackExchange
         {
             var sx = new StringPredicate();
             sx.State = TextToken.Kind.Value;
-            sx.ExitState = 100;
+            sx.ExitState = (int)Stage.End;
             sx.Parent_ = this;
 
             if (sx.ParseExpr(pos, InStr, NextToken, out offset, out Tokens, out failPos))
@@ -48,11 +48,11 @@ namespace GarreLix.RDB.Data.StackExchange
                 var key = TermExprList.Where(x => x.Key == "$").Select(x => x.Value).SingleOrDefault();
                 if (key == null)
                 {
-                    SetToken(Tokens[Tokens.Count - 1], this, 2, NextToken);  // max 2 expressions
+                    SetToken(Tokens[Tokens.Count - 1], this, (int)Stage.Op, NextToken);  // max 2 expressions
                 }
                 else
                 {
-                    SetToken(Tokens[Tokens.Count - 1], this, 100, NextToken);
+                    SetToken(Tokens[Tokens.Count - 1], this, (int)Stage.End, NextToken);
                 }
                 return true;
             }

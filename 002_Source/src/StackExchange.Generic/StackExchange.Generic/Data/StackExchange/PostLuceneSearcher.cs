@@ -13,7 +13,6 @@ using Lucene.Net.QueryParsers.Classic;
 using Lucene.Net.Documents;
 using Lucene.Net.Store;
 using System.Runtime.Caching;
-using LF = System.IO.Path;
 
 namespace GarreLix.RDB.Data.StackExchange
 {
@@ -36,7 +35,7 @@ namespace GarreLix.RDB.Data.StackExchange
             get
             {
                 if (_currdir == null)
-                    _currdir = LF.Combine(HostingEnvironment.ApplicationPhysicalPath ?? AppDomain.CurrentDomain.BaseDirectory, "App_Data" + LF.DirectorySeparatorChar + "StackExchange" + LF.DirectorySeparatorChar + "Indices");
+                    _currdir = Path.Combine(HostingEnvironment.ApplicationPhysicalPath ?? AppDomain.CurrentDomain.BaseDirectory, "App_Data" + Path.DirectorySeparatorChar + "StackExchange" + Path.DirectorySeparatorChar + "Indices");
                 return _currdir;
             }
             set
@@ -44,7 +43,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 if (value != _currdir)
                 {
                     _currdir = value;
-                    if (value == null || !System.IO.Directory.Exists(LF.Combine(_currdir, subdir)))
+                    if (value == null || !System.IO.Directory.Exists(Path.Combine(_currdir, subdir)))
                     {
                         if (IReader != null)
                         {
@@ -189,7 +188,7 @@ namespace GarreLix.RDB.Data.StackExchange
         {
             var config = new IndexWriterConfig(Lucene.Net.Util.LuceneVersion.LUCENE_48, new StandardAnalyzer(Lucene.Net.Util.LuceneVersion.LUCENE_48));
             config.OpenMode = recreate ? OpenMode.CREATE : OpenMode.CREATE_OR_APPEND;
-            using (var dir = FSDirectory.Open(new DirectoryInfo(LF.Combine(CurrIndexDir, subdir))))
+            using (var dir = FSDirectory.Open(new DirectoryInfo(Path.Combine(CurrIndexDir, subdir))))
             using (var writer = new IndexWriter(dir, config))
             {
                 foreach (var e in posts)
@@ -227,14 +226,14 @@ namespace GarreLix.RDB.Data.StackExchange
         {
             if (IReader == null || indexerclosed)
             {
-                if (System.IO.Directory.Exists(LF.Combine(CurrIndexDir, subdir)))
+                if (System.IO.Directory.Exists(Path.Combine(CurrIndexDir, subdir)))
                 {
                     if (IReader != null) { IReader.Dispose(); }
                     if (indexerclosed)
                     {
                         try
                         {
-                            var dir = FSDirectory.Open(new DirectoryInfo(LF.Combine(CurrIndexDir, subdir)));
+                            var dir = FSDirectory.Open(new DirectoryInfo(Path.Combine(CurrIndexDir, subdir)));
                             IReader = DirectoryReader.Open(dir);
                             searcher = new IndexSearcher(IReader);
                             qparser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, new string[] { "Title", "Body", "Tags" }, new StandardAnalyzer(Lucene.Net.Util.LuceneVersion.LUCENE_48));

@@ -6,7 +6,6 @@ namespace GarreLix.RDB.Data.StackExchange
 	using System.Collections;
 	using System.Collections.Generic;
 	using System.Reflection;
-	using STNS = System.Linq.Expressions.Expression;
 	
 	public class PostFilter : FilterExpr 
 	{
@@ -449,11 +448,11 @@ namespace GarreLix.RDB.Data.StackExchange
 		{
 			if(this._UpperRef != null)
 		    {
-					if(p != null){	p = STNS.PropertyOrField(p, "UpperRef");	}
+					if(p != null){	p = Expression.PropertyOrField(p, "UpperRef");	}
 					
-		    	    BinaryExpression be2200 = STNS.NotEqual((Expression)STNS.PropertyOrField(d,"UpperRef"), (Expression)STNS.Constant(null));
-					Expression nextexpr = this._UpperRef.Output((Expression)STNS.PropertyOrField(d,"UpperRef"),p,translatestr,out strexpr);
-					BinaryExpression ChainExpr = STNS.AndAlso(be2200, nextexpr);
+		    	    BinaryExpression be2200 = Expression.NotEqual((Expression)Expression.PropertyOrField(d,"UpperRef"), (Expression)Expression.Constant(null));
+					Expression nextexpr = this._UpperRef.Output((Expression)Expression.PropertyOrField(d,"UpperRef"),p,translatestr,out strexpr);
+					BinaryExpression ChainExpr = Expression.AndAlso(be2200, nextexpr);
 					strexpr = translatestr ? string.Format(Resources.StringResources.MemberAccessFmt,LexicContext.TranslateResource("UpperRef",null),strexpr) : "";
 
 					return ChainExpr;
@@ -462,9 +461,9 @@ namespace GarreLix.RDB.Data.StackExchange
 			
 			if(this._PostTypeRef != null)
 		    {
-					if(p != null){	p = STNS.PropertyOrField(p, "PostTypeRef");	}
+					if(p != null){	p = Expression.PropertyOrField(p, "PostTypeRef");	}
 					
-					Expression nextexpr = this._PostTypeRef.Output((Expression)STNS.PropertyOrField(d,"PostTypeRef"),p,translatestr,out strexpr);
+					Expression nextexpr = this._PostTypeRef.Output((Expression)Expression.PropertyOrField(d,"PostTypeRef"),p,translatestr,out strexpr);
 					strexpr = translatestr ? string.Format(Resources.StringResources.MemberAccessFmt,LexicContext.TranslateResource("PostTypeRef",null),strexpr) : "";
 					return nextexpr;
 			}
@@ -472,11 +471,11 @@ namespace GarreLix.RDB.Data.StackExchange
 			
 			if(this._User_LastEditorUserId != null)
 		    {
-					if(p != null){	p = STNS.PropertyOrField(p, "User_LastEditorUserId");	}
+					if(p != null){	p = Expression.PropertyOrField(p, "User_LastEditorUserId");	}
 					
-		    	    BinaryExpression be2203 = STNS.NotEqual((Expression)STNS.PropertyOrField(d,"User_LastEditorUserId"), (Expression)STNS.Constant(null));
-					Expression nextexpr = this._User_LastEditorUserId.Output((Expression)STNS.PropertyOrField(d,"User_LastEditorUserId"),p,translatestr,out strexpr);
-					BinaryExpression ChainExpr = STNS.AndAlso(be2203, nextexpr);
+		    	    BinaryExpression be2203 = Expression.NotEqual((Expression)Expression.PropertyOrField(d,"User_LastEditorUserId"), (Expression)Expression.Constant(null));
+					Expression nextexpr = this._User_LastEditorUserId.Output((Expression)Expression.PropertyOrField(d,"User_LastEditorUserId"),p,translatestr,out strexpr);
+					BinaryExpression ChainExpr = Expression.AndAlso(be2203, nextexpr);
 					strexpr = translatestr ? string.Format(Resources.StringResources.MemberAccessFmt,LexicContext.TranslateResource("User_LastEditorUserId",null),strexpr) : "";
 
 					return ChainExpr;
@@ -485,11 +484,11 @@ namespace GarreLix.RDB.Data.StackExchange
 			
 			if(this._User_OwnerUserId != null)
 		    {
-					if(p != null){	p = STNS.PropertyOrField(p, "User_OwnerUserId");	}
+					if(p != null){	p = Expression.PropertyOrField(p, "User_OwnerUserId");	}
 					
-		    	    BinaryExpression be2206 = STNS.NotEqual((Expression)STNS.PropertyOrField(d,"User_OwnerUserId"), (Expression)STNS.Constant(null));
-					Expression nextexpr = this._User_OwnerUserId.Output((Expression)STNS.PropertyOrField(d,"User_OwnerUserId"),p,translatestr,out strexpr);
-					BinaryExpression ChainExpr = STNS.AndAlso(be2206, nextexpr);
+		    	    BinaryExpression be2206 = Expression.NotEqual((Expression)Expression.PropertyOrField(d,"User_OwnerUserId"), (Expression)Expression.Constant(null));
+					Expression nextexpr = this._User_OwnerUserId.Output((Expression)Expression.PropertyOrField(d,"User_OwnerUserId"),p,translatestr,out strexpr);
+					BinaryExpression ChainExpr = Expression.AndAlso(be2206, nextexpr);
 					strexpr = translatestr ? string.Format(Resources.StringResources.MemberAccessFmt,LexicContext.TranslateResource("User_OwnerUserId",null),strexpr) : "";
 
 					return ChainExpr;
@@ -498,13 +497,13 @@ namespace GarreLix.RDB.Data.StackExchange
 			
 			if(this._Comment != null)
 			{
-				if(p != null){	p = STNS.PropertyOrField(p,"CommentEnum");	}
-				MemberExpression mbe2212 = STNS.PropertyOrField(d, "CommentEnum");
+				if(p != null){	p = Expression.PropertyOrField(p,"CommentEnum");	}
+				MemberExpression mbe2212 = Expression.PropertyOrField(d, "CommentEnum");
 				bool isqr2212 = mbe2212.Type.GetInterfaces().Where((Type t) => t.Name == "IQueryable").Any();
 					{
-					    var x = STNS.Parameter(typeof(Comment), "x");
+					    var x = Expression.Parameter(typeof(Comment), "x");
 						Expression exin2212 = this._Comment.Output(x, null, translatestr, out strexpr);
-						Expression<Func<Comment, bool>> exout2212 = STNS.Lambda<Func<Comment, bool>>(exin2212, new ParameterExpression[] {x});
+						Expression<Func<Comment, bool>> exout2212 = Expression.Lambda<Func<Comment, bool>>(exin2212, new ParameterExpression[] {x});
 						Expression p2212 = p == null ? (Expression)mbe2212 : (Expression)p;
 						MethodInfo mi2212;
 						if(!isqr2212)
@@ -539,13 +538,13 @@ namespace GarreLix.RDB.Data.StackExchange
 			
 			if(this._PostHistory != null)
 			{
-				if(p != null){	p = STNS.PropertyOrField(p,"PostHistoryEnum");	}
-				MemberExpression mbe2215 = STNS.PropertyOrField(d, "PostHistoryEnum");
+				if(p != null){	p = Expression.PropertyOrField(p,"PostHistoryEnum");	}
+				MemberExpression mbe2215 = Expression.PropertyOrField(d, "PostHistoryEnum");
 				bool isqr2215 = mbe2215.Type.GetInterfaces().Where((Type t) => t.Name == "IQueryable").Any();
 					{
-					    var x = STNS.Parameter(typeof(PostHistory), "x");
+					    var x = Expression.Parameter(typeof(PostHistory), "x");
 						Expression exin2215 = this._PostHistory.Output(x, null, translatestr, out strexpr);
-						Expression<Func<PostHistory, bool>> exout2215 = STNS.Lambda<Func<PostHistory, bool>>(exin2215, new ParameterExpression[] {x});
+						Expression<Func<PostHistory, bool>> exout2215 = Expression.Lambda<Func<PostHistory, bool>>(exin2215, new ParameterExpression[] {x});
 						Expression p2215 = p == null ? (Expression)mbe2215 : (Expression)p;
 						MethodInfo mi2215;
 						if(!isqr2215)
@@ -580,13 +579,13 @@ namespace GarreLix.RDB.Data.StackExchange
 			
 			if(this._Post != null)
 			{
-				if(p != null){	p = STNS.PropertyOrField(p,"PostEnum");	}
-				MemberExpression mbe2218 = STNS.PropertyOrField(d, "PostEnum");
+				if(p != null){	p = Expression.PropertyOrField(p,"PostEnum");	}
+				MemberExpression mbe2218 = Expression.PropertyOrField(d, "PostEnum");
 				bool isqr2218 = mbe2218.Type.GetInterfaces().Where((Type t) => t.Name == "IQueryable").Any();
 					{
-					    var x = STNS.Parameter(typeof(Post), "x");
+					    var x = Expression.Parameter(typeof(Post), "x");
 						Expression exin2218 = this._Post.Output(x, null, translatestr, out strexpr);
-						Expression<Func<Post, bool>> exout2218 = STNS.Lambda<Func<Post, bool>>(exin2218, new ParameterExpression[] {x});
+						Expression<Func<Post, bool>> exout2218 = Expression.Lambda<Func<Post, bool>>(exin2218, new ParameterExpression[] {x});
 						Expression p2218 = p == null ? (Expression)mbe2218 : (Expression)p;
 						MethodInfo mi2218;
 						if(!isqr2218)
@@ -621,13 +620,13 @@ namespace GarreLix.RDB.Data.StackExchange
 			
 			if(this._PostTag != null)
 			{
-				if(p != null){	p = STNS.PropertyOrField(p,"PostTagEnum");	}
-				MemberExpression mbe2221 = STNS.PropertyOrField(d, "PostTagEnum");
+				if(p != null){	p = Expression.PropertyOrField(p,"PostTagEnum");	}
+				MemberExpression mbe2221 = Expression.PropertyOrField(d, "PostTagEnum");
 				bool isqr2221 = mbe2221.Type.GetInterfaces().Where((Type t) => t.Name == "IQueryable").Any();
 					{
-					    var x = STNS.Parameter(typeof(PostTag), "x");
+					    var x = Expression.Parameter(typeof(PostTag), "x");
 						Expression exin2221 = this._PostTag.Output(x, null, translatestr, out strexpr);
-						Expression<Func<PostTag, bool>> exout2221 = STNS.Lambda<Func<PostTag, bool>>(exin2221, new ParameterExpression[] {x});
+						Expression<Func<PostTag, bool>> exout2221 = Expression.Lambda<Func<PostTag, bool>>(exin2221, new ParameterExpression[] {x});
 						Expression p2221 = p == null ? (Expression)mbe2221 : (Expression)p;
 						MethodInfo mi2221;
 						if(!isqr2221)
@@ -662,13 +661,13 @@ namespace GarreLix.RDB.Data.StackExchange
 			
 			if(this._Vote != null)
 			{
-				if(p != null){	p = STNS.PropertyOrField(p,"VoteEnum");	}
-				MemberExpression mbe2224 = STNS.PropertyOrField(d, "VoteEnum");
+				if(p != null){	p = Expression.PropertyOrField(p,"VoteEnum");	}
+				MemberExpression mbe2224 = Expression.PropertyOrField(d, "VoteEnum");
 				bool isqr2224 = mbe2224.Type.GetInterfaces().Where((Type t) => t.Name == "IQueryable").Any();
 					{
-					    var x = STNS.Parameter(typeof(Vote), "x");
+					    var x = Expression.Parameter(typeof(Vote), "x");
 						Expression exin2224 = this._Vote.Output(x, null, translatestr, out strexpr);
-						Expression<Func<Vote, bool>> exout2224 = STNS.Lambda<Func<Vote, bool>>(exin2224, new ParameterExpression[] {x});
+						Expression<Func<Vote, bool>> exout2224 = Expression.Lambda<Func<Vote, bool>>(exin2224, new ParameterExpression[] {x});
 						Expression p2224 = p == null ? (Expression)mbe2224 : (Expression)p;
 						MethodInfo mi2224;
 						if(!isqr2224)
@@ -1587,7 +1586,7 @@ namespace GarreLix.RDB.Data.StackExchange
 		                    offset += op.Key;
 		                    LexicContext.SkipSpace(pos, InStr, Tokens, ref offset);
 		                    CompareOp = op.Value;
-		                    SetToken(token, this, 6, NextToken);
+		                    SetToken(token, this, (int)TextToken.Kind.Value, NextToken);
 		                    this.MatchState = ExprMatchState.SuccessMatch;
 		                    return true;
 		                }
@@ -1983,17 +1982,17 @@ namespace GarreLix.RDB.Data.StackExchange
 		
 		    public override Expression Output(Expression d, Expression p, bool translatestr, out string strexpr)
 		    {
-		        MembExpr = STNS.PropertyOrField(d, PropertyName_);
-		        var indexer = STNS.Constant(this.TextIndexProvider, typeof(PostRepoBase.ITextIndexProvider));
+		        MembExpr = Expression.PropertyOrField(d, PropertyName_);
+		        var indexer = Expression.Constant(this.TextIndexProvider, typeof(PostRepoBase.ITextIndexProvider));
 		        switch(CurrLimit.OP)
 		        {
 		            case "take max":
 		                {
 		                    var sinfo = typeof(PostRepoBase.ITextIndexProvider).GetMethod("SearchAll");
 		                    var cinfo = sinfo.ReturnType.GetMethod("Contains", new Type[] { MemberType });
-		                    var cntxt = STNS.Constant(new CallContext());
-		                    var caller = STNS.Call(indexer, sinfo, new Expression[] { cntxt, dtParser.Output(d, p, translatestr,out strexpr) });
-		                    var chker = STNS.Call(caller, cinfo, new Expression[] { MembExpr });
+		                    var cntxt = Expression.Constant(new CallContext());
+		                    var caller = Expression.Call(indexer, sinfo, new Expression[] { cntxt, dtParser.Output(d, p, translatestr,out strexpr) });
+		                    var chker = Expression.Call(caller, cinfo, new Expression[] { MembExpr });
 		                    strexpr = translatestr ? string.Format(this.CompareOp.Format, LexicContext.TranslateResource(this.DisplayName_,null), string.Format(this.Value.Format,strexpr)) : "";
 		                    return chker;
 		                }
@@ -2001,10 +2000,10 @@ namespace GarreLix.RDB.Data.StackExchange
 		                {
 		                    var sinfo = typeof(PostRepoBase.ITextIndexProvider).GetMethod("SearchFirst");
 		                    var cinfo = sinfo.ReturnType.GetMethod("Contains", new Type[] { MemberType });
-		                    var cntxt = STNS.Constant(new CallContext());
-		                    var lmt = STNS.Constant(int.Parse(this.LimitValue));
-		                    var caller = STNS.Call(indexer, sinfo, new Expression[] { cntxt, dtParser.Output(d, p, translatestr, out strexpr), lmt });
-		                    var chker = STNS.Call(caller, cinfo, new Expression[] { MembExpr });
+		                    var cntxt = Expression.Constant(new CallContext());
+		                    var lmt = Expression.Constant(int.Parse(this.LimitValue));
+		                    var caller = Expression.Call(indexer, sinfo, new Expression[] { cntxt, dtParser.Output(d, p, translatestr, out strexpr), lmt });
+		                    var chker = Expression.Call(caller, cinfo, new Expression[] { MembExpr });
 		                    strexpr = translatestr ? string.Format(this.CurrLimit.Format, string.Format(this.CompareOp.Format, LexicContext.TranslateResource(this.DisplayName_,null), string.Format(this.Value.Format,strexpr)),lmt) : "";
 		                    return chker;
 		                }
@@ -2012,11 +2011,11 @@ namespace GarreLix.RDB.Data.StackExchange
 		                {
 		                    var sinfo = typeof(PostRepoBase.ITextIndexProvider).GetMethod("SearchBlock");
 		                    var cinfo = sinfo.ReturnType.GetMethod("Contains", new Type[] { MemberType });
-		                    var cntxt = STNS.Constant(new CallContext());
-		                    var lmt = STNS.Constant(int.Parse(this.LimitValue) - 1);
-		                    var sz = STNS.Constant(int.Parse(this.SizeValue));
-		                    var caller = STNS.Call(indexer, sinfo, new Expression[] { cntxt, dtParser.Output(d, p, translatestr, out strexpr), lmt, sz });
-		                    var chker = STNS.Call(caller, cinfo, new Expression[] { MembExpr });
+		                    var cntxt = Expression.Constant(new CallContext());
+		                    var lmt = Expression.Constant(int.Parse(this.LimitValue) - 1);
+		                    var sz = Expression.Constant(int.Parse(this.SizeValue));
+		                    var caller = Expression.Call(indexer, sinfo, new Expression[] { cntxt, dtParser.Output(d, p, translatestr, out strexpr), lmt, sz });
+		                    var chker = Expression.Call(caller, cinfo, new Expression[] { MembExpr });
 		                    strexpr = translatestr ? string.Format(this.CurrLimit.Format, string.Format(this.CompareOp.Format, LexicContext.TranslateResource(this.DisplayName_,null), string.Format(this.Value.Format,strexpr)), LimitValue) : "";
 		                    strexpr = translatestr ? string.Format(this.CurrPageSize.Format, strexpr, SizeValue) : "";
 		                    return chker;

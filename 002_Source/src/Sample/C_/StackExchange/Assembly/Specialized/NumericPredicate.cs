@@ -14,7 +14,6 @@ using System.Security.Cryptography;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
-using CacheDataDelegate = System.Object;
 using System.Text.RegularExpressions;
 
 
@@ -234,7 +233,7 @@ namespace GarreLix.RDB.Data.StackExchange
                         }
                         else
                         {
-                            SetToken(tk, this, 6, NextToken);
+                            SetToken(tk, this, (int)TextToken.Kind.Value, NextToken);
                         }
                         MatchState = ExprMatchState.SuccessMatch;
 
