@@ -77,6 +77,7 @@ namespace BackEnd.Tests
             var svc = new PostService();
             var set = new PostSet();
             Assert.Equal(new[] { 2, 3 }, Ids(svc.QueryDatabase(Direct(), set, Q("PostTypeRef.Name == \"Answer\" && UpperRef.ViewCount > 30", "Id"))));
+            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, Ids(svc.QueryDatabase(Direct(), set, Q(null, "Id", "ASC"))));
             var limited = svc.QueryDatabaseLimited(Direct(), set, Q("Title contains \"JSON\" || CreationDate > 2019-03-15 00:00:00 Utc", "Id", "desc"), 2);
             Assert.Equal(new[] { 5, 4 }, Ids(limited));
             Assert.Equal(2, svc.QueryEntityCount(Direct(), set, Q("Score >= 1 && PostTypeId == 2", "Id")));

@@ -146,7 +146,7 @@ else
 {
 if (sorters[i].TkName.ToLower() == "asc" || sorters[i].TkName.ToLower() == "desc")
 {
-    rslt.CurrDir = (sorters[i].TkName == "asc" ? rslt.Directions[0] : rslt.Directions[1]);
+    rslt.CurrDir = (sorters[i].TkName.ToLower() == "asc" ? rslt.Directions[0] : rslt.Directions[1]);
     IsDir = true;
 }
 else

@@ -1487,7 +1487,7 @@ namespace  GarreLix.RDB.Data.StackExchange
 					lead = next;
 				}else if(sorters[i].TkName.ToLower() == "asc" || sorters[i].TkName.ToLower() == "desc")
 				{
-					next.CurrDir = sorters[i].TkName == "asc"?  next.Directions[0] : next.Directions[1];
+					next.CurrDir = sorters[i].TkName.ToLower() == "asc"?  next.Directions[0] : next.Directions[1];
 					IsDir = true;
 				}else
 				{

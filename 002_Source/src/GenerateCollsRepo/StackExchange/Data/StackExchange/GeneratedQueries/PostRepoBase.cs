@@ -278,7 +278,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 else if (sorters[i].TkName.ToLower() == "asc" || sorters[i].TkName.ToLower() == "desc")
                 {
                     if (next != null)
-                        next.CurrDir = sorters[i].TkName == "asc" ? next.Directions[0] : next.Directions[1];
+                        next.CurrDir = sorters[i].TkName.ToLower() == "asc" ? next.Directions[0] : next.Directions[1];
                     IsDir = true;
                     continue;
                 }

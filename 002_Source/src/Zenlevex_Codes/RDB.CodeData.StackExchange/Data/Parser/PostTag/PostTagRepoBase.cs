@@ -1058,7 +1058,7 @@ namespace GarreLix.RDB.Data.StackExchange {
 				else {
 					if (sorters[i].TkName.ToLower() == "asc" || sorters[i].TkName.ToLower() == "desc")
 					{
-						 curr.CurrDir = sorters [i].TkName == "asc" ? curr.Directions [0] : curr.Directions [1];
+						 curr.CurrDir = sorters [i].TkName.ToLower() == "asc" ? curr.Directions [0] : curr.Directions [1];
                     	 IsDir = true;
 					}
 					else {
