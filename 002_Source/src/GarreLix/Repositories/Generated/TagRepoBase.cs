@@ -124,19 +124,19 @@ namespace GarreLix.RDB.Data.StackExchange {
         }
 
         public static TokenOptions NextSorters (List<QToken> sorters) {
-            SortToken lead, curr;
+            SortToken curr, lead;
             bool IsDir;
-            lead = _buildSorter (sorters, out IsDir, out curr);
+            curr = _buildSorter (sorters, out IsDir, out lead);
             bool entityaccess = false;
 
-            var tks = lead == null ? GetSortOptions () : lead.ThenBys.AsEnumerable();
-            entityaccess = lead == null ? false : lead.IsEntityAccess;
+            var tks = curr == null ? GetSortOptions () : curr.ThenBys.AsEnumerable();
+            entityaccess = curr == null ? false : curr.IsEntityAccess;
 
             TokenOptions opts = new TokenOptions ();
             opts.Hint = "";
             opts.CanBeClosed = false;
             opts.Options = new List<QToken> ();
-            if (lead == null || IsDir || lead.IsEntityAccess) {
+            if (curr == null || IsDir || curr.IsEntityAccess) {
                 foreach (SortToken st in tks) {
                     if (entityaccess && st.Node is CurrTableSortBase)
                         continue;
@@ -149,8 +149,8 @@ namespace GarreLix.RDB.Data.StackExchange {
                     t.IsEntityAccess = st.IsEntityAccess;
                     opts.Options.Add (t);
                 }
-                if (curr != null) {
-                    opts.CurrentExpr = curr.SortExprCode;
+                if (lead != null) {
+                    opts.CurrentExpr = lead.SortExprCode;
                     opts.CanBeClosed = true;
                 }
             } else {
