@@ -325,15 +325,13 @@ if (Node.CurrThenBy == null)
    return null;
 }
 			steps++;
-String p = Node.CurrThenBy.Provider.Path;
                         Node.CurrThenBy.Provider.Path = Path + "PostRef.";
        
-             Vote entity25 = entity;
 
-            if (cntx != null && entity25.PostRef == null)
+            if (cntx != null && entity.PostRef == null)
             {
-                VoteRepoBase repo30 = (cntx.CurrentDBContext as StackExchangeRepoBase).CreateVoteRepo();
-                entity25.PostRef = repo30.LoadUpperPostRef(cntx, entity25);
+                VoteRepoBase repo = (cntx.CurrentDBContext as StackExchangeRepoBase).CreateVoteRepo();
+                entity.PostRef = repo.LoadUpperPostRef(cntx, entity);
             }
 
 if (Prefix == true)
@@ -361,21 +359,19 @@ if (Node.CurrThenBy == null)
    return null;
 }
 			steps++;
-p = Node.CurrThenBy.Provider.Path;
                         Node.CurrThenBy.Provider.Path = Path + "UserRef.";
        
-             Vote entity118 = entity;
 
             if (cntx != null)
             {
-                if (entity118.UserId.HasValue == true && entity118.UserRef == null)
+                if (entity.UserId.HasValue == true && entity.UserRef == null)
                 {
-                    VoteRepoBase repo123 = (cntx.CurrentDBContext as StackExchangeRepoBase).CreateVoteRepo();
-                    entity118.UserRef = repo123.LoadUpperUserRef(cntx, entity118);
+                    VoteRepoBase repo = (cntx.CurrentDBContext as StackExchangeRepoBase).CreateVoteRepo();
+                    entity.UserRef = repo.LoadUpperUserRef(cntx, entity);
                 }
             }
 
-if (entity118.UserRef == null)
+if (entity.UserRef == null)
 {
 term = false;
 mdn = "null"; 
@@ -410,15 +406,13 @@ if (Node.CurrThenBy == null)
    return null;
 }
 			steps++;
-p = Node.CurrThenBy.Provider.Path;
                         Node.CurrThenBy.Provider.Path = Path + "VoteTypeRef.";
        
-             Vote entity200 = entity;
 
-            if (cntx != null && entity200.VoteTypeRef == null)
+            if (cntx != null && entity.VoteTypeRef == null)
             {
-                VoteRepoBase repo205 = (cntx.CurrentDBContext as StackExchangeRepoBase).CreateVoteRepo();
-                entity200.VoteTypeRef = repo205.LoadUpperVoteTypeRef(cntx, entity200);
+                VoteRepoBase repo = (cntx.CurrentDBContext as StackExchangeRepoBase).CreateVoteRepo();
+                entity.VoteTypeRef = repo.LoadUpperVoteTypeRef(cntx, entity);
             }
 
 if (Prefix == true)
