@@ -244,6 +244,15 @@ namespace BackEnd.Tests
             Assert.Equal(5, answers[0]);
         }
 
+        // mended: PostType answered Updated for an unchanged save
+        [Fact]
+        public void PostTypeSaveKeepsItemsAndKeys()
+        {
+            Fixture.LoadSample();
+            var svc = new PostTypeService();
+            Assert.Equal(1024, svc.AddOrUpdateEntities(Direct(), new PostTypeSet(), new[] { new PostType { Id = 2, Name = "Answer" } }).ChangedEntities.Single().OpStatus);
+        }
+
         // mended: the last page of a Post page block ended at the wrong item (index (i + 1) * take - 1)
         [Fact]
         public void PostPageBlockLastPageEndsAtLastItem()

@@ -107,9 +107,9 @@ namespace GarreLix.RDB.Data.StackExchange.Memory {
             }
             else //existing record found with matching keys
             {
-                bool recordequal = false; 
+                bool doUpdate = false;
  
-                if( entity.IsPersisted || cntx.OverrideExisting || !recordequal)
+                if( entity.IsPersisted || cntx.OverrideExisting || !doUpdate)
                 {
                     
                     //find and update the existing element
@@ -123,7 +123,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory {
                                 entity.Id = existing_post_type.Id; 
                                 addupResult.OpStatus |= 8;
                             }
-                            if (!recordequal)
+                            if (doUpdate)
                             {
                                 DataList[i] = entity;
                                 
