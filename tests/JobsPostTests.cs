@@ -244,13 +244,15 @@ namespace BackEnd.Tests
             Assert.Equal(5, answers[0]);
         }
 
-        // mended: PostType answered Updated for an unchanged save
+        // mended: PostType answered Updated for an unchanged save, and stored a renamed type beside the old one under its Id
         [Fact]
         public void PostTypeSaveKeepsItemsAndKeys()
         {
             Fixture.LoadSample();
             var svc = new PostTypeService();
             Assert.Equal(1024, svc.AddOrUpdateEntities(Direct(), new PostTypeSet(), new[] { new PostType { Id = 2, Name = "Answer" } }).ChangedEntities.Single().OpStatus);
+            Assert.Equal("Exception\r\nOverwriting existing entity is not allowed\r\n", Error(() => svc.AddOrUpdateEntities(Direct(), new PostTypeSet(), new[] { new PostType { Id = 2, Name = "Answers" } })));
+            Assert.Equal("Answer", svc.LoadEntityByKey(Direct(), 2).Name);
         }
 
         // mended: the last page of a Post page block ended at the wrong item (index (i + 1) * take - 1)

@@ -66,6 +66,13 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 			VoteType existingitem = DataList.Where(d1 => d1.Name == entity.Name).SingleOrDefault();
 			if (existingitem == null)
 			{
+				if (DataList.Any(d1 => d1.Id == entity.Id))
+				{
+					if (!cntx.IgnoreInvalideItems)
+						throw new System.Exception("Overwriting existing entity is not allowed");
+					res.OpStatus = res.OpStatus | RepoOperationStatus.Ignored;
+					return res;
+				}
 				DataList.Add(entity);
 				res.OpStatus = res.OpStatus | RepoOperationStatus.Inserted;
 				RDBContext.OnEntityUpdated(EntitySetType.VoteType, res.OpStatus, entity);

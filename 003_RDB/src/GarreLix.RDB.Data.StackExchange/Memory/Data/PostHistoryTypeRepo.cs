@@ -78,7 +78,13 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 			var existing = DataList.Where(d => d.Name == @entity.Name).SingleOrDefault();
 			if (existing == null)
 			{
-					   
+				if (DataList.Any(d => d.Id == @entity.Id))
+				{
+					if (!cntx.IgnoreInvalideItems)
+						throw new Exception("Overwriting existing entity is not allowed");
+					result.OpStatus |= OperationResult.Invalid;
+					return result;
+				}
 				DataList.Add(@entity);
 				result.OpStatus |= OperationResult.Created;
 				RDBContext.OnEntityUpdated(EntitySetType.PostHistoryType, result.OpStatus, (IDbEntity) entity);

@@ -101,6 +101,13 @@ namespace GarreLix.RDB.Data.StackExchange.Memory {
 
             if (existing_post_type == null)
             {
+                if (DataList.Any(d => d.Id == entity.Id))
+                {
+                    if (!cntx.IgnoreInvalideItems)
+                        throw new Exception("Overwriting existing entity is not allowed");
+                    addupResult.OpStatus |= 4;
+                    return addupResult;
+                }
                 DataList.Add(entity);
                 addupResult.OpStatus |= 1;
                 this.RDBContext.OnEntityUpdated(EntitySetType.PostType,addupResult.OpStatus, entity);                    
