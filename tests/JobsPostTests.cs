@@ -163,6 +163,7 @@ namespace BackEnd.Tests
             var full = svc.LoadEntityFullHierarchyRecurs(Direct(), svc.LoadEntityByKey(Direct(), 2));
             Assert.Equal(1, full.DataBehind.Id);
             Assert.Equal(new[] { 2, 3 }, full.ChildEntities.Select(c => c.DataBehind.Id));
+            Assert.All(full.ChildEntities, c => Assert.False(c.ChildExists));
         }
 
         [Fact]

@@ -981,8 +981,8 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 					var l_es = es.ToArray();
 					cn.ChildExists = l_es.Length > 0;
 					if(cn.ChildExists) {
-						cn.ChildEntities.AddRange(l_es);
 						if(known_cn==null){
+							cn.ChildEntities.AddRange(l_es);
 							procChilds(cntx, l_es, null);
 						}else{
 							var l_es2 = new List<EntityAbs<Post>>();
@@ -993,6 +993,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 									l_es2.Add(d);
 								}
 							}
+							cn.ChildEntities.AddRange(l_es2);
 							procChilds(cntx, l_es2.ToArray(), null);
 						}
 					}
@@ -1011,9 +1012,9 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 						var l_es = es.ToArray();
 						cn.ChildExists = l_es.Length > 0;
 						if(cn.ChildExists) {
-							cn.ChildEntities.AddRange(l_es);
 							cn.IsChildsLoaded = true;
 							if(known_cn==null){
+								cn.ChildEntities.AddRange(l_es);
 								procSomeChilds(cntx, l_es, null, maxlev, lev + 1);
 							}else{
 								var l_es2 = new List<EntityAbs<Post>>();
@@ -1024,6 +1025,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 										l_es2.Add(d);
 									}
 								}
+								cn.ChildEntities.AddRange(l_es2);
 								procSomeChilds(cntx, l_es2.ToArray(), null, maxlev, lev+1);
 							}
 						}
