@@ -137,6 +137,8 @@ namespace BackEnd.Tests
             var graph = pt.LoadEntityGraphRecurs(Fixture.Cntx(), 2, null, null);
             Assert.Equal(new[] { "2:1", "4:2" }, graph.ChangedPostHistorys.Select(d => d.Id + ":" + d.PostRef.Id));
             Assert.Null(pt.LoadEntityGraphRecurs(Fixture.Cntx(), 2, new[] { EntitySetType.PostHistory }, null).ChangedPostHistorys);
+            pt.LoadEntityGraphRecurs(Direct(), 2, null, new[] { new EntitySetRelation { SetType = EntitySetType.Post } });
+            Assert.All(pt.LoadEntityGraphRecurs(Direct(), 2, null, null).ChangedPostHistorys, d => Assert.Null(d.PostRef.ChangedComments));
             // drilling from a post history's post into the post's own children, votes left out
             var drill = ph.LoadEntityGraphRecurs(Fixture.Cntx(), 5, null, new[] { new EntitySetRelation { SetType = EntitySetType.Post, RelatedSets = new[] { EntitySetType.Vote } } });
             Assert.Equal(new[] { 2 }, Ids(drill.PostRef.ChangedComments, d => d.Id));

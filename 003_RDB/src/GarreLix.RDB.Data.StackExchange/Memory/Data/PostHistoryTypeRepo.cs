@@ -228,7 +228,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 		public void RepoLoadDependentsRecurs (CallContext cntx, PostHistoryType entity, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets)
 		{
 			if (excludedSets == null || !excludedSets.Contains(EntitySetType.PostHistory)) {
-				var childList = RepoQueryLowerPostHistorys (cntx, entity, null).ToArray ();
+				var childList = RepoQueryAllLowerPostHistorys (cntx, entity, null).ToArray ();
 				var repo = new PostHistoryRepo ();
 				List<EntitySetType> _excludes;
 				foreach (var item in childList) {
