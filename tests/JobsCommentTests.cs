@@ -139,6 +139,7 @@ namespace BackEnd.Tests
             Assert.Null(pt.LoadEntityGraphRecurs(Fixture.Cntx(), 2, new[] { EntitySetType.PostHistory }, null).ChangedPostHistorys);
             pt.LoadEntityGraphRecurs(Direct(), 2, null, new[] { new EntitySetRelation { SetType = EntitySetType.Post } });
             Assert.All(pt.LoadEntityGraphRecurs(Direct(), 2, null, null).ChangedPostHistorys, d => Assert.Null(d.PostRef.ChangedComments));
+            Assert.Null(new CommentService().LoadEntityGraphRecurs(Fixture.Cntx(), 99, null, null));
             // drilling from a post history's post into the post's own children, votes left out
             var drill = ph.LoadEntityGraphRecurs(Fixture.Cntx(), 5, null, new[] { new EntitySetRelation { SetType = EntitySetType.Post, RelatedSets = new[] { EntitySetType.Vote } } });
             Assert.Equal(new[] { 2 }, Ids(drill.PostRef.ChangedComments, d => d.Id));

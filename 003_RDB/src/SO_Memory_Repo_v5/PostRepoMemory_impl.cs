@@ -460,6 +460,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 		public override Post RepoLoadEntityGraphRecurs(CallContext cntx, int _Id, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets)
 		{
 			var _entity = RepoLookupByKey(cntx, _Id);
+			if(_entity == null) return null;
 			_entity.Body = RepoLoadEntityBody(cntx, _Id).Item1;
 			_entity.IsBodyLoaded = true;
 			RepoLoadDependOnsRecurs(cntx, _entity, excludedSets, futherDrillSets);

@@ -217,6 +217,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
         public override Comment RepoLoadEntityGraphRecurs(CallContext cntx, int _Id, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets)
         {
             Comment entity = RepoLookupByKey(cntx,_Id);
+            if (entity == null) return null;
             entity.Text = RepoLoadEntityText(cntx,_Id).Item1;
                 entity.IsTextLoaded = true;
             RepoLoadDependOnsRecurs(cntx,entity, excludedSets, futherDrillSets);

@@ -158,6 +158,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 		public override VoteType RepoLoadEntityGraphRecurs(CallContext cntx, byte _Id, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets)
 		{
 			VoteType entity = RepoLookupByKey(cntx, _Id);
+			if (entity == null) return null;
 			RepoLoadDependOnsRecurs(cntx, entity, excludedSets, futherDrillSets);
 			RepoLoadDependentsRecurs(cntx, entity, excludedSets, futherDrillSets);
 			return entity;

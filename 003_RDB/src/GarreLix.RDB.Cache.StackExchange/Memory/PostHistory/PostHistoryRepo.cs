@@ -396,6 +396,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
         public override PostHistory RepoLoadEntityGraphRecurs(CallContext cntx, int _Id, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets)
         {
             var entity = RepoLookupByKey(cntx, _Id);
+            if (entity == null) return null;
 
             entity.Comment = RepoLoadEntityComment(cntx, _Id).Item1;
             entity.IsCommentLoaded = true;

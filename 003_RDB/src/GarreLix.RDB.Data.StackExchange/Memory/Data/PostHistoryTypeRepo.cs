@@ -168,6 +168,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 		public override PostHistoryType RepoLoadEntityGraphRecurs (CallContext cntx, byte _Id, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets) // [Id]
 		{
 			PostHistoryType _current = RepoLookupByKey (cntx, _Id);
+			if (_current == null) return null;
 
 			RepoLoadDependOnsRecurs (cntx, _current, excludedSets, futherDrillSets);
 

@@ -138,6 +138,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 
         public override Tag RepoLoadEntityGraphRecurs(CallContext cntx, int _Id, EntitySetType[] excludedSets, EntitySetRelation[] futherDrillSets) {
             var ret = RepoLookupByKey(cntx, _Id);
+            if (ret == null) return null;
             RepoLoadDependOnsRecurs(cntx, ret, excludedSets, futherDrillSets);
             RepoLoadDependentsRecurs(cntx, ret, excludedSets, futherDrillSets);
             return (ret);

@@ -257,6 +257,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory {
         {
 
             PostType postType  = this.RepoLookupByKey(cntx, _Id);
+            if (postType == null) return null;
             
             
             
