@@ -287,8 +287,8 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 				r.OpStatus |= UpdateOperationStatus.Added;
 				base.RDBContext.OnEntityUpdated(EntitySetType.Post, r.OpStatus, entity);
 			} else {
-				var _isAccepedAnswerIdModified = entity.IsAcceptedAnswerIdModified;
-				if(entity.IsPersisted || cntx.OverrideExisting || !_isAccepedAnswerIdModified) {
+				var _isAcceptedAnswerIdModified = entity.IsAcceptedAnswerIdModified;
+				if(entity.IsPersisted || cntx.OverrideExisting || !_isAcceptedAnswerIdModified) {
 					// update existing item 
 					for(var _i = 0; _i<DataList.Count; _i++) { 
 						// update existing item by backing list lookup
@@ -297,7 +297,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 								entity.Id = ent.Id;
 								r.OpStatus |= UpdateOperationStatus.PrimaryKeyNormalized;
 							}
-							if(_isAccepedAnswerIdModified) {
+							if(_isAcceptedAnswerIdModified) {
 								if(!entity.IsBodyLoaded) {
 									entity.Body = ent.Body;
 								}

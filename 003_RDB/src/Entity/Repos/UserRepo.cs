@@ -248,25 +248,25 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 
             if (entity.ChangedBadges != null)
             {
-                int rii = 0;
-                var __rich = new List<Badge>(entity.ChangedBadges);
-                var __setm = RDBContext.CreateBadgeRepo();
+                int chindex = 0;
+                var chitems = new List<Badge>(entity.ChangedBadges);
+                var chrepo = RDBContext.CreateBadgeRepo();
                 for (int i = 0; i < entity.ChangedBadges.Length; ++i)
                 {
-                    var chie = __rich[rii];
-                    chie.UserId = entity.Id; //required to mate children with parent
-                    BadgeUpdateResult br = __setm.RepoAddOrUpdate(cntx, chie);
+                    var chitem = chitems[chindex];
+                    chitem.UserId = entity.Id; //required to mate children with parent
+                    BadgeUpdateResult br = chrepo.RepoAddOrUpdate(cntx, chitem);
                     if (br.ConflictItem == null && br.UpdatedItem != null)
                     {
-                        __rich.RemoveAt(rii);
+                        chitems.RemoveAt(chindex);
                     }
                     else
                     {
-                        rii++;
+                        chindex++;
                     }
                 }
 
-                entity.ChangedBadges = __rich.ToArray();
+                entity.ChangedBadges = chitems.ToArray();
             }
 
             if (entity.ChangedBadges != null)
@@ -276,25 +276,25 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 
             if (entity.ChangedComments != null)
             {
-                int rii = 0;
-                var __rich = new List<Comment>(entity.ChangedComments);
-                var __setm = RDBContext.CreateCommentRepo();
+                int chindex = 0;
+                var chitems = new List<Comment>(entity.ChangedComments);
+                var chrepo = RDBContext.CreateCommentRepo();
                 for (int i = 0; i < entity.ChangedComments.Length; ++i)
                 {
-                    var chie = __rich[rii];
-                    chie.UserId = entity.Id; //required to mate children with parent
-                    CommentUpdateResult br = __setm.RepoAddOrUpdate(cntx, chie);
+                    var chitem = chitems[chindex];
+                    chitem.UserId = entity.Id; //required to mate children with parent
+                    CommentUpdateResult br = chrepo.RepoAddOrUpdate(cntx, chitem);
                     if (br.ConflictItem == null && br.UpdatedItem != null)
                     {
-                        __rich.RemoveAt(rii);
+                        chitems.RemoveAt(chindex);
                     }
                     else
                     {
-                        rii++;
+                        chindex++;
                     }
                 }
 
-                entity.ChangedComments = __rich.ToArray();
+                entity.ChangedComments = chitems.ToArray();
             }
 
             if (entity.ChangedComments != null)
@@ -304,25 +304,25 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 
             if (entity.ChangedPostHistorys != null)
             {
-                int rii = 0;
-                var __rich = new List<PostHistory>(entity.ChangedPostHistorys);
-                var __setm = RDBContext.CreatePostHistoryRepo();
+                int chindex = 0;
+                var chitems = new List<PostHistory>(entity.ChangedPostHistorys);
+                var chrepo = RDBContext.CreatePostHistoryRepo();
                 for (int i = 0; i < entity.ChangedPostHistorys.Length; ++i)
                 {
-                    var chie = __rich[rii];
-                    chie.UserId = entity.Id; //required to mate children with parent
-                    PostHistoryUpdateResult br = __setm.RepoAddOrUpdate(cntx, chie);
+                    var chitem = chitems[chindex];
+                    chitem.UserId = entity.Id; //required to mate children with parent
+                    PostHistoryUpdateResult br = chrepo.RepoAddOrUpdate(cntx, chitem);
                     if (br.ConflictItem == null && br.UpdatedItem != null)
                     {
-                        __rich.RemoveAt(rii);
+                        chitems.RemoveAt(chindex);
                     }
                     else
                     {
-                        rii++;
+                        chindex++;
                     }
                 }
 
-                entity.ChangedPostHistorys = __rich.ToArray();
+                entity.ChangedPostHistorys = chitems.ToArray();
             }
 
             if (entity.ChangedPostHistorys != null)
@@ -332,25 +332,25 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 
             if (entity.ChangedPost_OwnerUserIds != null)
             {
-                int rii = 0;
-                var __rich = new List<Post>(entity.ChangedPost_OwnerUserIds);
-                var __setm = RDBContext.CreatePostRepo();
+                int chindex = 0;
+                var chitems = new List<Post>(entity.ChangedPost_OwnerUserIds);
+                var chrepo = RDBContext.CreatePostRepo();
                 for (int i = 0; i < entity.ChangedPost_OwnerUserIds.Length; ++i)
                 {
-                    var chie = __rich[rii];
-                    chie.OwnerUserId = entity.Id; //required to mate children with parent
-                    PostUpdateResult br = __setm.RepoAddOrUpdate(cntx, chie);
+                    var chitem = chitems[chindex];
+                    chitem.OwnerUserId = entity.Id; //required to mate children with parent
+                    PostUpdateResult br = chrepo.RepoAddOrUpdate(cntx, chitem);
                     if (br.ConflictItem == null && br.UpdatedItem != null)
                     {
-                        __rich.RemoveAt(rii);
+                        chitems.RemoveAt(chindex);
                     }
                     else
                     {
-                        rii++;
+                        chindex++;
                     }
                 }
 
-                entity.ChangedPost_OwnerUserIds = __rich.ToArray();
+                entity.ChangedPost_OwnerUserIds = chitems.ToArray();
             }
 
             if (entity.ChangedPost_OwnerUserIds != null)
@@ -360,25 +360,25 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 
             if (entity.ChangedPost_LastEditorUserIds != null)
             {
-                int rii = 0;
-                var __rich = new List<Post>(entity.ChangedPost_LastEditorUserIds);
-                var __setm = RDBContext.CreatePostRepo();
+                int chindex = 0;
+                var chitems = new List<Post>(entity.ChangedPost_LastEditorUserIds);
+                var chrepo = RDBContext.CreatePostRepo();
                 for (int i = 0; i < entity.ChangedPost_LastEditorUserIds.Length; ++i)
                 {
-                    var chie = __rich[rii];
-                    chie.LastEditorUserId = entity.Id; //required to mate children with parent
-                    PostUpdateResult br = __setm.RepoAddOrUpdate(cntx, chie);
+                    var chitem = chitems[chindex];
+                    chitem.LastEditorUserId = entity.Id; //required to mate children with parent
+                    PostUpdateResult br = chrepo.RepoAddOrUpdate(cntx, chitem);
                     if (br.ConflictItem == null && br.UpdatedItem != null)
                     {
-                        __rich.RemoveAt(rii);
+                        chitems.RemoveAt(chindex);
                     }
                     else
                     {
-                        rii++;
+                        chindex++;
                     }
                 }
 
-                entity.ChangedPost_LastEditorUserIds = __rich.ToArray();
+                entity.ChangedPost_LastEditorUserIds = chitems.ToArray();
             }
 
             if (entity.ChangedPost_LastEditorUserIds != null)
@@ -388,25 +388,25 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 
             if (entity.ChangedVotes != null)
             {
-                int rii = 0;
-                var __rich = new List<Vote>(entity.ChangedVotes);
-                var __setm = RDBContext.CreateVoteRepo();
+                int chindex = 0;
+                var chitems = new List<Vote>(entity.ChangedVotes);
+                var chrepo = RDBContext.CreateVoteRepo();
                 for (int i = 0; i < entity.ChangedVotes.Length; ++i)
                 {
-                    var chie = __rich[rii];
-                    chie.UserId = entity.Id; //required to mate children with parent
-                    VoteUpdateResult br = __setm.RepoAddOrUpdate(cntx, chie);
+                    var chitem = chitems[chindex];
+                    chitem.UserId = entity.Id; //required to mate children with parent
+                    VoteUpdateResult br = chrepo.RepoAddOrUpdate(cntx, chitem);
                     if (br.ConflictItem == null && br.UpdatedItem != null)
                     {
-                        __rich.RemoveAt(rii);
+                        chitems.RemoveAt(chindex);
                     }
                     else
                     {
-                        rii++;
+                        chindex++;
                     }
                 }
 
-                entity.ChangedVotes = __rich.ToArray();
+                entity.ChangedVotes = chitems.ToArray();
             }
 
             if (entity.ChangedVotes != null)
@@ -544,16 +544,16 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                 }
                 else 
                 {
-                    var resprox2 = BadgeRepo.DataList.Where(d => d.UserId == entity.Id);
+                    var source = BadgeRepo.DataList.Where(d => d.UserId == entity.Id);
 
                     var qp = queryptr.Provider as BadgeRepoBase.QueryProvider;
 
-                    qp.Source = resprox2;
+                    qp.Source = source;
 
-                    resprox2 = qp.GenQuery (cntx, null, out flag);
+                    source = qp.GenQuery (cntx, null, out flag);
                     if (flag)
                     {
-                        return resprox2.Select (d=> shallowCopy ? d.ShallowCopy() : d);
+                        return source.Select (d=> shallowCopy ? d.ShallowCopy() : d);
                     }
 
                     throw new Exception("syntax error");
@@ -596,16 +596,16 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                 }
                 else 
                 {
-                    var resprox2 = CommentRepo.DataList.Where(d => d.UserId == entity.Id);
+                    var source = CommentRepo.DataList.Where(d => d.UserId == entity.Id);
 
                     var qp = queryptr.Provider as CommentRepoBase.QueryProvider;
 
-                    qp.Source = resprox2;
+                    qp.Source = source;
 
-                    resprox2 = qp.GenQuery (cntx, null, out flag);
+                    source = qp.GenQuery (cntx, null, out flag);
                     if (flag)
                     {
-                        return resprox2.Select (d=> shallowCopy ? d.ShallowCopy() : d);
+                        return source.Select (d=> shallowCopy ? d.ShallowCopy() : d);
                     }
 
                     throw new Exception("syntax error");
@@ -648,16 +648,16 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                 }
                 else 
                 {
-                    var resprox2 = PostHistoryRepo.DataList.Where(d => d.UserId == entity.Id);
+                    var source = PostHistoryRepo.DataList.Where(d => d.UserId == entity.Id);
 
                     var qp = queryptr.Provider as PostHistoryRepoBase.QueryProvider;
 
-                    qp.Source = resprox2;
+                    qp.Source = source;
 
-                    resprox2 = qp.GenQuery (cntx, null, out flag);
+                    source = qp.GenQuery (cntx, null, out flag);
                     if (flag)
                     {
-                        return resprox2.Select (d=> shallowCopy ? d.ShallowCopy() : d);
+                        return source.Select (d=> shallowCopy ? d.ShallowCopy() : d);
                     }
 
                     throw new Exception("syntax error");
@@ -700,16 +700,16 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                 }
                 else 
                 {
-                    var resprox2 = PostRepo.DataList.Where(d => d.OwnerUserId == entity.Id);
+                    var source = PostRepo.DataList.Where(d => d.OwnerUserId == entity.Id);
 
                     var qp = queryptr.Provider as PostRepoBase.QueryProvider;
 
-                    qp.Source = resprox2;
+                    qp.Source = source;
 
-                    resprox2 = qp.GenQuery (cntx, null, out flag);
+                    source = qp.GenQuery (cntx, null, out flag);
                     if (flag)
                     {
-                        return resprox2.Select (d=> shallowCopy ? d.ShallowCopy() : d);
+                        return source.Select (d=> shallowCopy ? d.ShallowCopy() : d);
                     }
 
                     throw new Exception("syntax error");
@@ -752,16 +752,16 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                 }
                 else 
                 {
-                    var resprox2 = PostRepo.DataList.Where(d => d.LastEditorUserId == entity.Id);
+                    var source = PostRepo.DataList.Where(d => d.LastEditorUserId == entity.Id);
 
                     var qp = queryptr.Provider as PostRepoBase.QueryProvider;
 
-                    qp.Source = resprox2;
+                    qp.Source = source;
 
-                    resprox2 = qp.GenQuery (cntx, null, out flag);
+                    source = qp.GenQuery (cntx, null, out flag);
                     if (flag)
                     {
-                        return resprox2.Select (d=> shallowCopy ? d.ShallowCopy() : d);
+                        return source.Select (d=> shallowCopy ? d.ShallowCopy() : d);
                     }
 
                     throw new Exception("syntax error");
@@ -804,16 +804,16 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                 }
                 else 
                 {
-                    var resprox2 = VoteRepo.DataList.Where(d => d.UserId == entity.Id);
+                    var source = VoteRepo.DataList.Where(d => d.UserId == entity.Id);
 
                     var qp = queryptr.Provider as VoteRepoBase.QueryProvider;
 
-                    qp.Source = resprox2;
+                    qp.Source = source;
 
-                    resprox2 = qp.GenQuery (cntx, null, out flag);
+                    source = qp.GenQuery (cntx, null, out flag);
                     if (flag)
                     {
-                        return resprox2.Select (d=> shallowCopy ? d.ShallowCopy() : d);
+                        return source.Select (d=> shallowCopy ? d.ShallowCopy() : d);
                     }
 
                     throw new Exception("syntax error");
@@ -1035,22 +1035,22 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
             long ret;
             lock (SyncRoot)        
             {
-                var resprox2 = DataList.Select (d=> d);
+                var source = DataList.Select (d=> d);
 
                 if (queryptr == null)
                 {
-                    ret = resprox2.Count ();
+                    ret = source.Count ();
                 }
                 else 
                 {
                     var qp = queryptr.Provider as UserRepoBase.QueryProvider;
 
-                    qp.Source = resprox2;
+                    qp.Source = source;
                     
-                    resprox2 = qp.GenQuery (cntx, null, out flag);
+                    source = qp.GenQuery (cntx, null, out flag);
                     if (flag)
                     {
-                        return resprox2.Count ();
+                        return source.Count ();
                     }
 
                     throw new Exception ("syntax error");
@@ -1096,21 +1096,21 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                 }
                 else 
                 {
-                    var resprox2 = DataList.Select (d=> d);
+                    var source = DataList.Select (d=> d);
 
                     var qp = queryptr.Provider as UserRepoBase.QueryProvider;
 
-                    qp.Source = resprox2;
+                    qp.Source = source;
                     
-                    resprox2 = qp.GenQuery (cntx, null, out flag);
+                    source = qp.GenQuery (cntx, null, out flag);
                     if (flag)
                     {
                         if (maxcount.HasValue)
                         {
-                            resprox2 = resprox2.Take(maxcount.Value);
+                            source = source.Take(maxcount.Value);
                         }
 
-                        return resprox2.Select (d=> shallowCopy ? d.ShallowCopy() : d);
+                        return source.Select (d=> shallowCopy ? d.ShallowCopy() : d);
                     }
 
                     throw new Exception ("syntax error");
@@ -1144,19 +1144,19 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 
             lock (SyncRoot)
             {
-                var resprox2 = DataList.Select (d=> d);
+                var source = DataList.Select (d=> d);
 
                 var qp = queryptr.Provider as UserRepoBase.QueryProvider;
 
-                qp.Source = resprox2;
+                qp.Source = source;
                 
-                resprox2 = qp.GenQuery(cntx, prevlast, out flag);
+                source = qp.GenQuery(cntx, prevlast, out flag);
                 if (!flag)
                 {
                     throw new Exception ("syntax error");
                 }
 
-                int entcount = resprox2.Count();
+                int entcount = source.Count();
 
                 int blkcount; 
                 int lastpagesize;
@@ -1200,9 +1200,9 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                                 : lastpagesize
                             ;
                         User f, l;
-                        f = (i==0) ? resprox2.Take(1).Single() : resprox2.Skip(i * pagesize).Take(1).Single();
+                        f = (i==0) ? source.Take(1).Single() : source.Skip(i * pagesize).Take(1).Single();
                         pages.Add (f.ShallowCopy());
-                        l = resprox2.Skip(i * pagesize + si - 1).Take(1).Single();
+                        l = source.Skip(i * pagesize + si - 1).Take(1).Single();
                         pages.Add (l.ShallowCopy());
                     }
 
@@ -1261,21 +1261,21 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 
             lock (SyncRoot)
             {        
-                var resprox2 = DataList.Select (d=> d);
+                var source = DataList.Select (d=> d);
 
                 var qp = queryptr.Provider as UserRepoBase.QueryProvider;
 
-                qp.Source = resprox2;
+                qp.Source = source;
                 
-                resprox2 = qp.GenQuery(cntx, prevlast, out flag);
+                source = qp.GenQuery(cntx, prevlast, out flag);
                 if (!flag)
                 {
                     throw new Exception ("syntax error");
                 }
 
-                List<User> list = resprox2.Count () > pagesize 
-                    ? resprox2.Select (d=> d).Take (pagesize).ToList ()
-                    : resprox2.ToList ()
+                List<User> list = source.Count () > pagesize 
+                    ? source.Select (d=> d).Take (pagesize).ToList ()
+                    : source.ToList ()
                     ;
                 return list.Select (d=> d.ShallowCopy());
             }

@@ -78,8 +78,8 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 				RDBContext.OnEntityUpdated(EntitySetType.VoteType, res.OpStatus, entity);
 			}
 			else {
-				bool invalid = false;
-				if( entity.IsPersisted || cntx.OverrideExisting || ! invalid)
+				bool doUpdate = false;
+				if( entity.IsPersisted || cntx.OverrideExisting || ! doUpdate)
 				{
 					for (int i = 0; i < DataList.Count; i++)
 					{
@@ -90,7 +90,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 								entity.Id = existingitem.Id;
 								res.OpStatus = res.OpStatus | RepoOperationStatus.KeyModified;
 							}
-							if (invalid)
+							if (doUpdate)
 							{
 								DataList[i] = entity;
 								existingitem.VoteEnum = null;

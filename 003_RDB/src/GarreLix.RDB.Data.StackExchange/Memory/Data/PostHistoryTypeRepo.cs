@@ -91,9 +91,9 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 			}
 			else
 			{
-				var doExists = false;
+				var doUpdate = false;
 					   
-				if (!@entity.IsPersisted && !cntx.OverrideExisting && doExists) {
+				if (!@entity.IsPersisted && !cntx.OverrideExisting && doUpdate) {
 					if (cntx.IgnoreInvalideItems) {
 						result.OpStatus |= OperationResult.Invalid;
 					} else {
@@ -109,7 +109,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 								result.OpStatus |= OperationResult.Key_Mutated;
 							}
 							   
-							if (doExists)
+							if (doUpdate)
 							{
 								DataList[i] = @entity;
 								existing.PostHistoryEnum = null;

@@ -108,11 +108,11 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
             if (entity.ChangedPostTags != null) {
                 var imax = 0;
                 var currExistItems = new List<PostTag>(entity.ChangedPostTags);
-                var ccurd = RDBContext.CreatePostTagRepo();
+                var postTagRepo = RDBContext.CreatePostTagRepo();
                 for(var j = 0; j < entity.ChangedPostTags.Length; ++j) {
-                    var dxz = currExistItems[imax];
-                    dxz.TagId = entity.Id;
-                    var eres1 = ccurd.RepoAddOrUpdate(cntx, dxz);
+                    var postTag = currExistItems[imax];
+                    postTag.TagId = entity.Id;
+                    var eres1 = postTagRepo.RepoAddOrUpdate(cntx, postTag);
                     if (eres1.ConflictItem == null && eres1.UpdatedItem != null)
                         currExistItems.RemoveAt(imax);
                     else

@@ -624,10 +624,10 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 				bool pApplied;
 				_dataFound = qprov.GenQuery( cntx, prevlast, out pApplied);
 				if(!pApplied) throw new Exception("syntax error");
-				var entitiesXXX = _dataFound.Count() > pagesize ? 
+				var pageItems = _dataFound.Count() > pagesize ? 
 					_dataFound.Select(d=>d).Take(pagesize).ToList() :
 					_dataFound.ToList();
-				return entitiesXXX.Select(d=>d.ShallowCopy(false,false));
+				return pageItems.Select(d=>d.ShallowCopy(false,false));
 			}
 			finally
 			{
