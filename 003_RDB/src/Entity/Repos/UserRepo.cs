@@ -161,6 +161,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                  && d.DisplayName == entity.DisplayName
                 ).SingleOrDefault();
 
+            bool doUpdate = false;
             if (curobj == null)
             {
                 int tempid;
@@ -178,7 +179,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
             }
             else if (entity.IsPersisted 
                 || cntx.OverrideExisting 
-                || !false
+                || !doUpdate
                 ) 
             {
                 for (int i = 0; i < DataList.Count; ++i)
@@ -191,7 +192,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                             ret.OpStatus |= UpdateOpStatusEnum.Replaced_Key ; //id inconsistent, to be rebound
                         }
 
-                        if (false)
+                        if (doUpdate)
                         {
                             if (!entity.IsAboutMeLoaded)
                             {

@@ -135,9 +135,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
             {
                 int origEntity_Id = entity.Id;
                 entity.Id = __maxIdId++;
-                if (!(entity.IsPersisted && origEntity_Id != entity.Id))
-                {}
-                else
+                if (entity.IsPersisted && origEntity_Id != entity.Id)
                 {
                     r.OpStatus |= (int)EntityOpStatus.KeyRegenerated;
                 }

@@ -32,7 +32,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                 _item.DistinctString = null;
 
                 // Id maximal value + 1
-                if(_item.Id >= BadgeRepo.__maxIdId) BadgeRepo.__maxIdId = _item.Id + (int)1;             
+                if(_item.Id >= BadgeRepo.__maxIdId) BadgeRepo.__maxIdId = _item.Id + 1;             
             }
         }
 

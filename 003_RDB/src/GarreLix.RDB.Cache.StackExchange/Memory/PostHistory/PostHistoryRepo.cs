@@ -132,10 +132,10 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                         updResult.ConflictItem = entity;
                         return updResult;
                     }
-                    else if ((updResult1.OpStatus & (uint)EntityUpdateStatus.OpImpossible) != 0
-                        || (updResult1.OpStatus & (uint)EntityUpdateStatus.ViolateConstraint) != 0
-                        || (updResult1.OpStatus & (uint)EntityUpdateStatus.UpdateExRelatedEntityFailed) != 0
-                        || (updResult1.OpStatus & (uint)EntityUpdateStatus.RelatedEntityUpdated) != 0)
+                    else if ((updResult1.OpStatus & EntityUpdateStatus.OpImpossible) != 0
+                        || (updResult1.OpStatus & EntityUpdateStatus.ViolateConstraint) != 0
+                        || (updResult1.OpStatus & EntityUpdateStatus.UpdateExRelatedEntityFailed) != 0
+                        || (updResult1.OpStatus & EntityUpdateStatus.RelatedEntityUpdated) != 0)
                     {
                         updResult.OpStatus |= EntityUpdateStatus.UpdateExRelatedEntityFailed;
                         updResult.RelatedOpStatus = updResult1.OpStatus;
@@ -146,7 +146,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                         if (entity.PostHistoryTypeId != updResult1.UpdatedItem.Id)
                         {
                             entity.PostHistoryTypeId = updResult1.UpdatedItem.Id;
-                            if ((updResult1.OpStatus & (uint)EntityUpdateStatus.AutoIdChanged) != 0) updResult.OpStatus |= EntityUpdateStatus.RelatedAutoIdChanged;
+                            if ((updResult1.OpStatus & EntityUpdateStatus.AutoIdChanged) != 0) updResult.OpStatus |= EntityUpdateStatus.RelatedAutoIdChanged;
                         }
                     }
                 }
@@ -166,10 +166,10 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                         updResult.ConflictItem = entity;
                         return updResult;
                     }
-                    else if ((updResult1.OpStatus & (uint)EntityUpdateStatus.OpImpossible) != 0
-                        || (updResult1.OpStatus & (uint)EntityUpdateStatus.ViolateConstraint) != 0
-                        || (updResult1.OpStatus & (uint)EntityUpdateStatus.UpdateExRelatedEntityFailed) != 0
-                        || (updResult1.OpStatus & (uint)EntityUpdateStatus.RelatedEntityUpdated) != 0)
+                    else if ((updResult1.OpStatus & EntityUpdateStatus.OpImpossible) != 0
+                        || (updResult1.OpStatus & EntityUpdateStatus.ViolateConstraint) != 0
+                        || (updResult1.OpStatus & EntityUpdateStatus.UpdateExRelatedEntityFailed) != 0
+                        || (updResult1.OpStatus & EntityUpdateStatus.RelatedEntityUpdated) != 0)
                     {
                         updResult.OpStatus |= EntityUpdateStatus.UpdateExRelatedEntityFailed;
                         updResult.RelatedOpStatus = updResult1.OpStatus;
@@ -180,7 +180,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                         if (entity.PostId != updResult1.UpdatedItem.Id)
                         {
                             entity.PostId = updResult1.UpdatedItem.Id;
-                            if ((updResult1.OpStatus & (uint)EntityUpdateStatus.AutoIdChanged) != 0) updResult.OpStatus |= EntityUpdateStatus.RelatedAutoIdChanged;
+                            if ((updResult1.OpStatus & EntityUpdateStatus.AutoIdChanged) != 0) updResult.OpStatus |= EntityUpdateStatus.RelatedAutoIdChanged;
                         }
                     }
                 }
@@ -199,10 +199,10 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                         updResult.ConflictItem = entity;
                         return updResult;
                     }
-                    else if ((updResult1.OpStatus & (uint)EntityUpdateStatus.OpImpossible) != 0
-                        || (updResult1.OpStatus & (uint)EntityUpdateStatus.ViolateConstraint) != 0
-                        || (updResult1.OpStatus & (uint)EntityUpdateStatus.UpdateExRelatedEntityFailed) != 0
-                        || (updResult1.OpStatus & (uint)EntityUpdateStatus.RelatedEntityUpdated) != 0)
+                    else if ((updResult1.OpStatus & EntityUpdateStatus.OpImpossible) != 0
+                        || (updResult1.OpStatus & EntityUpdateStatus.ViolateConstraint) != 0
+                        || (updResult1.OpStatus & EntityUpdateStatus.UpdateExRelatedEntityFailed) != 0
+                        || (updResult1.OpStatus & EntityUpdateStatus.RelatedEntityUpdated) != 0)
                     {
                         updResult.OpStatus |= EntityUpdateStatus.UpdateExRelatedEntityFailed;
                         updResult.RelatedOpStatus = updResult1.OpStatus;
@@ -213,7 +213,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                         if (entity.UserId != updResult1.UpdatedItem.Id)
                         {
                             entity.UserId = updResult1.UpdatedItem.Id;
-                            if ((updResult1.OpStatus & (uint)EntityUpdateStatus.AutoIdChanged) != 0) updResult.OpStatus |= EntityUpdateStatus.RelatedAutoIdChanged;
+                            if ((updResult1.OpStatus & EntityUpdateStatus.AutoIdChanged) != 0) updResult.OpStatus |= EntityUpdateStatus.RelatedAutoIdChanged;
                         }
                     }
                 }
@@ -329,7 +329,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                             }
                             else
                             {
-                                if ((updResult.OpStatus & (uint)EntityUpdateStatus.KeyChanged) != 0)
+                                if ((updResult.OpStatus & EntityUpdateStatus.KeyChanged) != 0)
                                 {
                                     // do nothing
                                 }
@@ -646,11 +646,11 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                 }
 
                 var provider = queryptr.Provider as QueryProvider;
-                ((QueryProvider)provider).Source = queryable;
+                provider.Source = queryable;
 
                 bool gened;
 
-                queryable = ((QueryProvider)provider).GenQuery(cntx, null, out gened);
+                queryable = provider.GenQuery(cntx, null, out gened);
 
                 if (gened)
                 {
@@ -692,11 +692,11 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 
 
                 var provider = queryptr.Provider as QueryProvider;
-                ((QueryProvider)provider).Source = queryable;
+                provider.Source = queryable;
 
                 bool gened;
 
-                queryable = ((QueryProvider)provider).GenQuery(cntx, null, out gened);
+                queryable = provider.GenQuery(cntx, null, out gened);
 
                 if (gened)
                 {
@@ -740,11 +740,11 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                 }
 
                 var provider = queryptr.Provider as QueryProvider;
-                ((QueryProvider)provider).Source = queryable;
+                provider.Source = queryable;
 
                 bool gened;
 
-                queryable = ((QueryProvider)provider).GenQuery(cntx, null, out gened);
+                queryable = provider.GenQuery(cntx, null, out gened);
 
                 if (gened)
                 {
@@ -785,11 +785,11 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                     else
                     {
                         var provider = queryptr.Provider as QueryProvider;
-                        ((QueryProvider)provider).Source = queryable;
+                        provider.Source = queryable;
 
                         bool gened;
 
-                        queryable = ((QueryProvider)provider).GenQuery(cntx, null, out gened);
+                        queryable = provider.GenQuery(cntx, null, out gened);
 
                         if (gened)
                         {
@@ -844,11 +844,11 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 
 
                 var provider = queryptr.Provider as QueryProvider;
-                ((QueryProvider)provider).Source = queryable;
+                provider.Source = queryable;
 
                 bool gened;
 
-                queryable = ((QueryProvider)provider).GenQuery(cntx, null, out gened);
+                queryable = provider.GenQuery(cntx, null, out gened);
 
                 if (gened)
                 {
@@ -889,11 +889,11 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                     select d;
 
                 var provider = queryptr.Provider as QueryProvider;
-                ((QueryProvider)provider).Source = src;
+                provider.Source = src;
 
                 bool gened;
 
-                src = ((QueryProvider)provider).GenQuery(cntx, prevlast, out gened);
+                src = provider.GenQuery(cntx, prevlast, out gened);
 
                 if (!gened) throw new Exception("syntax error");
 
@@ -998,11 +998,11 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
                     select d;
 
                 var provider = queryptr.Provider as QueryProvider;
-                ((QueryProvider)provider).Source = src;
+                provider.Source = src;
 
                 bool gened;
 
-                src = ((QueryProvider)provider).GenQuery(cntx, prevlast, out gened);
+                src = provider.GenQuery(cntx, prevlast, out gened);
 
                 if (!gened) throw new Exception("syntax error");
 

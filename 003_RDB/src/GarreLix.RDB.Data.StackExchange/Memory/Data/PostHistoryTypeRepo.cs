@@ -87,7 +87,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 				}
 				DataList.Add(@entity);
 				result.OpStatus |= OperationResult.Created;
-				RDBContext.OnEntityUpdated(EntitySetType.PostHistoryType, result.OpStatus, (IDbEntity) entity);
+				RDBContext.OnEntityUpdated(EntitySetType.PostHistoryType, result.OpStatus, entity);
 			}
 			else
 			{
@@ -114,7 +114,7 @@ namespace GarreLix.RDB.Data.StackExchange.Memory
 								DataList[i] = @entity;
 								existing.PostHistoryEnum = null;
 								result.OpStatus |= OperationResult.Updated;
-								RDBContext.OnEntityUpdated(EntitySetType.PostHistoryType, result.OpStatus, (IDbEntity) entity);
+								RDBContext.OnEntityUpdated(EntitySetType.PostHistoryType, result.OpStatus, entity);
 							}
 							else if ((result.OpStatus & OperationResult.Key_Mutated) == 0)
 								result.OpStatus |= OperationResult.Unchanged;
