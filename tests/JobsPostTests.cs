@@ -235,6 +235,8 @@ namespace BackEnd.Tests
             }
 
             var answer = new Post { PostTypeId = 2, ParentId = 4, OwnerUserId = 3, CreationDate = new DateTime(2019, 4, 2, 0, 0, 0, DateTimeKind.Utc) };
+            Assert.NotNull(Error(() => { svc.EnqueueNewOrUpdateEntities(new CallContext(), new PostSet(), new[] { answer }); return null; }));
+            Assert.True(System.Threading.Tasks.Task.Run(() => svc.GetSetInfo(Fixture.Cntx(), null)).Wait(10000), "the set's lock is still taken");
             svc.EnqueueNewOrUpdateEntities(new CallContext { CallerID = "jobs-post" }, new PostSet(), new[] { answer });
             for (int i = 0; i < 30 && svc.GetSetInfo(Direct(), null).EntityCount < 7; i++)
             {

@@ -317,9 +317,9 @@ namespace GarreLix.RDB.Data.StackExchange
                 throw new Exception("Add or update is disabled for the service!");
             }
 
+            _lock.EnterWriteLock();
             try
             {
-                _lock.EnterWriteLock();
                 UpdateManager mgr = null;
                 if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out mgr))
                 {
@@ -328,10 +328,10 @@ namespace GarreLix.RDB.Data.StackExchange
                     UpdateManagerTable.Add(cntx.CallerID, mgr);
                 }
                 mgr.EnqueueUpdates(entities);
-                _lock.ExitWriteLock();
             }
             finally
             {
+                _lock.ExitWriteLock();
             }
         }
 

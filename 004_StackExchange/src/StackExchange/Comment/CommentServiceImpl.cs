@@ -340,6 +340,7 @@ namespace GarreLix.RDB.Data.StackExchange
         
             // typical queueing pattern of producer/consumer bursting pattern
             _lock.EnterWriteLock();   // write protection required for this section
+            try {
             UpdateManager man = null;
             if (UpdateManagerTable.TryGetValue (cntx.CallerID, out man) == false)
             {
@@ -348,7 +349,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 UpdateManagerTable.Add (cntx.CallerID, man);
             }
             man.EnqueueUpdates (entities);
-            _lock.ExitWriteLock();
+            } finally { _lock.ExitWriteLock(); }
         }
 
         bool DisableAddOrUpdateOp

@@ -298,6 +298,7 @@ namespace GarreLix.RDB.Data.StackExchange
 		}
 
 		_lock.EnterWriteLock();
+		try {
 		UpdateManager uptMgr = null;
 		if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out uptMgr))
 		{
@@ -306,7 +307,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			UpdateManagerTable.Add(cntx.CallerID, uptMgr);
 		}
 		uptMgr.EnqueueUpdates(entities);
-		_lock.ExitWriteLock();
+		} finally { _lock.ExitWriteLock(); }
 	}
 
 	public ChangeOpResults<BadgeUpdateResult> AddOrUpdateEntities(CallContext cntx, BadgeSet set, Badge[] entities)

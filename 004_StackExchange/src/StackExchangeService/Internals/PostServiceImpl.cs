@@ -217,6 +217,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
 
             _lock.EnterWriteLock();
+            try {
             // intiialize UpdateManagerTable in case not    
             UpdateManager m = null;
             if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out m))
@@ -228,7 +229,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             m.EnqueueUpdates(entities);
 
-            _lock.ExitWriteLock();
+            } finally { _lock.ExitWriteLock(); }
         }
 
         private bool? _disableAddOrUpdateOp = null; // intercept available appfig value

@@ -307,6 +307,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 throw new Exception("Add or update is disabled for the service!");
             }
             _lock.EnterWriteLock();
+            try {
             UpdateManager mgr = null;
             if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out mgr))
             {
@@ -315,7 +316,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 UpdateManagerTable.Add(cntx.CallerID, mgr);
             }
             mgr.EnqueueUpdates(entities);
-            _lock.ExitWriteLock();
+            } finally { _lock.ExitWriteLock(); }
         }
 
         private bool DisableAddOrUpdateOp

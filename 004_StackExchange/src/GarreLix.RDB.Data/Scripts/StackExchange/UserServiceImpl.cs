@@ -209,6 +209,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 && WebConfigurationManager.AppSettings["DisableAddOrUpdateOp"] == "true")
                 throw new Exception("Add or update is disabled for the service!");
             _lock.EnterWriteLock();
+            try {
 
             UpdateManager mgr = null;
             if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out mgr))
@@ -219,7 +220,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
             mgr.EnqueueUpdates(entities);
 
-            _lock.ExitWriteLock();
+            } finally { _lock.ExitWriteLock(); }
         }
 
         internal class UpdateManager

@@ -345,6 +345,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 
 			_lock.EnterWriteLock();
+			try {
 			UpdateManager mg = null;
 			if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out mg))
 			{
@@ -353,7 +354,7 @@ namespace GarreLix.RDB.Data.StackExchange
 				UpdateManagerTable.Add(cntx.CallerID, mg);
 			}
 			mg.EnqueueUpdates(entities);
-			_lock.ExitWriteLock();
+			} finally { _lock.ExitWriteLock(); }
 		}
 		#endregion
 

@@ -217,6 +217,7 @@ namespace GarreLix.RDB.Data.StackExchange
       }
 
       _lock.EnterWriteLock();
+      try {
       UpdateManager bgMgr = null;
 
       if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out bgMgr))
@@ -227,7 +228,7 @@ namespace GarreLix.RDB.Data.StackExchange
       }
 
       bgMgr.EnqueueUpdates(entities);
-      _lock.ExitWriteLock();
+      } finally { _lock.ExitWriteLock(); }
     }// EnqueueUpdates
 
     private bool DisableAddOrUpdateOp

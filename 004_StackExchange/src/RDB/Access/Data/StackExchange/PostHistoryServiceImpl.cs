@@ -339,6 +339,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
 
             _lock.EnterWriteLock();
+            try {
             UpdateManager manager = null;
             if (!UpdateManagerTable.TryGetValue(cntx.CallerID, out manager))
             {
@@ -348,7 +349,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
 
             manager.EnqueueUpdates(entities);
-            _lock.ExitWriteLock();
+            } finally { _lock.ExitWriteLock(); }
         }
 
         bool? _disableAddOrUpdateOp = null;

@@ -141,6 +141,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			
 			_lock.EnterWriteLock();
+			try {
 			UpdateManager cur_upd_mgr = null; 
 			if(!UpdateManagerTable.TryGetValue( cntx.CallerID, out cur_upd_mgr )) {
 				cur_upd_mgr = new UpdateManager(this);
@@ -148,7 +149,7 @@ namespace GarreLix.RDB.Data.StackExchange
 				UpdateManagerTable.Add( cntx.CallerID, cur_upd_mgr );
 			}
 			cur_upd_mgr.EnqueueUpdates( entities );
-			_lock.ExitWriteLock();
+			} finally { _lock.ExitWriteLock(); }
 		}
 
 		bool? _disableAddOrUpdateOp = null;

@@ -342,6 +342,7 @@ public abstract class VoteTypeServiceImpl : MarshalByRefObject
 			throw new Exception("Add or update is disabled for the service!");
 
 		_lock.EnterWriteLock();
+		try {
 		UpdateManager upMgr = null;
 		if(!UpdateManagerTable.TryGetValue(cntx.CallerID, out upMgr))
 		{
@@ -350,7 +351,7 @@ public abstract class VoteTypeServiceImpl : MarshalByRefObject
 			UpdateManagerTable.Add(cntx.CallerID, upMgr);
 		}
 		upMgr.EnqueueUpdates(entities);
-		_lock.ExitWriteLock();
+		} finally { _lock.ExitWriteLock(); }
 		return;
 	}
 
