@@ -77,6 +77,7 @@ namespace BackEnd.Tests
             var hits = svc.QueryDatabase(Direct(), new VoteSet(), Q("VoteTypeRef.Name == \"UpMod\" && ( UserRef.DisplayName starts with \"C\" || PostRef.Id == 5 )", "Id", "desc"));
             Assert.Equal(new[] { 7, 4, 1 }, hits.Select(v => v.Id));
             Assert.Equal(new[] { 1, 2 }, svc.QueryDatabaseLimited(Direct(), new VoteSet(), Q("BountyAmount is null", "Id"), 2).Select(v => v.Id));
+            Assert.Equal(2, svc.QueryDatabaseLimited(Fixture.Cntx(), new VoteSet(), null, 2).Count());
             Assert.Equal(3, svc.QueryEntityCount(Direct(), new VoteSet(), Q("CreationDate >= 2019-03-11 00:00:00.000 Utc && CreationDate < 2019-03-16 00:00:00.000 Utc", "Id")));
             Assert.Equal("Exception\r\nfilter expression error\r\n", Error(() => svc.QueryEntityCount(Direct(), new VoteSet(), Q("Karma > 1", "Id"))));
         }

@@ -832,7 +832,7 @@ namespace GarreLix.RDB.Data.StackExchange
             bool writeLocked = false;
             bool hasExceptionReported = true;
             
-            string key="QueryDatabaseLimited::" + cntx.CacheKey("Comment") + "_" + set.CacheKey + "_" + qexpr.CacheKey +"_max:"+ maxRecords;
+            string key="QueryDatabaseLimited::" + cntx.CacheKey("Comment") + "_" + set.CacheKey + "_" + (qexpr == null ? "" : qexpr.CacheKey) +"_max:"+ maxRecords;
             key = Md5Key (key);
             
             try
@@ -1237,7 +1237,7 @@ namespace GarreLix.RDB.Data.StackExchange
             bool writeLocked = false;
             bool hasExceptionReported = true;
             
-            string key="ConstraintQueryLimited::" + cntx.CacheKey("Comment") + "_" + set.CacheKey + "_" + constraints.CacheKey + qexpr.CacheKey +"_max:"+ maxRecords;
+            string key="ConstraintQueryLimited::" + cntx.CacheKey("Comment") + "_" + set.CacheKey + "_" + constraints.CacheKey + (qexpr == null ? "" : qexpr.CacheKey) +"_max:"+ maxRecords;
             key = Md5Key (key);
             
             try

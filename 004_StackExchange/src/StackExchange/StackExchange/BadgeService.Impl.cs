@@ -676,7 +676,7 @@ namespace GarreLix.RDB.Data.StackExchange
 		var LockTaken = false;
 		var isWriteLock = false;
 		var throwstmt = true;
-		var ckey = "QueryDatabaseLimited::"+cntx.CacheKey("Badge")+"_"+set.CacheKey+"_"+qexpr.CacheKey+"_max:"+maxRecords;
+		var ckey = "QueryDatabaseLimited::"+cntx.CacheKey("Badge")+"_"+set.CacheKey+"_"+(qexpr == null ? "" : qexpr.CacheKey)+"_max:"+maxRecords;
 		var hkey = Md5Key(ckey);
 
 		try
@@ -997,7 +997,7 @@ namespace GarreLix.RDB.Data.StackExchange
 		var LockTaken = false;
 		var isWriteLock = false;
 		var throwstmt = true;
-		var ckey = "ConstraintQueryLimited::"+cntx.CacheKey("Badge")+"_"+set.CacheKey+"_"+constraints.CacheKey+qexpr.CacheKey+"_max:"+maxRecords;
+		var ckey = "ConstraintQueryLimited::"+cntx.CacheKey("Badge")+"_"+set.CacheKey+"_"+constraints.CacheKey+(qexpr == null ? "" : qexpr.CacheKey)+"_max:"+maxRecords;
 		var hkey = Md5Key(ckey);
 
 		try

@@ -743,7 +743,7 @@ namespace GarreLix.RDB.Data.StackExchange
             bool writelocked = false;
             bool passingException = true;
             var __keyStr = Md5Key("QueryDatabaseLimited::" + cntx.CacheKey("PostTag") + '_' + set.CacheKey + '_' +
-         qexpr.CacheKey + "_max:" + maxRecords);
+         (qexpr == null ? "" : qexpr.CacheKey) + "_max:" + maxRecords);
             try
             {
                 _lock.EnterReadLock();
@@ -1103,7 +1103,7 @@ namespace GarreLix.RDB.Data.StackExchange
             bool writelocked = false;
             bool passingException = true;
             var __keyStr = Md5Key("ConstraintQueryLimited::" + cntx.CacheKey("PostTag") + '_' + set.CacheKey + '_' +
-         constraints.CacheKey + qexpr.CacheKey + "_max:" + maxRecords);
+         constraints.CacheKey + (qexpr == null ? "" : qexpr.CacheKey) + "_max:" + maxRecords);
             try
             {
                 _lock.EnterReadLock();

@@ -792,7 +792,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 return _QueryDatabaseLimited(cntx, set, qexpr, maxRecords);
             bool accquiredReader = false, accquiredWriter = false;
             var safeToCallService = true;
-            string key = Md5Key("QueryDatabaseLimited::" + cntx.CacheKey("User") + "_" + set.CacheKey + "_" + qexpr.CacheKey 
+            string key = Md5Key("QueryDatabaseLimited::" + cntx.CacheKey("User") + "_" + set.CacheKey + "_" + (qexpr == null ? "" : qexpr.CacheKey) 
                 + "_max:" + maxRecords);
             try
             {

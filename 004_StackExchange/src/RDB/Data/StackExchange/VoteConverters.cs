@@ -837,7 +837,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			bool isWrite = false;
 			bool locked = true;
 			string key = Md5Key("QueryDatabaseLimited::" + cntx.CacheKey("Vote") + "_" + set.CacheKey + "_" +
-				qexpr.CacheKey + "_max:" + maxRecords);
+				(qexpr == null ? "" : qexpr.CacheKey) + "_max:" + maxRecords);
 			try
 			{
 				_lock.EnterReadLock();
@@ -1233,7 +1233,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			bool isWrite = false;
 			bool locked = true;
 			string key = Md5Key("ConstraintQueryLimited::" + cntx.CacheKey("Vote") + "_" + set.CacheKey + "_" +
-				constraints.CacheKey + qexpr.CacheKey + "_max:" + maxRecords);
+				constraints.CacheKey + (qexpr == null ? "" : qexpr.CacheKey) + "_max:" + maxRecords);
 			try
 			{
 				_lock.EnterReadLock();

@@ -536,7 +536,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			bool readlock = false;
 			bool writelock = false;
 			bool handleexcption = true;
-			string key = Md5Key( "QueryDatabaseLimited::" + cntx.CacheKey("PostType") + "_" + set.CacheKey + "_" + qexpr.CacheKey + "_max:" + maxRecords );
+			string key = Md5Key( "QueryDatabaseLimited::" + cntx.CacheKey("PostType") + "_" + set.CacheKey + "_" + (qexpr == null ? "" : qexpr.CacheKey) + "_max:" + maxRecords );
 			try {
 				_lock.EnterReadLock();
 				readlock = true;
