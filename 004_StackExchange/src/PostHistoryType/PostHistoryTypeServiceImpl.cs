@@ -1113,41 +1113,41 @@ namespace GarreLix.RDB.Data.StackExchange
                 return _LoadEntityGraphRecurs(cntx, _Id, excludedSets, futherDrillSets);
             
             
-			string lapi = "";
+			string cachepart = "";
             if (excludedSets != null)
             {
                foreach (var v in excludedSets)
                {
-                   lapi += "::" + v.ToString();
+                   cachepart += "::" + v.ToString();
                }
             }
             else
-                lapi += "::ALL";
+                cachepart += "::ALL";
 
-            lapi += "::futher";
+            cachepart += "::futher";
             if (futherDrillSets != null)
             {
                 foreach (var v in futherDrillSets)
                 {
-                    lapi += "::" + v.SetType.ToString();
+                    cachepart += "::" + v.SetType.ToString();
                     if (v.RelatedSets != null)
                     {
-                        lapi += ">>";
+                        cachepart += ">>";
                         foreach (var r in v.RelatedSets)
                         {
-                            lapi += "::" + r.ToString();
+                            cachepart += "::" + r.ToString();
                         }
                     }
                     else
-                        lapi += ">>ALL";
+                        cachepart += ">>ALL";
                 }
             }
             else
-				lapi += "::NONE";
+				cachepart += "::NONE";
             var readLockTaken = false;
             var writeLockTaken = false;
             bool handled = true;
-            string k = Md5Key("LoadEntityGraphRecurs::" + cntx.CacheKey("PostHistoryType") + "_" + _Id  +lapi); 
+            string k = Md5Key("LoadEntityGraphRecurs::" + cntx.CacheKey("PostHistoryType") + "_" + _Id  +cachepart); 
             try
             {
                 _lock.EnterReadLock(); readLockTaken = true;

@@ -186,15 +186,15 @@ namespace GarreLix.RDB.Data.StackExchange
         // Post Lock Removal RUN-THREAD
         internal bool RemoveUpdateManager(string ManagerId)
         {
-            var locked = true;
+            var removed = true;
 
             _lock.EnterWriteLock();
             {
                 UpdateManager m = null;
                 if (UpdateManagerTable.TryGetValue(ManagerId, out m))
                 {
-                    locked = m.IsQueueEmpty;
-                    if (locked)
+                    removed = m.IsQueueEmpty;
+                    if (removed)
                     {
                         UpdateManagerTable.Remove(ManagerId);
                     }
@@ -202,7 +202,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
             _lock.ExitWriteLock();
 
-            return locked;
+            return removed;
         }
         #endregion
 
@@ -2007,7 +2007,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
         }
         #endregion
-        #region Insertion status Recording
+        #region Set constraints
         static Dictionary<string, PostSetConstraintsColl> __dicConstr = new Dictionary<string, PostSetConstraintsColl>();
 
         public PostSetConstraintsColl QuerySetConstraints(CallContext cntx, PostSet set, QueryExpresion qexpr, int max, string nextId)

@@ -19,15 +19,15 @@ namespace GarreLix.RDB.Data.StackExchange
         /// <param name="e">例外。</param>
         internal override void HandleException(Exception e)
         {
-            string exceptionType = "";
+            string msg = "";
             while (e != null)
             {
-                exceptionType = exceptionType + e.GetType().Name + "\r\n";
-                exceptionType = exceptionType + e.Message + "\r\n";
+                msg = msg + e.GetType().Name + "\r\n";
+                msg = msg + e.Message + "\r\n";
                 e = e.InnerException;
             }
 
-            throw new System.ServiceModel.Web.WebFaultException<string>(exceptionType, HttpStatusCode.BadRequest);
+            throw new System.ServiceModel.Web.WebFaultException<string>(msg, HttpStatusCode.BadRequest);
         }
     }
 }

@@ -77,7 +77,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			bool isRead = false;
 			bool isWrite = false;
-			bool locked = true;
+			bool hasExceptionReported = true;
 			string key = Md5Key("GetSetInfo::" + cntx.CacheKey("Vote") + "_" + filter);
 			try
 			{
@@ -93,9 +93,9 @@ namespace GarreLix.RDB.Data.StackExchange
 					ret = cache[key] as VoteSet;
 					if (ret == null)
 					{
-						locked = false;
+						hasExceptionReported = false;
 						ret = _GetSetInfo(cntx, filter);
-						locked = true;
+						hasExceptionReported = true;
 						int cacheTime = 10;
 						if (!String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["VoteCacheTime"]))
 						{
@@ -115,7 +115,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			catch (Exception e)
 			{
-				if (locked)
+				if (hasExceptionReported)
 				{
 					this.HandleException(e);
 					return null;
@@ -446,7 +446,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
 			bool isRead = false;
 			bool isWrite = false;
-			bool locked = true;
+			bool hasExceptionReported = true;
 			string key = Md5Key("NextPageBlock::" + cntx.CacheKey("Vote") + "_" + set.CacheKey + "_" +
 				(qexpr == null ? "" : qexpr.CacheKey) + "_" +
 				(prevlast == null ? "null" : prevlast.CacheKey));
@@ -464,9 +464,9 @@ namespace GarreLix.RDB.Data.StackExchange
 					ret = cache[key] as VotePageBlock;
 					if (ret == null)
 					{
-						locked = false;
+						hasExceptionReported = false;
 						ret = _NextPageBlock(cntx, set, qexpr, prevlast);
-						locked = true;
+						hasExceptionReported = true;
 						int cacheTime = 10;
 						if (!String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["VoteCacheTime"]))
 						{
@@ -486,7 +486,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			catch (Exception e)
 			{
-				if (locked)
+				if (hasExceptionReported)
 				{
 					this.HandleException(e);
 					return null;
@@ -545,7 +545,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
 			bool isRead = false;
 			bool isWrite = false;
-			bool locked = true;
+			bool hasExceptionReported = true;
 			string key = Md5Key("GetPageItems::" + cntx.CacheKey("Vote") + "_" + set.CacheKey + "_" +
 				(qexpr == null ? "" : qexpr.CacheKey) + "_" +
 				(prevlast == null ? "null" : prevlast.CacheKey));
@@ -563,9 +563,9 @@ namespace GarreLix.RDB.Data.StackExchange
 					rs = cache[key] as IEnumerable<Vote>;
 					if (rs == null)
 					{
-						locked = false;
+						hasExceptionReported = false;
 						rs = _GetPageItems(cntx, set, qexpr, prevlast);
-						locked = true;
+						hasExceptionReported = true;
 						int cacheTime = 10;
 						if (!String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["VoteCacheTime"]))
 						{
@@ -585,7 +585,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			catch (Exception e)
 			{
-				if (locked)
+				if (hasExceptionReported)
 				{
 					this.HandleException(e);
 					return null;
@@ -643,7 +643,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			bool isRead = false;
 			bool isWrite = false;
-			bool locked = true;
+			bool hasExceptionReported = true;
 			string key = Md5Key("QueryEntityCount::" + cntx.CacheKey("Vote") + "_" + set.CacheKey + "_" +
 				(qexpr == null ? "" : qexpr.CacheKey));
 			try
@@ -660,9 +660,9 @@ namespace GarreLix.RDB.Data.StackExchange
 					rc = cache[key];
 					if (rc == null)
 					{
-						locked = false;
+						hasExceptionReported = false;
 						rc = _QueryEntityCount(cntx, set, qexpr);
-						locked = true;
+						hasExceptionReported = true;
 						int cacheTime = 10;
 						if (!String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["VoteCacheTime"]))
 						{
@@ -682,7 +682,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			catch (Exception e)
 			{
-				if (locked)
+				if (hasExceptionReported)
 				{
 					this.HandleException(e);
 					return 0L;
@@ -739,7 +739,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			bool isRead = false;
 			bool isWrite = false;
-			bool locked = true;
+			bool hasExceptionReported = true;
 			string key = Md5Key("QueryDatabase::" + cntx.CacheKey("Vote") + "_" + set.CacheKey + "_" +
 				(qexpr == null ? "" : qexpr.CacheKey));
 			try
@@ -756,9 +756,9 @@ namespace GarreLix.RDB.Data.StackExchange
 					rs = cache[key] as IEnumerable<Vote>;
 					if (rs == null)
 					{
-						locked = false;
+						hasExceptionReported = false;
 						rs = _QueryDatabase(cntx, set, qexpr);
-						locked = true;
+						hasExceptionReported = true;
 						int cacheTime = 10;
 						if (!String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["VoteCacheTime"]))
 						{
@@ -778,7 +778,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			catch (Exception e)
 			{
-				if (locked)
+				if (hasExceptionReported)
 				{
 					this.HandleException(e);
 					return null;
@@ -835,7 +835,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			bool isRead = false;
 			bool isWrite = false;
-			bool locked = true;
+			bool hasExceptionReported = true;
 			string key = Md5Key("QueryDatabaseLimited::" + cntx.CacheKey("Vote") + "_" + set.CacheKey + "_" +
 				(qexpr == null ? "" : qexpr.CacheKey) + "_max:" + maxRecords);
 			try
@@ -852,9 +852,9 @@ namespace GarreLix.RDB.Data.StackExchange
 					rs = cache[key] as IEnumerable<Vote>;
 					if (rs == null)
 					{
-						locked = false;
+						hasExceptionReported = false;
 						rs = _QueryDatabaseLimited(cntx, set, qexpr, maxRecords);
-						locked = true;
+						hasExceptionReported = true;
 						int cacheTime = 10;
 						if (!String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["VoteCacheTime"]))
 						{
@@ -874,7 +874,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			catch (Exception e)
 			{
-				if (locked)
+				if (hasExceptionReported)
 				{
 					this.HandleException(e);
 					return null;
@@ -932,7 +932,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			bool isRead = false;
 			bool isWrite = false;
-			bool locked = true;
+			bool hasExceptionReported = true;
 			string key = Md5Key("ConstraintQueryEntityCount::" + cntx.CacheKey("Vote") + "_" + set.CacheKey + "_" +
 				constraints.CacheKey + (qexpr == null ? "" : qexpr.CacheKey));
 			try
@@ -949,9 +949,9 @@ namespace GarreLix.RDB.Data.StackExchange
 					rc = cache[key];
 					if (rc == null)
 					{
-						locked = false;
+						hasExceptionReported = false;
 						rc = _ConstraintQueryEntityCount(cntx, set, constraints, qexpr);
-						locked = true;
+						hasExceptionReported = true;
 						int cacheTime = 10;
 						if (!String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["VoteCacheTime"]))
 						{
@@ -971,7 +971,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			catch (Exception e)
 			{
-				if (locked)
+				if (hasExceptionReported)
 				{
 					this.HandleException(e);
 					return 0L;
@@ -1028,7 +1028,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			bool isRead = false;
 			bool isWrite = false;
-			bool locked = true;
+			bool hasExceptionReported = true;
 			string key = Md5Key("ConstraintsFindMatches::" + cntx.CacheKey("Vote") + "_" + set.CacheKey + "_" +
 				_constraintSetsKey(cnstSets) + (qexpr == null ? "" : qexpr.CacheKey));
 			try
@@ -1045,9 +1045,9 @@ namespace GarreLix.RDB.Data.StackExchange
 					rs = cache[key] as ConstraintsPtr[];
 					if (rs == null)
 					{
-						locked = false;
+						hasExceptionReported = false;
 						rs = _ConstraintsFindMatches(cntx, set, cnstSets, qexpr);
-						locked = true;
+						hasExceptionReported = true;
 						int cacheTime = 10;
 						if (!String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["VoteCacheTime"]))
 						{
@@ -1067,7 +1067,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			catch (Exception e)
 			{
-				if (locked)
+				if (hasExceptionReported)
 				{
 					this.HandleException(e);
 					return null;
@@ -1135,7 +1135,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			bool isRead = false;
 			bool isWrite = false;
-			bool locked = true;
+			bool hasExceptionReported = true;
 			string key = Md5Key("ConstraintQuery::" + cntx.CacheKey("Vote") + "_" + set.CacheKey + "_" +
 				constraints.CacheKey + (qexpr == null ? "" : qexpr.CacheKey));
 			try
@@ -1152,9 +1152,9 @@ namespace GarreLix.RDB.Data.StackExchange
 					rs = cache[key] as IEnumerable<Vote>;
 					if (rs == null)
 					{
-						locked = false;
+						hasExceptionReported = false;
 						rs = _ConstraintQuery(cntx, set, constraints, qexpr);
-						locked = true;
+						hasExceptionReported = true;
 						int cacheTime = 10;
 						if (!String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["VoteCacheTime"]))
 						{
@@ -1174,7 +1174,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			catch (Exception e)
 			{
-				if (locked)
+				if (hasExceptionReported)
 				{
 					this.HandleException(e);
 					return null;
@@ -1231,7 +1231,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			bool isRead = false;
 			bool isWrite = false;
-			bool locked = true;
+			bool hasExceptionReported = true;
 			string key = Md5Key("ConstraintQueryLimited::" + cntx.CacheKey("Vote") + "_" + set.CacheKey + "_" +
 				constraints.CacheKey + (qexpr == null ? "" : qexpr.CacheKey) + "_max:" + maxRecords);
 			try
@@ -1248,9 +1248,9 @@ namespace GarreLix.RDB.Data.StackExchange
 					rs = cache[key] as IEnumerable<Vote>;
 					if (rs == null)
 					{
-						locked = false;
+						hasExceptionReported = false;
 						rs = _ConstraintQueryLimited(cntx, set, constraints, qexpr, maxRecords);
-						locked = true;
+						hasExceptionReported = true;
 						int cacheTime = 10;
 						if (!String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["VoteCacheTime"]))
 						{
@@ -1270,7 +1270,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			catch (Exception e)
 			{
-				if (locked)
+				if (hasExceptionReported)
 				{
 					this.HandleException(e);
 					return null;
@@ -1328,7 +1328,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			bool isRead = false;
 			bool isWrite = false;
-			bool locked = true;
+			bool hasExceptionReported = true;
 			string key = Md5Key("MaterializePostRef::" + cntx.CacheKey("Vote") + "_" + entity.CacheKey);
 			try
 			{
@@ -1344,9 +1344,9 @@ namespace GarreLix.RDB.Data.StackExchange
 					ret = cache[key] as Post;
 					if (ret == null)
 					{
-						locked = false;
+						hasExceptionReported = false;
 						ret = _MaterializePostRef(cntx, entity);
-						locked = true;
+						hasExceptionReported = true;
 						int cacheTime = 10;
 						if (!String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["VoteCacheTime"]))
 						{
@@ -1367,7 +1367,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			catch (Exception e)
 			{
-				if (locked)
+				if (hasExceptionReported)
 				{
 					this.HandleException(e);
 					return null;
@@ -1423,7 +1423,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			bool isRead = false;
 			bool isWrite = false;
-			bool locked = true;
+			bool hasExceptionReported = true;
 			string key = Md5Key("MaterializeUserRef::" + cntx.CacheKey("Vote") + "_" + entity.CacheKey);
 			try
 			{
@@ -1439,9 +1439,9 @@ namespace GarreLix.RDB.Data.StackExchange
 					ret = cache[key] as User;
 					if (ret == null)
 					{
-						locked = false;
+						hasExceptionReported = false;
 						ret = _MaterializeUserRef(cntx, entity);
-						locked = true;
+						hasExceptionReported = true;
 						int cacheTime = 10;
 						if (!String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["VoteCacheTime"]))
 						{
@@ -1464,7 +1464,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			catch (Exception e)
 			{
-				if (locked)
+				if (hasExceptionReported)
 				{
 					this.HandleException(e);
 					return null;
@@ -1520,7 +1520,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			bool isRead = false;
 			bool isWrite = false;
-			bool locked = true;
+			bool hasExceptionReported = true;
 			string key = Md5Key("MaterializeVoteTypeRef::" + cntx.CacheKey("Vote") + "_" + entity.CacheKey);
 			try
 			{
@@ -1536,9 +1536,9 @@ namespace GarreLix.RDB.Data.StackExchange
 					ret = cache[key] as VoteType;
 					if (ret == null)
 					{
-						locked = false;
+						hasExceptionReported = false;
 						ret = _MaterializeVoteTypeRef(cntx, entity);
-						locked = true;
+						hasExceptionReported = true;
 						int cacheTime = 10;
 						if (!String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["VoteCacheTime"]))
 						{
@@ -1559,7 +1559,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			catch (Exception e)
 			{
-				if (locked)
+				if (hasExceptionReported)
 				{
 					this.HandleException(e);
 					return null;
@@ -1685,7 +1685,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			bool isRead = false;
 			bool isWrite = false;
-			bool locked = true;
+			bool hasExceptionReported = true;
 			string key = Md5Key("LoadEntityByKey::" + cntx.CacheKey("Vote") + "_" + _Id);
 			try
 			{
@@ -1701,9 +1701,9 @@ namespace GarreLix.RDB.Data.StackExchange
 					ret = cache[key] as Vote;
 					if (ret == null)
 					{
-						locked = false;
+						hasExceptionReported = false;
 						ret = _LoadEntityByKey(cntx, _Id);
-						locked = true;
+						hasExceptionReported = true;
 						int cacheTime = 10;
 						if (!String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["VoteCacheTime"]))
 						{
@@ -1726,7 +1726,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			catch (Exception e)
 			{
-				if (locked)
+				if (hasExceptionReported)
 				{
 					this.HandleException(e);
 					return null;
@@ -1819,7 +1819,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			bool isRead = false;
 			bool isWrite = false;
-			bool locked = true;
+			bool hasExceptionReported = true;
 			string key = Md5Key("LoadEntityGraphRecurs::" + cntx.CacheKey("Vote") + "_" + _Id + sets);
 			try
 			{
@@ -1835,9 +1835,9 @@ namespace GarreLix.RDB.Data.StackExchange
 					ret = cache[key] as Vote;
 					if (ret == null)
 					{
-						locked = false;
+						hasExceptionReported = false;
 						ret = _LoadEntityGraphRecurs(cntx, _Id, excludedSets, futherDrillSets);
-						locked = true;
+						hasExceptionReported = true;
 						int cacheTime = 10;
 						if (!String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["VoteCacheTime"]))
 						{
@@ -1860,7 +1860,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			catch (Exception e)
 			{
-				if (locked)
+				if (hasExceptionReported)
 				{
 					this.HandleException(e);
 					return null;
@@ -1917,7 +1917,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			bool isRead = false;
 			bool isWrite = false;
-			bool locked = true;
+			bool hasExceptionReported = true;
 			string key = Md5Key("LoadEntityByKey::" + cntx.CacheKey("Vote") +
 				"_" + _PostId + "_" + _VoteTypeId + "_" + _UserId + "_" + _CreationDate);
 			try
@@ -1934,9 +1934,9 @@ namespace GarreLix.RDB.Data.StackExchange
 					ret = cache[key] as List<Vote>;
 					if (ret == null)
 					{
-						locked = false;
+						hasExceptionReported = false;
 						ret = _LoadEntityByNature(cntx, _PostId, _VoteTypeId, _UserId, _CreationDate);
-						locked = true;
+						hasExceptionReported = true;
 						int cacheTime = 10;
 						if (!String.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["VoteCacheTime"]))
 						{
@@ -1959,7 +1959,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			}
 			catch (Exception e)
 			{
-				if (locked)
+				if (hasExceptionReported)
 				{
 					this.HandleException(e);
 					return null;

@@ -185,9 +185,9 @@ namespace GarreLix.RDB.Data.StackExchange
 
     private static Dictionary<string, UpdateManager> UpdateManagerTable = new Dictionary<string, UpdateManager>();
 
-		#region FIsolatrInterfaceTables
+		#region Cache
 		static internal MemoryCache cache = new MemoryCache("cccache-Tag");
-		#endregion FIsolatrInterfaceTables
+		#endregion Cache
 
 		internal bool RemoveUpdateManager(string ManagerId)
 		{

@@ -69,7 +69,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             bool needrelease = false;
             bool needrelease_w = false;
-            bool originate = true;
+            bool hasExceptionReported = true;
             string cStr = Md5Key("GetSetInfo::" + cntx.CacheKey("PostHistory") + "_" + filter);
             PostHistorySet __sData;
             try
@@ -84,9 +84,9 @@ namespace GarreLix.RDB.Data.StackExchange
                     __sData = cache[cStr] as PostHistorySet;
                     if (__sData == null)
                     {
-                        originate = false;
+                        hasExceptionReported = false;
                         __sData = _GetSetInfo(cntx, filter);
-                        originate = true;
+                        hasExceptionReported = true;
                         int seconds = 10;
                         if (!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]))
                             seconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]);
@@ -105,7 +105,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
             catch (Exception e)
             {
-                if (originate)
+                if (hasExceptionReported)
                 {
                     HandleException(e);
                     return null;
@@ -146,8 +146,8 @@ namespace GarreLix.RDB.Data.StackExchange
                     if (filter != null)
                     {
                         var frt = new PostHistoryFilter();
-                        var flrtactst = defaultSorter.Provider.ParseBlock(frt, filter);
-                        if (flrtactst != frt)
+                        var parsed = defaultSorter.Provider.ParseBlock(frt, filter);
+                        if (parsed != frt)
                             throw new Exception("filter expression error");
                         (defaultSorter.Provider as PostHistoryRepoBase.QueryProvider).InitQuery(frt);
 
@@ -423,7 +423,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             bool needrelease = false;
             bool needrelease_w = false;
-            bool originate = true;
+            bool hasExceptionReported = true;
 
             string cStr = Md5Key("NextPageBlock::" + cntx.CacheKey("PostHistory") + "_" + set.CacheKey + "_" + (qexpr != null ? qexpr.CacheKey : "")
                 + "_" + (prevlast == null ? "null" : prevlast.CacheKey));
@@ -441,9 +441,9 @@ namespace GarreLix.RDB.Data.StackExchange
                     __sData = cache[cStr] as PostHistoryPageBlock;
                     if (__sData == null)
                     {
-                        originate = false;
+                        hasExceptionReported = false;
                         __sData = _NextPageBlock( cntx, set, qexpr, prevlast);
-                        originate = true;
+                        hasExceptionReported = true;
                         int seconds = 10;
                         if (!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]))
                             seconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]);
@@ -462,7 +462,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
             catch (Exception e)
             {
-                if (originate)
+                if (hasExceptionReported)
                 {
                     HandleException(e);
                     return null;
@@ -511,7 +511,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             bool needrelease = false;
             bool needrelease_w = false;
-            bool originate = true;
+            bool hasExceptionReported = true;
 
             string cStr = Md5Key("GetPageItems::" + cntx.CacheKey("PostHistory") + "_" + set.CacheKey + "_" + (qexpr != null ? qexpr.CacheKey : "")
                 + "_" + (prevlast == null ? "null" : prevlast.CacheKey));
@@ -529,9 +529,9 @@ namespace GarreLix.RDB.Data.StackExchange
                     __sData = cache[cStr] as IEnumerable<PostHistory>;
                     if (__sData == null)
                     {
-                        originate = false;
+                        hasExceptionReported = false;
                         __sData = _GetPageItems(cntx, set, qexpr, prevlast);
-                        originate = true;
+                        hasExceptionReported = true;
                         int seconds = 10;
                         if (!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]))
                             seconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]);
@@ -550,7 +550,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
             catch (Exception e)
             {
-                if (originate)
+                if (hasExceptionReported)
                 {
                     HandleException(e);
                     return null;
@@ -601,7 +601,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             bool needrelease = false;
             bool needrelease_w = false;
-            bool originate = true;
+            bool hasExceptionReported = true;
 
             string cStr = Md5Key("QueryEntityCount::" + cntx.CacheKey("PostHistory") + "_" + set.CacheKey + "_" + (qexpr != null ? qexpr.CacheKey : ""));
 
@@ -618,9 +618,9 @@ namespace GarreLix.RDB.Data.StackExchange
                     __sData = cache[cStr];
                     if (__sData == null)
                     {
-                        originate = false;
+                        hasExceptionReported = false;
                         __sData = _QueryEntityCount(cntx, set, qexpr);
-                        originate = true;
+                        hasExceptionReported = true;
                         int seconds = 10;
                         if (!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]))
                             seconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]);
@@ -639,7 +639,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
             catch (Exception e)
             {
-                if (originate)
+                if (hasExceptionReported)
                 {
                     HandleException(e);
                     return 0;
@@ -688,7 +688,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             bool needrelease = false;
             bool needrelease_w = false;
-            bool originate = true;
+            bool hasExceptionReported = true;
 
             string cStr = Md5Key("QueryDatabase::" + cntx.CacheKey("PostHistory") + "_" + set.CacheKey + "_" + (qexpr != null ? qexpr.CacheKey : ""));
 
@@ -705,9 +705,9 @@ namespace GarreLix.RDB.Data.StackExchange
                     __sData = cache[cStr] as IEnumerable<PostHistory>;
                     if (__sData == null)
                     {
-                        originate = false;
+                        hasExceptionReported = false;
                         __sData = _QueryDatabase(cntx, set, qexpr);
-                        originate = true;
+                        hasExceptionReported = true;
                         int seconds = 10;
                         if (!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]))
                             seconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]);
@@ -726,7 +726,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
             catch (Exception e)
             {
-                if (originate)
+                if (hasExceptionReported)
                 {
                     HandleException(e);
                     return null;
@@ -776,7 +776,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             bool needrelease = false;
             bool needrelease_w = false;
-            bool originate = true;
+            bool hasExceptionReported = true;
 
             string cStr = Md5Key("QueryDatabaseLimited::" + cntx.CacheKey("PostHistory") + "_" + set.CacheKey + "_" + (qexpr != null ? qexpr.CacheKey : "") + "_max:" + maxRecords);
 
@@ -793,9 +793,9 @@ namespace GarreLix.RDB.Data.StackExchange
                     __sData = cache[cStr] as IEnumerable<PostHistory>;
                     if (__sData == null)
                     {
-                        originate = false;
+                        hasExceptionReported = false;
                         __sData = _QueryDatabaseLimited(cntx, set, qexpr, maxRecords);
-                        originate = true;
+                        hasExceptionReported = true;
                         int seconds = 10;
                         if (!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]))
                             seconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]);
@@ -814,7 +814,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
             catch (Exception e)
             {
-                if (originate)
+                if (hasExceptionReported)
                 {
                     HandleException(e);
                     return null;
@@ -864,7 +864,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             bool needrelease = false;
             bool needrelease_w = false;
-            bool originate = true;
+            bool hasExceptionReported = true;
 
             string cStr = Md5Key("ConstraintQueryEntityCount::" + cntx.CacheKey("PostHistory") + "_" + set.CacheKey + "_" + constraints.CacheKey + (qexpr != null ? qexpr.CacheKey : ""));
 
@@ -881,9 +881,9 @@ namespace GarreLix.RDB.Data.StackExchange
                     __sData = cache[cStr];
                     if (__sData == null)
                     {
-                        originate = false;
+                        hasExceptionReported = false;
                         __sData = _ConstraintQueryEntityCount(cntx, set, constraints, qexpr);
-                        originate = true;
+                        hasExceptionReported = true;
                         int seconds = 10;
                         if (!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]))
                             seconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]);
@@ -902,7 +902,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
             catch (Exception e)
             {
-                if (originate)
+                if (hasExceptionReported)
                 {
                     HandleException(e);
                     return 0;
@@ -951,7 +951,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             bool needrelease = false;
             bool needrelease_w = false;
-            bool originate = true;
+            bool hasExceptionReported = true;
 
             string cStr = Md5Key("ConstraintsFindMatches::" + cntx.CacheKey("PostHistory") + "_" + set.CacheKey + "_" + _constraintSetsKey(cnstSets) + (qexpr != null ? qexpr.CacheKey : ""));
 
@@ -968,9 +968,9 @@ namespace GarreLix.RDB.Data.StackExchange
                     __sData = cache[cStr] as ConstraintsPtr[];
                     if (__sData == null)
                     {
-                        originate = false;
+                        hasExceptionReported = false;
                         __sData = _ConstraintsFindMatches(cntx, set, cnstSets, qexpr);
-                        originate = true;
+                        hasExceptionReported = true;
                         int seconds = 10;
                         if (!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]))
                             seconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]);
@@ -989,7 +989,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
             catch (Exception e)
             {
-                if (originate)
+                if (hasExceptionReported)
                 {
                     HandleException(e);
                     return null;
@@ -1050,7 +1050,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             bool needrelease = false;
             bool needrelease_w = false;
-            bool originate = true;
+            bool hasExceptionReported = true;
 
             string cStr = Md5Key("ConstraintQuery::" + cntx.CacheKey("PostHistory") + "_" + set.CacheKey + "_" + constraints.CacheKey + (qexpr != null ? qexpr.CacheKey : ""));
 
@@ -1067,9 +1067,9 @@ namespace GarreLix.RDB.Data.StackExchange
                     __sData = cache[cStr] as IEnumerable<PostHistory>;
                     if (__sData == null)
                     {
-                        originate = false;
+                        hasExceptionReported = false;
                         __sData = _ConstraintQuery(cntx, set, constraints, qexpr);
-                        originate = true;
+                        hasExceptionReported = true;
                         int seconds = 10;
                         if (!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]))
                             seconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]);
@@ -1088,7 +1088,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
             catch (Exception e)
             {
-                if (originate)
+                if (hasExceptionReported)
                 {
                     HandleException(e);
                     return null;
@@ -1137,7 +1137,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             bool needrelease = false;
             bool needrelease_w = false;
-            bool originate = true;
+            bool hasExceptionReported = true;
 
             string cStr = Md5Key("ConstraintQueryLimited::" + cntx.CacheKey("PostHistory") + "_" + set.CacheKey + "_" + constraints.CacheKey + (qexpr != null ? qexpr.CacheKey : "") + "_max:" + maxRecords);
 
@@ -1154,9 +1154,9 @@ namespace GarreLix.RDB.Data.StackExchange
                     __sData = cache[cStr] as IEnumerable<PostHistory>;
                     if (__sData == null)
                     {
-                        originate = false;
+                        hasExceptionReported = false;
                         __sData = _ConstraintQueryLimited(cntx, set, constraints, qexpr, maxRecords);
-                        originate = true;
+                        hasExceptionReported = true;
                         int seconds = 10;
                         if (!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]))
                             seconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]);
@@ -1175,7 +1175,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
             catch (Exception e)
             {
-                if (originate)
+                if (hasExceptionReported)
                 {
                     HandleException(e);
                     return null;
@@ -1224,7 +1224,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             bool needrelease = false;
             bool needrelease_w = false;
-            bool originate = true;
+            bool hasExceptionReported = true;
             string cStr = Md5Key("MaterializePostHistoryTypeRef::" + cntx.CacheKey("PostHistory") + "_" + entity.CacheKey);
             PostHistoryType __sData;
             try
@@ -1239,9 +1239,9 @@ namespace GarreLix.RDB.Data.StackExchange
                     __sData = cache[cStr] as PostHistoryType;
                     if (__sData == null)
                     {
-                        originate = false;
+                        hasExceptionReported = false;
                         __sData = _MaterializePostHistoryTypeRef(cntx, entity);
-                        originate = true;
+                        hasExceptionReported = true;
                         int seconds = 10;
                         if (!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]))
                             seconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]);
@@ -1260,7 +1260,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
             catch (Exception e)
             {
-                if (originate)
+                if (hasExceptionReported)
                 {
                     HandleException(e);
                     return null;
@@ -1307,7 +1307,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             bool needrelease = false;
             bool needrelease_w = false;
-            bool originate = true;
+            bool hasExceptionReported = true;
             string cStr = Md5Key("MaterializePostRef::" + cntx.CacheKey("PostHistory") + "_" + entity.CacheKey);
             Post __sData;
             try
@@ -1322,9 +1322,9 @@ namespace GarreLix.RDB.Data.StackExchange
                     __sData = cache[cStr] as Post;
                     if (__sData == null)
                     {
-                        originate = false;
+                        hasExceptionReported = false;
                         __sData = _MaterializePostRef(cntx, entity);
-                        originate = true;
+                        hasExceptionReported = true;
                         int seconds = 10;
                         if (!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]))
                             seconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]);
@@ -1343,7 +1343,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
             catch (Exception e)
             {
-                if (originate)
+                if (hasExceptionReported)
                 {
                     HandleException(e);
                     return null;
@@ -1390,7 +1390,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             bool needrelease = false;
             bool needrelease_w = false;
-            bool originate = true;
+            bool hasExceptionReported = true;
             string cStr = Md5Key("MaterializeUserRef::" + cntx.CacheKey("PostHistory") + "_" + entity.CacheKey);
             User __sData;
             try
@@ -1405,9 +1405,9 @@ namespace GarreLix.RDB.Data.StackExchange
                     __sData = cache[cStr] as User;
                     if (__sData == null)
                     {
-                        originate = false;
+                        hasExceptionReported = false;
                         __sData = _MaterializeUserRef(cntx, entity);
-                        originate = true;
+                        hasExceptionReported = true;
                         int seconds = 10;
                         if (!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]))
                             seconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]);
@@ -1429,7 +1429,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
             catch (Exception e)
             {
-                if (originate)
+                if (hasExceptionReported)
                 {
                     HandleException(e);
                     return null;
@@ -1550,7 +1550,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             bool needrelease = false;
             bool needrelease_w = false;
-            bool originate = true;
+            bool hasExceptionReported = true;
             string cStr = Md5Key("LoadEntityByKey::" + cntx.CacheKey("PostHistory") + "_" + _Id);
             PostHistory __sData;
             try
@@ -1565,9 +1565,9 @@ namespace GarreLix.RDB.Data.StackExchange
                     __sData = cache[cStr] as PostHistory;
                     if (__sData == null)
                     {
-                        originate = false;
+                        hasExceptionReported = false;
                         __sData = _LoadEntityByKey(cntx, _Id);
-                        originate = true;
+                        hasExceptionReported = true;
                         int seconds = 10;
                         if (!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]))
                             seconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]);
@@ -1589,7 +1589,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
             catch (Exception e)
             {
-                if (originate)
+                if (hasExceptionReported)
                 {
                     HandleException(e);
                     return null;
@@ -1668,7 +1668,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             bool needrelease = false;
             bool needrelease_w = false;
-            bool originate = true;
+            bool hasExceptionReported = true;
             string cStr = Md5Key("LoadEntityGraphRecurs::" + cntx.CacheKey("PostHistory") + "_" + _Id + cntrls);
             PostHistory __sData;
             try
@@ -1683,9 +1683,9 @@ namespace GarreLix.RDB.Data.StackExchange
                     __sData = cache[cStr] as PostHistory;
                     if (__sData == null)
                     {
-                        originate = false;
+                        hasExceptionReported = false;
                         __sData = _LoadEntityGraphRecurs(cntx, _Id, excludedSets, futherDrillSets);
-                        originate = true;
+                        hasExceptionReported = true;
                         int seconds = 10;
                         if (!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]))
                             seconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]);
@@ -1707,7 +1707,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
             catch (Exception e)
             {
-                if (originate)
+                if (hasExceptionReported)
                 {
                     HandleException(e);
                     return null;
@@ -1757,7 +1757,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             bool needrelease = false;
             bool needrelease_w = false;
-            bool originate = true;
+            bool hasExceptionReported = true;
             string cStr = Md5Key("LoadEntityByKey::" + cntx.CacheKey("PostHistory") + "_" + _PostHistoryTypeId + "_" + _PostId + "_" + _UserId + "_" + _RevisionGUID);
             List<PostHistory> __sData;
             try
@@ -1772,9 +1772,9 @@ namespace GarreLix.RDB.Data.StackExchange
                     __sData = cache[cStr] as List<PostHistory>;
                     if (__sData == null)
                     {
-                        originate = false;
+                        hasExceptionReported = false;
                         __sData = _LoadEntityByNature(cntx, _PostHistoryTypeId, _PostId, _UserId, _RevisionGUID);
-                        originate = true;
+                        hasExceptionReported = true;
                         int seconds = 10;
                         if (!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]))
                             seconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]);
@@ -1796,7 +1796,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
             catch (Exception e)
             {
-                if (originate)
+                if (hasExceptionReported)
                 {
                     HandleException(e);
                     return null;
@@ -1846,7 +1846,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             bool needrelease = false;
             bool needrelease_w = false;
-            bool originate = true;
+            bool hasExceptionReported = true;
             string cStr = Md5Key("LoadEntityComment::" + cntx.CacheKey("PostHistory") + "_" + _Id);
             string __sData;
             try
@@ -1861,9 +1861,9 @@ namespace GarreLix.RDB.Data.StackExchange
                     __sData = cache[cStr] as string;
                     if (__sData == null)
                     {
-                        originate = false;
+                        hasExceptionReported = false;
                         __sData = _LoadEntityComment(cntx, _Id);
-                        originate = true;
+                        hasExceptionReported = true;
                         int seconds = 10;
                         if (!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]))
                             seconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]);
@@ -1885,7 +1885,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
             catch (Exception e)
             {
-                if (originate)
+                if (hasExceptionReported)
                 {
                     HandleException(e);
                     return null;
@@ -1934,7 +1934,7 @@ namespace GarreLix.RDB.Data.StackExchange
 
             bool needrelease = false;
             bool needrelease_w = false;
-            bool originate = true;
+            bool hasExceptionReported = true;
             string cStr = Md5Key("LoadEntityText::" + cntx.CacheKey("PostHistory") + "_" + _Id);
             string __sData;
             try
@@ -1949,9 +1949,9 @@ namespace GarreLix.RDB.Data.StackExchange
                     __sData = cache[cStr] as string;
                     if (__sData == null)
                     {
-                        originate = false;
+                        hasExceptionReported = false;
                         __sData = _LoadEntityText(cntx, _Id);
-                        originate = true;
+                        hasExceptionReported = true;
                         int seconds = 10;
                         if (!string.IsNullOrEmpty(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]))
                             seconds = int.Parse(System.Configuration.ConfigurationManager.AppSettings["PostHistoryCacheTime"]);
@@ -1973,7 +1973,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
             catch (Exception e)
             {
-                if (originate)
+                if (hasExceptionReported)
                 {
                     HandleException(e);
                     return null;

@@ -195,8 +195,8 @@ namespace GarreLix.RDB.Data.StackExchange
 				List<PostTypeUpdateResult> changed = new List<PostTypeUpdateResult>();
 				List<PostTypeUpdateResult> conflicts = new List<PostTypeUpdateResult>();
 				
-				foreach( var ard in entities ) {
-					PostTypeUpdateResult addres = repo.RepoAddOrUpdate( cntx, ard );
+				foreach( var entity in entities ) {
+					PostTypeUpdateResult addres = repo.RepoAddOrUpdate( cntx, entity );
 
 					if(addres.ConflictItem != null)
 						conflicts.Add(addres);
@@ -767,8 +767,8 @@ namespace GarreLix.RDB.Data.StackExchange
 				
 				repo.RDBContext.OpenRepoConnection(cntx);
 
-				PostType ard = repo.RepoLookupByKey(cntx, _Id);
-				return ard;
+				PostType ret = repo.RepoLookupByKey(cntx, _Id);
+				return ret;
 			}
 			catch( Exception e ) {
 				HandleException( e );
@@ -865,8 +865,8 @@ namespace GarreLix.RDB.Data.StackExchange
 				
 				repo.RDBContext.OpenRepoConnection(cntx);
 
-				PostType ard = repo.RepoLoadEntityGraphRecurs(cntx, _Id, excludedSets, futherDrillSets);
-				return ard;
+				PostType ret = repo.RepoLoadEntityGraphRecurs(cntx, _Id, excludedSets, futherDrillSets);
+				return ret;
 			}
 			catch( Exception e ) {
 				HandleException( e );
@@ -944,8 +944,8 @@ namespace GarreLix.RDB.Data.StackExchange
 				
 				repo.RDBContext.OpenRepoConnection(cntx);
 
-				List<PostType> ard = repo.RepoLookupByNature(cntx, _Name);
-				return ard;
+				List<PostType> ret = repo.RepoLookupByNature(cntx, _Name);
+				return ret;
 			}
 			catch( Exception e ) {
 				HandleException( e );

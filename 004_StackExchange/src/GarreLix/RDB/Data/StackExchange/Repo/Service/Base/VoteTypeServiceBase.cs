@@ -325,10 +325,10 @@ public abstract class VoteTypeServiceImpl : MarshalByRefObject
 	{
 		bool ret = true;
 		_lock.EnterWriteLock();
-		UpdateManager ucls = null;
-		if(UpdateManagerTable.TryGetValue(ManagerId, out ucls))
+		UpdateManager mgr = null;
+		if(UpdateManagerTable.TryGetValue(ManagerId, out mgr))
 		{
-			ret = ucls.IsQueueEmpty;
+			ret = mgr.IsQueueEmpty;
 			if(ret)
 				UpdateManagerTable.Remove(ManagerId);
 		}
