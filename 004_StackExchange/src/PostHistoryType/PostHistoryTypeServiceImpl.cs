@@ -290,23 +290,17 @@ namespace GarreLix.RDB.Data.StackExchange
         {
             var stop = true;
 
-            try
+            _lock.EnterWriteLock();
+            UpdateManager mgr = null;
+            if (UpdateManagerTable.TryGetValue(ManagerId, out mgr))
             {
-                _lock.EnterWriteLock();
-                UpdateManager mgr = null;
-                if (UpdateManagerTable.TryGetValue(ManagerId, out mgr))
+                stop = mgr.IsQueueEmpty;
+                if (stop)
                 {
-                    stop = mgr.IsQueueEmpty;
-                    if (stop)
-                    {
-                        UpdateManagerTable.Remove(ManagerId);
-                    }
+                    UpdateManagerTable.Remove(ManagerId);
                 }
-                _lock.ExitWriteLock(); 
             }
-            finally
-            {
-            }
+            _lock.ExitWriteLock(); 
             return stop;
             
         }

@@ -817,7 +817,7 @@ namespace GarreLix.RDB.Data.StackExchange
 			objctrepo = datastore.CreateBadgeRepo();
 			objctrepo.RDBContext.OpenRepoConnection(cntx);
 			var qo = objctrepo.GetRepoQuery(qexpr, set);			
-			return objctrepo.RepoConstraintQueryCount(cntx, constraints, qo);;
+			return objctrepo.RepoConstraintQueryCount(cntx, constraints, qo);
 		} catch (Exception e) {
 			HandleException(e);
 			return -1;

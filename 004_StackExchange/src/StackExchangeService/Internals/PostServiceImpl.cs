@@ -1618,7 +1618,7 @@ namespace GarreLix.RDB.Data.StackExchange
                     _lock.ExitWriteLock(); locked_w = false;
                 }
 
-                return found as Post;
+                return found;
             }
             catch (Exception e)
             {
@@ -1659,7 +1659,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 
                 var upper = repo.LoadUpperUpperRef(cntx, entity);               
 
-                return upper as Post;
+                return upper;
             }
             catch(Exception e)
             {
@@ -1729,7 +1729,7 @@ namespace GarreLix.RDB.Data.StackExchange
                     _lock.ExitWriteLock(); locked_w = false;
                 }
 
-                return found as PostType;
+                return found;
             }
             catch (Exception e)
             {
@@ -1770,7 +1770,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 
                 var upper = repo.LoadUpperPostTypeRef(cntx, entity);               
 
-                return upper as PostType;
+                return upper;
             }
             catch(Exception e)
             {
@@ -1841,7 +1841,7 @@ namespace GarreLix.RDB.Data.StackExchange
                     _lock.ExitWriteLock(); locked_w = false;
                 }
 
-                return found as User;
+                return found;
             }
             catch (Exception e)
             {
@@ -1882,7 +1882,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 
                 var upper = repo.LoadUpperUser_LastEditorUserId(cntx, entity);               
 
-                return upper as User;
+                return upper;
             }
             catch(Exception e)
             {
@@ -1953,7 +1953,7 @@ namespace GarreLix.RDB.Data.StackExchange
                     _lock.ExitWriteLock(); locked_w = false;
                 }
 
-                return found as User;
+                return found;
             }
             catch (Exception e)
             {
@@ -1994,7 +1994,7 @@ namespace GarreLix.RDB.Data.StackExchange
                 
                 var upper = repo.LoadUpperUser_OwnerUserId(cntx, entity);               
 
-                return upper as User;
+                return upper;
             }
             catch(Exception e)
             {
@@ -2845,7 +2845,7 @@ namespace GarreLix.RDB.Data.StackExchange
                     _lock.ExitWriteLock(); locked_w = false;
                 }
 
-                return found as Post;
+                return found;
             }
             catch (Exception e)
             {
@@ -3000,7 +3000,7 @@ namespace GarreLix.RDB.Data.StackExchange
                     _lock.ExitWriteLock(); locked_w = false;
                 }
 
-                return found as Post;
+                return found;
             }
             catch (Exception e)
             {

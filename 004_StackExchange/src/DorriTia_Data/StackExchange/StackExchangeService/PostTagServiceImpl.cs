@@ -173,7 +173,7 @@ namespace GarreLix.RDB.Data.StackExchange
             }
         }
 
-        internal static System.Runtime.Caching.MemoryCache cache = new System.Runtime.Caching.MemoryCache("cccache-" + "PostTag");
+        internal static System.Runtime.Caching.MemoryCache cache = new System.Runtime.Caching.MemoryCache("cccache-PostTag");
         internal static ReaderWriterLockSlim _lock = new ReaderWriterLockSlim();
         private static string Md5Key(string s)
         {

@@ -160,7 +160,7 @@ namespace GarreLix.RDB.Data.StackExchange
 					{
 						IExpressionNode fnode = new VoteFilter();
 						IExpressionNode node = sk.Provider.ParseBlock(fnode, filter);
-						if ((object)node != (object)fnode)
+						if (node != fnode)
 						{
 							throw new Exception("filter expression error");
 						}

@@ -352,7 +352,6 @@ public abstract class VoteTypeServiceImpl : MarshalByRefObject
 		}
 		upMgr.EnqueueUpdates(entities);
 		} finally { _lock.ExitWriteLock(); }
-		return;
 	}
 
 	private bool DisableAddOrUpdateOp
