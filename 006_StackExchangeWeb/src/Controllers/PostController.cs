@@ -15,16 +15,6 @@ namespace GarreLix.RDB.View.Controllers
 
 	public class PostController : StackExchangeBaseController
 	{
-		public StackExchangeRepoBase datastore
-		{
-			get
-			{
-				lock (this)
-				{
-					return StackExchangeServiceImpl.RepoFamily.CreateNewRepo();
-				}
-			}
-		}
 
 		//
 		// GET: /Post/

@@ -13,17 +13,6 @@ namespace GarreLix.RDB.View.Controllers {
 	/// </summary>
 	public class UserController : StackExchangeBaseController {
 		
-		/// <summary>
-		/// This function creates a new persistence context and returns the <see cref="StackExchangeRepoBase"/> persistence repository for working with the datastore.
-		/// </summary>
-		/// <value>A persistence repository for <see cref = "StackExchangeRepoBase"/> datastore operations.</value>
-		public StackExchangeRepoBase datastore {
-			get {
-				lock (this) {
-					return StackExchangeServiceImpl.RepoFamily.CreateNewRepo();
-				}
-			}
-		}
 		
 		///<summary>The user controller action to view a list of Users.</summary>
 		///<remarks>Generated Code</remarks>

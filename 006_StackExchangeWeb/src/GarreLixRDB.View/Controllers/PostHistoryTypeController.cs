@@ -25,7 +25,7 @@ namespace GarreLix.RDB.View.Controllers
             CallContext qsCompSvcContext = InitCallContext();
             ViewBag.Title = string.Format(ResourceUtils.GetString("f470828e266bacf26084ff753926b0bb", "{0} View"), "PostHistoryTypes");
             ViewBag.Header = ViewBag.Title;
-            ViewBag.Context = qsCompSvcContext.ToJson(); ;
+            ViewBag.Context = qsCompSvcContext.ToJson();
             return View();
         }
 

@@ -5,16 +5,6 @@ namespace GarreLix.RDB.View.Controllers
 {
     public class PostHistoryController : StackExchangeBaseController
     {
-        public StackExchangeRepoBase datastore
-        {
-            get
-            {
-                lock (this)
-                {
-                    return StackExchangeServiceImpl.RepoFamily.CreateNewRepo();
-                }
-            }
-        }
 	
 	    // GET: PostHistory
 	    public ActionResult MainView()

@@ -52,7 +52,7 @@ namespace GarreLix.RDB.View.Controllers
             var ctx = InitCallContext();
 
             ViewBag.Header = string.Format(Resources.ResourceUtils.GetString("7cc942d181a2c91d5a48aef677dd2db5", "{0} Subset View"), "Tags");
-            ViewBag.Title = ViewBag.Header + (!string.IsNullOrEmpty(filter) ? "(" + filter + ")" : ""); ;
+            ViewBag.Title = ViewBag.Header + (!string.IsNullOrEmpty(filter) ? "(" + filter + ")" : "");
             ViewBag.Filter = filter;
             ViewBag.Context = ctx.ToJson();
 
@@ -70,7 +70,7 @@ namespace GarreLix.RDB.View.Controllers
             var ctx = InitCallContext();
 
             ViewBag.Header = string.Format(Resources.ResourceUtils.GetString("7cc942d181a2c91d5a48aef677dd2db5", "{0} Subset View"), "Tags");
-            ViewBag.Title = ViewBag.Header + (!string.IsNullOrEmpty(filter) ? "(" + filter + ")" : ""); ;
+            ViewBag.Title = ViewBag.Header + (!string.IsNullOrEmpty(filter) ? "(" + filter + ")" : "");
             ViewBag.Filter = filter;
             ViewBag.Context = ctx.ToJson();
 
@@ -105,7 +105,7 @@ namespace GarreLix.RDB.View.Controllers
             var ctx = InitCallContext();
 
             ViewBag.Header = string.Format(Resources.ResourceUtils.GetString("5119b72a08a9840ce3e3317b766b42b8", "{0} Subset Operations"), "Tags");
-            ViewBag.Title = ViewBag.Header + (!string.IsNullOrEmpty(filter) ? "(" + filter + ")" : ""); ;
+            ViewBag.Title = ViewBag.Header + (!string.IsNullOrEmpty(filter) ? "(" + filter + ")" : "");
             ViewBag.Filter = filter;
             ViewBag.Context = ctx.ToJson();
 

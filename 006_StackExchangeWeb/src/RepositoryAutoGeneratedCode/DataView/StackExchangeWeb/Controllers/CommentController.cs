@@ -8,16 +8,6 @@ namespace GarreLix.RDB.View.Controllers
 	
     public class CommentController : StackExchangeBaseController
     {
-        public GarreLix.RDB.Data.StackExchange.StackExchangeRepoBase datastore
-        {
-            get
-            {
-                lock (this)
-                {
-                    return StackExchangeServiceImpl.RepoFamily.CreateNewRepo();
-                }
-            }
-        }
         
         #region MainView stuff
 
