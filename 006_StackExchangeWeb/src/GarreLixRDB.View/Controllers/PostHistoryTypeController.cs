@@ -13,86 +13,86 @@ namespace GarreLix.RDB.View.Controllers
     {
         public ActionResult MainView()
         {
-            CallContext qsCompSvcContext = InitCallContext();
+            CallContext context = InitCallContext();
             ViewBag.Title = string.Format(ResourceUtils.GetString("f470828e266bacf26084ff753926b0bb", "{0} View"), "PostHistoryTypes");
             ViewBag.Header = ViewBag.Title;
-            ViewBag.Context = qsCompSvcContext.ToJson();
+            ViewBag.Context = context.ToJson();
             return View();
         }
 
         public ActionResult QueryComposer()
         {
-            CallContext qsCompSvcContext = InitCallContext();
+            CallContext context = InitCallContext();
             ViewBag.Title = string.Format(ResourceUtils.GetString("f470828e266bacf26084ff753926b0bb", "{0} View"), "PostHistoryTypes");
             ViewBag.Header = ViewBag.Title;
-            ViewBag.Context = qsCompSvcContext.ToJson();
+            ViewBag.Context = context.ToJson();
             return View();
         }
 
         public ActionResult MainFilteredView(string filter)
         {
-            CallContext qsCompSvcContext = InitCallContext();
+            CallContext context = InitCallContext();
             ViewBag.Header = string.Format(ResourceUtils.GetString("7cc942d181a2c91d5a48aef677dd2db5", "{0} Subset View"), "PostHistoryTypes");
             ViewBag.Title = ViewBag.Header + (!string.IsNullOrEmpty(filter) ? "(" + filter + ")" : "");
             ViewBag.Filter = filter;
-            ViewBag.Context = qsCompSvcContext.ToJson();
+            ViewBag.Context = context.ToJson();
             return View("MainView");
         }
 
         public ActionResult SelectView(string filter)
         {
-            CallContext qsCompSvcContext = InitCallContext();
+            CallContext context = InitCallContext();
             ViewBag.Header = string.Format(ResourceUtils.GetString("7cc942d181a2c91d5a48aef677dd2db5", "{0} Subset View"), "PostHistoryTypes");
             ViewBag.Title = ViewBag.Header + (!string.IsNullOrEmpty(filter) ? "(" + filter + ")" : "");
             ViewBag.Filter = filter;
-            ViewBag.Context = qsCompSvcContext.ToJson();
+            ViewBag.Context = context.ToJson();
             return View();
         }
 
         public ActionResult EditView()
         {
-            CallContext qsCompSvcContext = InitCallContext();
+            CallContext context = InitCallContext();
             ViewBag.Title = string.Format(ResourceUtils.GetString("230012f183519a67ed62113edf8ed483", "{0} Operations"), "PostHistoryTypes");
             ViewBag.Header = ViewBag.Title;
-            ViewBag.Context = qsCompSvcContext.ToJson();
+            ViewBag.Context = context.ToJson();
             return View();
         }
 
         public ActionResult EditFilteredView(string filter)
         {
-            CallContext qsCompSvcContext = InitCallContext();
+            CallContext context = InitCallContext();
             ViewBag.Header = string.Format(ResourceUtils.GetString("5119b72a08a9840ce3e3317b766b42b8", "{0} Subset Operations"), "PostHistoryTypes");
             ViewBag.Title = ViewBag.Header + (!string.IsNullOrEmpty(filter) ? "(" + filter + ")" : "");
             ViewBag.Filter = filter;
-            ViewBag.Context = qsCompSvcContext.ToJson();
+            ViewBag.Context = context.ToJson();
             return View("EditView");
         }
         
         public ActionResult EntityView()
         {
-            CallContext qsCompSvcContext = InitCallContext();
+            CallContext context = InitCallContext();
             ViewBag.Title = string.Format(ResourceUtils.GetString("f470828e266bacf26084ff753926b0bb", "{0} View"), "PostHistoryType");
             ViewBag.Header = ViewBag.Title;
-            ViewBag.Context = qsCompSvcContext.ToJson();
+            ViewBag.Context = context.ToJson();
             return View();
         }
 
         public ActionResult NewEntity()
         {
-            CallContext qsCompSvcContext = InitCallContext();
+            CallContext context = InitCallContext();
             ViewBag.Title = string.Format(ResourceUtils.GetString("236a7e2c92868bec08810cae1691bf27", "Create a new {0}"), "PostHistoryType");
             ViewBag.Header = ViewBag.Title;
-            ViewBag.Context = qsCompSvcContext.ToJson();
+            ViewBag.Context = context.ToJson();
             return View();
         }
 
         public ActionResult LoadEntityView(System.Byte Id)
         {
-            CallContext qsCompSvcContext = InitCallContext();
+            CallContext context = InitCallContext();
             ViewBag.Title = string.Format(ResourceUtils.GetString("f470828e266bacf26084ff753926b0bb", "{0} View"), "PostHistoryType");
             ViewBag.Header = ViewBag.Title;
             ViewBag.Id = Id;
-            ViewBag.Context = qsCompSvcContext.ToJson();
+            ViewBag.Context = context.ToJson();
             return View();
         }
    }
