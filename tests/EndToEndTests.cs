@@ -204,6 +204,10 @@ namespace BackEnd.Tests
             again.Headers.TryAddWithoutValidation("If-None-Match", etag);
             again.Headers.IfModifiedSince = lastModified;
             Assert.Equal(HttpStatusCode.NotModified, http.SendAsync(again).Result.StatusCode);
+
+            var oddDate = new HttpRequestMessage(HttpMethod.Get, "Content/Site.css");
+            oddDate.Headers.TryAddWithoutValidation("If-Modified-Since", "yesterday");
+            Assert.Equal(HttpStatusCode.OK, http.SendAsync(oddDate).Result.StatusCode);
         }
     }
 }

@@ -27,13 +27,12 @@ namespace GarreLix.WebPages
       }
 
       DateTime modifiedSince;
-      if (string.IsNullOrEmpty(context.Request.Headers["If-Modified-Since"]))
+      if (!DateTime.TryParse(context.Request.Headers["If-Modified-Since"], out modifiedSince))
       {
         modifiedSince = DateTime.MinValue;
       }
       else
       {
-        modifiedSince = DateTime.Parse(context.Request.Headers["If-Modified-Since"]);
         modifiedSince = modifiedSince.ToUniversalTime();
       }
 
