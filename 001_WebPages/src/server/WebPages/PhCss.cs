@@ -51,7 +51,7 @@ namespace GarreLix.WebPages
 
       DateTime lastWriteTime = new FileInfo(path).LastWriteTimeUtc;
       lastWriteTime = DateTime.Parse(lastWriteTime.ToString("r"));
-      var eTag = lastWriteTime.ToUniversalTime();
+      var lastModified = lastWriteTime.ToUniversalTime();
       string md5hash;
       using (Stream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
       {
@@ -61,7 +61,7 @@ namespace GarreLix.WebPages
         }
       }
 
-      if (eTag <= modifiedSince && ifNoneMatch != null && ifNoneMatch == md5hash)
+      if (lastModified <= modifiedSince && ifNoneMatch != null && ifNoneMatch == md5hash)
       {
         context.Response.StatusCode = 304;
         return;
@@ -73,7 +73,7 @@ namespace GarreLix.WebPages
       cache.AppendCacheExtension("proxy-revalidate");
       cache.SetCacheability(HttpCacheability.ServerAndPrivate);
       cache.SetOmitVaryStar(true);
-      cache.SetLastModified(eTag);
+      cache.SetLastModified(lastModified);
       cache.SetExpires(DateTime.UtcNow.AddSeconds(3600));
       cache.SetETag(md5hash);
 
