@@ -1188,7 +1188,6 @@ public class OnlineStatus
 			string NormTxt = reg_sp.Replace (txt , " ") ;
 
 		    int i = NormTxt.IndexOf ('\\');
-		    int newLen = 0 ;
 		    int newLnGam = 0 ;
 		
 		    while ( i != -1 && i < NormTxt.Length - 1 )
@@ -1229,10 +1228,9 @@ public class OnlineStatus
 		         {
 		             NormTxt = NormTxt.Remove (i , 2) ;
 		             NormTxt = NormTxt.Insert (i , rep) ;
-		             newLen += 2 - rep.Length ;
 		         }
 
-		         i = NormTxt.IndexOf('\\', i - newLen + 2);
+		         i = NormTxt.IndexOf('\\', i + (rep == "" ? 2 : rep.Length));
 				
 			} // while
 
