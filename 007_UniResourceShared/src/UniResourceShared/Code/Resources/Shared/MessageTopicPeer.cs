@@ -19,7 +19,7 @@ namespace GarreLix.Resources.Shared
 
             public int CompareTo(object obj)
             {
-                    ProjPeer o = obj as ProjPeer;
+                    MessageTopicPeer o = obj as MessageTopicPeer;
 
                     if (Online == o.Online)
                         return this.User.CompareTo(o.User);

@@ -17,7 +17,7 @@ namespace GarreLix.Resources.Shared
 
 				public int CompareTo(object obj)
 				{
-						ResOptStrItem o = obj as ResOptStrItem;
+						ResOptItemBase o = obj as ResOptItemBase;
 
 						if (o.Score > Score)
 								return 1;
