@@ -260,7 +260,7 @@ namespace GarreLix.Resources.Shared
 										else
 										    for (int i=0;i<value.Length;i++)
 												    if (_data[i] != value[i])
-														    Modified = true;
+														    { Modified = true; break; }
 								}
 								else if (_data != null || value != null)
 										Modified = true;
