@@ -1151,7 +1151,6 @@ public class OnlineStatus
 	{
         static Regex reg_sp = new Regex ( @"(?xs-m)(?:\s{2,}|\\t)");
 
-		static MD5 hash = new MD5CryptoServiceProvider () ;
 
 		public static string GetTextID (string textfract)
 		{
@@ -1177,8 +1176,7 @@ public class OnlineStatus
 		
 		public static string GetBinaryID (byte[] buf , out byte[] idbuf)
 		{
-			hash = new MD5CryptoServiceProvider () ;
-			idbuf = hash.ComputeHash (buf) ;
+			idbuf = new MD5CryptoServiceProvider ().ComputeHash (buf) ;
 			string txt = HexEncode (idbuf) ;
 			return txt ;
 		}
