@@ -30,7 +30,7 @@ public override IForwardChain Encoder
 		if (value != null && Encoder == null && ! string.IsNullOrEmpty (_text))
 		{
 			string enc ;
-			if (! ( (IResTransformer) value ).Encode (AccessKey , _text , out enc) )
+			if (! value.Encode (AccessKey , _text , out enc) )
 			{
 				_text = "Text encoding failed ... " ;
 			}
@@ -89,7 +89,7 @@ public string Text
 		   return RawText ;
 
 		string dTxt ;
-		if ( ! ( (IResTransformer) Decoder).Decode (AccessKey , RawText , out dTxt) )
+		if ( ! Decoder.Decode (AccessKey , RawText , out dTxt) )
 		   return RawText ;
 
 		return dTxt ;
@@ -103,7 +103,7 @@ public string Text
 		}
 		
 		string eTxt ;
-		if ( ! ( (IResTransformer) Encoder).Encode (AccessKey , value , out eTxt) )
+		if ( ! Encoder.Encode (AccessKey , value , out eTxt) )
 		{
 			RawText = "Text encoding failed ... " ;
 			return ;
@@ -170,7 +170,7 @@ public override IForwardChain Encoder
 		if (value != null && Encoder == null && ! string.IsNullOrEmpty (_text))
 		{
 			string enc ;
-			if (! ( (IResTransformer) value ).Encode (AccessKey , _text , out enc) )
+			if (! value.Encode (AccessKey , _text , out enc) )
 			{
 				_text = "Text encoding failed ... " ;
 			}
@@ -229,7 +229,7 @@ public string Text
 		   return RawText ;
 
 		string dTxt ;
-		if ( ! ( (IResTransformer) Decoder).Decode (AccessKey , RawText , out dTxt) )
+		if ( ! Decoder.Decode (AccessKey , RawText , out dTxt) )
 		   return RawText ;
 
 		return dTxt ;
@@ -243,7 +243,7 @@ public string Text
 		}
 		
 		string eTxt ;
-		if ( ! ( (IResTransformer) Encoder).Encode (AccessKey , value , out eTxt) )
+		if ( ! Encoder.Encode (AccessKey , value , out eTxt) )
 		{
 			RawText = "Text encoding failed ... " ;
 			return ;

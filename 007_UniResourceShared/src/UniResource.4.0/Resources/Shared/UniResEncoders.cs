@@ -155,7 +155,7 @@ namespace GarreLix.Resources.Encoders {
         public bool TraceOn{
             get { return Transformer.TraceOn; }
             set { Transformer.TraceOn = value;
-                if (next != null) ((C)next).TraceOn = value;
+                if (next != null) next.TraceOn = value;
             }
         }
 
@@ -207,7 +207,7 @@ namespace GarreLix.Resources.Encoders {
 
         public override string ID {
             get {
-                string id = next!=null? ((C)next).ID+"|" : "";
+                string id = next!=null? next.ID+"|" : "";
                 id += _transf.ID;
                 return id;
             }
@@ -219,7 +219,7 @@ namespace GarreLix.Resources.Encoders {
         public override ResIODataType OutType { get { 
             if (next == null) return _transf.OutType;
             else
-                return ((C)next).OutType;
+                return next.OutType;
             } }
 
 
@@ -229,10 +229,10 @@ namespace GarreLix.Resources.Encoders {
                 switch (_transf.OutType) {
                     case ResIODataType.Text:
                         if (!_transf.Decode(key, encoded, out encoded)) { text = null; return false; }
-                        return((C)next).Decode(key, encoded, out text);
+                        return next.Decode(key, encoded, out text);
                     case ResIODataType.Binary:
                         if (!_transf.Decode(key, encoded, out binVal)) { text = null; return false; }
-                        return ((C)next).Decode(key, binVal, out text); 
+                        return next.Decode(key, binVal, out text); 
                     default:
                         text = null; 
                         return false;
@@ -248,10 +248,10 @@ namespace GarreLix.Resources.Encoders {
                 switch (_transf.OutType) {
                     case ResIODataType.Text:
                         if (!_transf.Decode(key, encoded, out text)) { text = null; return false; }
-                        return ((C)next).Decode(key, text, out text);
+                        return next.Decode(key, text, out text);
                     case ResIODataType.Binary:
                         if (!_transf.Decode(key, encoded, out binVal)) { text = null; return false; }
-                        return ((C)next).Decode(key, binVal, out text);
+                        return next.Decode(key, binVal, out text);
                     default:
                         text = null; 
                         return false;
@@ -267,13 +267,13 @@ namespace GarreLix.Resources.Encoders {
                 switch (_transf.OutType) {
                     case ResIODataType.Text:
                         if (!_transf.Decode(key, encoded, out strVal)) { data = null; return false; }
-                        bool rv = ((C)next).Decode(key, strVal, out data);
+                        bool rv = next.Decode(key, strVal, out data);
                         
                         return rv;
                     case ResIODataType.Binary:
                         if (!_transf.Decode(key, encoded, out data)) { data = null; return false; }
                         
-                        return ((C)next).Decode(key, data, out data);
+                        return next.Decode(key, data, out data);
                     default:
                         data = null; 
                         return false;
@@ -291,10 +291,10 @@ namespace GarreLix.Resources.Encoders {
                 switch (_transf.OutType) {
                     case ResIODataType.Text:
                         if (!_transf.Decode(key, encoded, out strVal)) { data = null; return false; }
-                        return ((C)next).Decode(key, strVal, out data);
+                        return next.Decode(key, strVal, out data);
                     case ResIODataType.Binary:
                         if (!_transf.Decode(key, encoded, out data)) { data = null; return false; }
-                        return ((C)next).Decode(key, data, out data);    
+                        return next.Decode(key, data, out data);    
                     default:
                         data = null; 
                         return false;
@@ -325,15 +325,15 @@ namespace GarreLix.Resources.Encoders {
         } }
 
         public override IResTransformer Transformer {
-            get { return _transf as IResTransformer; }
+            get { return _transf; }
             set {
                 _transf = value as T;
 
                 if (next != null) {
-                    if (_transf.OutType != ((C)next).InType)
-                        throw new Exception("The current type: <" + value.GetType().FullName + "> is incompatible with the existing chain: " + ((C)next).GetType() + ">");
-                    if (Direction == ResDataDirection.Decoding && _transf.OutType != ((C)next).Transformer.InType)
-                        throw new Exception("The current type: <" + value.GetType().FullName + "> is incompatible with the existing chain: " + ((C)next).GetType().FullName + ">");
+                    if (_transf.OutType != next.InType)
+                        throw new Exception("The current type: <" + value.GetType().FullName + "> is incompatible with the existing chain: " + next.GetType() + ">");
+                    if (Direction == ResDataDirection.Decoding && _transf.OutType != next.Transformer.InType)
+                        throw new Exception("The current type: <" + value.GetType().FullName + "> is incompatible with the existing chain: " + next.GetType().FullName + ">");
                 }
             }
         }
