@@ -71,7 +71,7 @@ namespace GarreLix.Resources.Shared
     /// <summary>
     /// Represents all the state bits available to officially recognize the server activity.
     /// </summary>
-    public enum SeverState : int
+    public enum ServerState : int
     {
         Login           = (1 << 0),
         DBOpen          = (1 << 1),
