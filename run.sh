@@ -28,6 +28,9 @@ start() {
   nohup fastcgi-mono-server4 /applications=/:"$WEB" /socket=tcp:$FCGI /logfile="$RUN/fastcgi.log" /loglevels=Standard \
     > "$RUN/fastcgi.out" 2>&1 &
   echo $! > "$RUN/fastcgi.pid"
+  # it exits at once when it cannot listen (e.g. its port is taken): do not report a start then
+  sleep 2
+  kill -0 "$(cat "$RUN/fastcgi.pid")" 2>/dev/null || { cat "$RUN/fastcgi.out"; rm -f "$RUN/fastcgi.pid"; exit 1; }
   cat > "$RUN/nginx.conf" <<CONF
 worker_processes 1;
 pid $RUN/nginx.pid;

@@ -44,7 +44,7 @@ namespace BackEnd.Tests
             }
         }
 
-        static string RunSh(string command, string env)
+        internal static string RunSh(string command, string env)
         {
             string log = Path.Combine(Path.GetTempPath(), "backend-e2e-" + command + ".log");
             // output to a file: the servers run.sh leaves running would keep a pipe open
@@ -187,6 +187,20 @@ namespace BackEnd.Tests
                 Assert.True(response.StatusCode == HttpStatusCode.OK, page.Key + ": " + (int)response.StatusCode);
                 Assert.True(html.Contains("<title>" + WebUtility.HtmlEncode(page.Value) + "</title>"), page.Key + ": " + html);
             }
+        }
+
+        // mended: run.sh said "started" when the FastCGI server had failed (here: its port was taken)
+        [Fact]
+        public void StartFailsWhenTheHostCannotListen()
+        {
+            string env = "PORT=8091 RUN_DIR=" + Path.Combine(Path.GetTempPath(), "backend-e2e-taken");
+            var taken = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 9091);
+            taken.Start();
+            string started = null;
+            try { started = EndToEndHost.RunSh("start", env + " NO_BUILD=1"); }
+            catch (Exception) { }
+            finally { taken.Stop(); EndToEndHost.RunSh("stop", env); }
+            Assert.Null(started);
         }
 
         [Fact]
