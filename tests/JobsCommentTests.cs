@@ -217,6 +217,7 @@ namespace BackEnd.Tests
             Assert.True(svc.CreateDatabase(Fixture.Cntx()));
 
             string dir = Path.Combine(Path.GetTempPath(), "jobs-comment-db");
+            if (Directory.Exists(dir)) { Directory.Delete(dir, true); }
             Directory.CreateDirectory(dir);
             new PostHistoryTypeService().AddOrUpdateEntities(Direct(), new PostHistoryTypeSet(), new[] { new PostHistoryType { Id = 10, Name = "Post Closed" } });
             StackExchangeServiceImpl.RepoFamily.SaveDatabase(dir);
