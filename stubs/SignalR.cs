@@ -1,6 +1,7 @@
 // Stands in for Microsoft.AspNet.SignalR (GlobalHost.ConnectionManager.GetHubContext<T>(), IHubContext.Clients.All / .Group(name)),
 // which NuGet does not serve here. Nothing is pushed to browsers: each hub type has one HubContext, and every call made on its
-// clients (e.g. Clients.Group("Tag").entityChanged(update)) is kept, in order, in that context's Sent list for a caller to read.
+// clients (e.g. Clients.Group("Tag").entityChanged(update)) is kept, in order, in that context's Sent list for a caller to read;
+// the list holds the last 100 calls, so a running server does not keep every update it ever announced.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -52,7 +53,11 @@ namespace Microsoft.AspNet.SignalR
 
         public override bool TryInvokeMember(InvokeMemberBinder binder, object[] args, out object result)
         {
-            lock (hub.Sent) hub.Sent.Add(new SentMessage { Group = group, Method = binder.Name, Args = args });
+            lock (hub.Sent)
+            {
+                hub.Sent.Add(new SentMessage { Group = group, Method = binder.Name, Args = args });
+                if (hub.Sent.Count > 100) hub.Sent.RemoveAt(0);
+            }
             result = null;
             return true;
         }
