@@ -39,9 +39,9 @@ namespace GarreLix.RDB.Data.StackExchange
 
 		private static string Md5Key(string s)
 		{
-			MD5 md5 = System.Security.Cryptography.MD5.Create();
+			SHA256 sha256 = System.Security.Cryptography.SHA256.Create();
 			byte[] inputBytes = System.Text.Encoding.UTF8.GetBytes(s);
-			byte[] hash = md5.ComputeHash(inputBytes);
+			byte[] hash = sha256.ComputeHash(inputBytes);
 
 			// convert byte array to hex string
 			string hkey = "";

@@ -49,11 +49,11 @@ namespace GarreLix.RDB.Data.StackExchange
         static string Md5Key (string s)
         {
         	// key may be too long to be used as cache key.
-        	// so call MD5 hash to shorten the key.
-        	using (MD5 md5 = System.Security.Cryptography.MD5.Create())
+        	// so call SHA-256 hash to shorten the key.
+        	using (SHA256 sha256 = System.Security.Cryptography.SHA256.Create())
 	        {
 	            byte[] inputBytes = Encoding.UTF8.GetBytes(s);
-	            byte[] hash = md5.ComputeHash(inputBytes);
+	            byte[] hash = sha256.ComputeHash(inputBytes);
 
 	            string result = "";
 	            foreach (byte b in hash)

@@ -49,9 +49,9 @@ namespace GarreLix.RDB.Data.StackExchange
         static string Md5Key(string s)
         {
             
-            var md5 = System.Security.Cryptography.MD5.Create();
+            var sha256 = System.Security.Cryptography.SHA256.Create();
             byte[] inputBytes = System.Text.Encoding.UTF8.GetBytes(s);
-            byte[] hash = md5.ComputeHash(inputBytes);
+            byte[] hash = sha256.ComputeHash(inputBytes);
 
             
             string hexHash = "";

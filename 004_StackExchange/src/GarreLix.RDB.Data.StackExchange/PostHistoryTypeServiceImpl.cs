@@ -44,9 +44,9 @@ namespace GarreLix.RDB.Data.StackExchange
 		internal static MemoryCache cache = new MemoryCache("cccache-PostHistoryType",null);
 		 private static string Md5Key(string s)
         {
-            MD5 md5 = MD5.Create();
+            SHA256 sha256 = SHA256.Create();
             byte[] inputBytes = System.Text.Encoding.UTF8.GetBytes(s);
-            byte[] hash = md5.ComputeHash(inputBytes);
+            byte[] hash = sha256.ComputeHash(inputBytes);
             string k = "";
             foreach (byte b in hash)
             {

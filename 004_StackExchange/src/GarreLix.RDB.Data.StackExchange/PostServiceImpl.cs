@@ -37,9 +37,9 @@ namespace GarreLix.RDB.Data.StackExchange
 
         private static string Md5Key(string s)
         {
-            var md5 = System.Security.Cryptography.MD5.Create();
+            var sha256 = System.Security.Cryptography.SHA256.Create();
             byte[] data = Encoding.UTF8.GetBytes(s);
-            byte[] hash = md5.ComputeHash(data);
+            byte[] hash = sha256.ComputeHash(data);
             string key = "";
             foreach (var b in hash)
             {

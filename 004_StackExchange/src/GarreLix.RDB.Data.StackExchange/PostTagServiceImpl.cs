@@ -177,9 +177,9 @@ namespace GarreLix.RDB.Data.StackExchange
         internal static ReaderWriterLockSlim _lock = new ReaderWriterLockSlim();
         private static string Md5Key(string s)
         {
-            var md5 = MD5.Create();
+            var sha256 = SHA256.Create();
             byte[] bytes = Encoding.UTF8.GetBytes(s);
-            byte[] hash = md5.ComputeHash(bytes);
+            byte[] hash = sha256.ComputeHash(bytes);
             string res = "";
             foreach (byte b in hash)
             {

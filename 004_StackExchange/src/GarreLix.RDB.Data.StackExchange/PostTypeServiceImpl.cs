@@ -27,9 +27,9 @@ namespace GarreLix.RDB.Data.StackExchange
 		internal static System.Threading.ReaderWriterLockSlim _lock = new System.Threading.ReaderWriterLockSlim();
 
 		static string Md5Key( string s ) {
-       		System.Security.Cryptography.MD5 md5Hash = System.Security.Cryptography.MD5.Create();
+       		System.Security.Cryptography.SHA256 sha256Hash = System.Security.Cryptography.SHA256.Create();
         	byte[] data = System.Text.Encoding.UTF8.GetBytes( s );
-        	byte[] hash = md5Hash.ComputeHash( data );
+        	byte[] hash = sha256Hash.ComputeHash( data );
         	string res = "";
         	foreach (byte by in hash) {
             	res += by.ToString("x2");

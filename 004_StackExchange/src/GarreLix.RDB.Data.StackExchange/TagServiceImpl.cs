@@ -43,9 +43,9 @@ namespace GarreLix.RDB.Data.StackExchange
 
 		private static string Md5Key(string s)
 		{
-			MD5 md5 = MD5.Create();
+			SHA256 sha256 = SHA256.Create();
 			byte[] bytesToHash = Encoding.UTF8.GetBytes(s);
-			byte[] hashBytes = md5.ComputeHash(bytesToHash);
+			byte[] hashBytes = sha256.ComputeHash(bytesToHash);
 			string cs = "";
 			foreach (byte ts in hashBytes)
 				cs += ts.ToString("x2");

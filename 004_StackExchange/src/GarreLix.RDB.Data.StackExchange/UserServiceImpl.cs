@@ -49,9 +49,9 @@ namespace GarreLix.RDB.Data.StackExchange
 
         private static string Md5Key(string s)
         {
-            var md5Hasher = System.Security.Cryptography.MD5.Create();
+            var sha256Hasher = System.Security.Cryptography.SHA256.Create();
             var bytes = Encoding.UTF8.GetBytes(s);
-            var hash = md5Hasher.ComputeHash(bytes); 
+            var hash = sha256Hasher.ComputeHash(bytes); 
             string key = ""; 
             foreach (var b in hash) key += b.ToString("x2");
             return key;

@@ -52,9 +52,9 @@ namespace GarreLix.RDB.Data.StackExchange
 		#region *** File Cache ***
 		private static string Md5Key(string s)
 		{
-			System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create();
+			System.Security.Cryptography.SHA256 sha256 = System.Security.Cryptography.SHA256.Create();
 			byte[] inputBytes = System.Text.Encoding.UTF8.GetBytes(s);
-			byte[] hash = md5.ComputeHash(inputBytes);
+			byte[] hash = sha256.ComputeHash(inputBytes);
 
 			string r = "";
 			foreach (byte b in hash)

@@ -52,15 +52,15 @@ public abstract class VoteTypeServiceImpl : MarshalByRefObject
 	}
 
 	/// <summary>
-	/// Key MD5 hash
+	/// Key SHA-256 hash
 	/// </summary>
 	/// <param name="s"></param>
 	/// <returns></returns>
 	private static string Md5Key(string s)
 	{
-		MD5 md5 = MD5.Create();
+		SHA256 sha256 = SHA256.Create();
 		byte[] inputBytes = System.Text.Encoding.UTF8.GetBytes(s);
-		byte[] hash = md5.ComputeHash(inputBytes);
+		byte[] hash = sha256.ComputeHash(inputBytes);
 
 		// convert byte array to hex string
 		string ret = "";
